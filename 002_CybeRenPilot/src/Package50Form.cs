@@ -1,0 +1,15 @@
+namespace CybeRen.Pilot;
+using System.Drawing; using System.Windows.Forms;
+public sealed class Package50Form:Form {
+ readonly Label result=new(){AutoSize=true,MaximumSize=new Size(660,0)};
+ /// <summary>
+ /// Verify runs on the thread pool. The IsDisposed checks cover the window closing during the
+ /// await. Every exception produces the same incomplete message.
+ /// </summary>
+ public Package50Form(){Text="USB Connect · Gemeinsame Prüffassung "+ProductSetup.Version;ClientSize=new Size(760,430);MinimumSize=new Size(650,390);Font=Style.Font(10);BackColor=Style.Canvas;var panel=new FlowLayoutPanel{Dock=DockStyle.Fill,FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoScroll=true,Padding=new Padding(28)};Controls.Add(panel);panel.Controls.Add(new Label{Text="USB und Fernzugriff. Eine App.",Font=Style.Font(22,true),AutoSize=true,Margin=new Padding(0,0,0,18)});panel.Controls.Add(new Label{Text="USB-Geräte und Dateien verbinden.\nBildschirm, Maus und Tastatur mit Freigabe nutzen.",AutoSize=true,MaximumSize=new Size(660,0),Margin=new Padding(0,0,0,22)});panel.Controls.Add(new Label{Text="Prüffassung "+ProductSetup.Version+" · Der Praxistest mit einem zusätzlichen USB-Gerät steht noch aus.\nDu kannst die App ansehen und ihren vollständigen Installationsbestand prüfen.",AutoSize=true,MaximumSize=new Size(660,0),Margin=new Padding(0,0,0,20)});var actions=new FlowLayoutPanel{AutoSize=true,Margin=new Padding(0,0,0,18)};var open=new Button{Text="App-Vorschau öffnen",AutoSize=true,Padding=new Padding(8,5,8,5)};open.Click+=(_,_)=>{using var preview=new ModernForm(true); preview.ShowDialog(this);};var verify=new Button{Text="Paket überprüfen",AutoSize=true,Padding=new Padding(8,5,8,5)};verify.Click+=async(_,_)=>{verify.Enabled=false;try{await Task.Run(()=>Package50.Verify());if(!IsDisposed)result.Text="App, beide USB-Treiber und die zugehörigen Lizenz-/Quelldateien sind vollständig.\nDie Installation bleibt bis zum abgeschlossenen Praxistest gesperrt.";}catch{if(!IsDisposed)result.Text="Der Installationsbestand ist unvollständig. Bitte dieses Paket nicht verwenden.";}finally{if(!IsDisposed)verify.Enabled=true;}};actions.Controls.AddRange(new Control[]{open,verify});panel.Controls.Add(actions);result.Text="Diese Prüffassung installiert und entfernt keine Dienste oder Treiber.";panel.Controls.Add(result);}
+ /// <summary>
+ /// DoEvents lets each shown form lay out and paint before DrawToBitmap. The bitmap uses the outer
+ /// window size. An existing name.png is overwritten, and each form is disposed after capture.
+ /// </summary>
+ public static int SaveLayouts(string directory) { Directory.CreateDirectory(directory); foreach(var (view,name) in new (Form,string)[] { (new Package50Form(),"start"),(new ModernForm(true),"usb-und-fernzugriff"),(new RemoteHelpWorkspaceForm(true),"fernzugriff") }) { using(var host=view) { host.Show();Application.DoEvents();using var bitmap=new Bitmap(host.Width,host.Height);host.DrawToBitmap(bitmap,new Rectangle(Point.Empty,bitmap.Size));bitmap.Save(Path.Combine(directory,name+".png"));host.Close(); } } return 0; }
+}

@@ -1,0 +1,2 @@
+using System.Net.Security;
+namespace CybeRen.Pilot;
