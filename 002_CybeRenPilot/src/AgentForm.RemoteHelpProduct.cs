@@ -24,8 +24,8 @@ public sealed class RemoteHelpPeerStream : Stream
   public override bool CanRead=>inner.CanRead; public override bool CanWrite=>inner.CanWrite; public override bool CanSeek=>false; public override long Length=>throw new NotSupportedException(); public override long Position{get=>throw new NotSupportedException(); set=>throw new NotSupportedException();}
   public override void Flush()=>inner.Flush(); public override Task FlushAsync(CancellationToken ct)=>inner.FlushAsync(ct);
   public override int Read(byte[] b,int o,int n)=>inner.Read(b,o,n); public override void Write(byte[] b,int o,int n)=>inner.Write(b,o,n);
-  public override ValueTask<int> ReadAsync(Memory<byte> b,CancellationToken ct=default)=>inner.ReadAsync(b,ct);
-  public override ValueTask WriteAsync(ReadOnlyMemory<byte> b,CancellationToken ct=default)=>inner.WriteAsync(b,ct);
+  public ValueTask<int> ReadAsync(Memory<byte> b,CancellationToken ct=default)=>inner.ReadAsync(b,ct);
+  public ValueTask WriteAsync(ReadOnlyMemory<byte> b,CancellationToken ct=default)=>inner.WriteAsync(b,ct);
   public override long Seek(long offset,SeekOrigin origin)=>throw new NotSupportedException(); public override void SetLength(long value)=>throw new NotSupportedException();
   /// <summary>
   /// The inner stream is disposed only when this wrapper owns it.
