@@ -15,7 +15,7 @@ public static class CompatibleCapture248 {
 	[DllImport("gdi32.dll")] private static extern bool DeleteDC(nint dc);
 	[DllImport("gdi32.dll")] private static extern bool DeleteObject(nint obj);
 	[DllImport("user32.dll")] private static extern uint GetGuiResources(nint process,uint kind);
-	private static readonly nint Invalid=new(-1);
+	private static readonly nint Invalid=-1;
 	private static void Guard(Func<bool> allowed) { if(!allowed()) throw new IOException("Windows wurde gesperrt oder der sichere Desktop ist aktiv."); }
 	/// <summary>
 	/// The area is capped at 33554432 pixels, so a single 16384x16384 request is rejected even

@@ -341,7 +341,7 @@ public PilotAgent(PilotClient client){this.client=client;}
       // on cancel.Token with no time limit.
       using var opening=CancellationTokenSource.CreateLinkedTokenSource(cancel.Token); opening.CancelAfter(TimeSpan.FromSeconds(30));
       using var raw=await client.Data(lease.Id,opening.Token);
-      await using var tls=await UsbTransport.Tls(raw,client.Identity,peer.Certificate,true,opening.Token,peer.PreviousCertificate,peer.PreviousUntil);
+      using var tls=await UsbTransport.Tls(raw,client.Identity,peer.Certificate,true,opening.Token,peer.PreviousCertificate,peer.PreviousUntil);
       if(lease.Mode=="files") await StorageSend(tls,device,cancel.Token);
       else if(device.Category=="Massenspeicher") throw new IOException("Die Zentrale muss für gemeinsamen Dateizugriff aktualisiert werden.");
       else await UsbTransport.Serve(tls,device,cancel.Token);
@@ -406,7 +406,7 @@ public PilotAgent(PilotClient client){this.client=client;}
       // bridged. The 30-second limit covers accept, data channel and TLS.
       using var opening=CancellationTokenSource.CreateLinkedTokenSource(cancel.Token); opening.CancelAfter(TimeSpan.FromSeconds(30)); using var socket=await listener.AcceptTcpClientAsync(opening.Token);listener.Stop();socket.NoDelay=true;
       using var raw=await client.Data(lease.Id,opening.Token);
-      await using var tls=await UsbTransport.Tls(raw,client.Identity,peer.Certificate,false,opening.Token,peer.PreviousCertificate,peer.PreviousUntil);
+      using var tls=await UsbTransport.Tls(raw,client.Identity,peer.Certificate,false,opening.Token,peer.PreviousCertificate,peer.PreviousUntil);
       using var usb=socket.GetStream();await Frames.Bridge(usb,tls,cancel.Token);
    }
    catch(Exception error){if(!stop.IsCancellationRequested)await Interrupted(lease,error);}

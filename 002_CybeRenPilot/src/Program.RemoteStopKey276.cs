@@ -142,8 +142,8 @@ public static class RemoteStopKeyTests276
         }
         var first = new NativeWindow();
         var second = new NativeWindow();
-        first.CreateHandle(new CreateParams { Parent = new nint(-3) });
-        second.CreateHandle(new CreateParams { Parent = new nint(-3) });
+        first.CreateHandle(new CreateParams { Parent = (nint)(-3) });
+        second.CreateHandle(new CreateParams { Parent = (nint)(-3) });
         string firstDisplay, secondDisplay;
         try
         {

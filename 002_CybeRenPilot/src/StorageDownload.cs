@@ -64,7 +64,7 @@ public sealed class StorageDownload : Form
             using var request = new HttpRequestMessage(new HttpMethod("PROPFIND"), Url(path)); request.Headers.Add("Depth", "1");
             using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, stop.Token);
             if (response.StatusCode != HttpStatusCode.MultiStatus) throw new IOException("Ordner konnte nicht gelesen werden.");
-            await using var input = await response.Content.ReadAsStreamAsync(stop.Token);
+            using var input = await response.Content.ReadAsStreamAsync(stop.Token);
             // DTDs are refused and the document is capped at 16 M characters.
             using var reader = XmlReader.Create(input, new XmlReaderSettings { Async = true, DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = 16 * 1024 * 1024 });
             XDocument document = await XDocument.LoadAsync(reader, LoadOptions.None, stop.Token);
@@ -110,7 +110,7 @@ public sealed class StorageDownload : Form
             using var response = await http.GetAsync(source, HttpCompletionOption.ResponseHeadersRead, ct); response.EnsureSuccessStatusCode();
             // Without Content-Length the size check is impossible, so such downloads are refused.
             long expected = response.Content.Headers.ContentLength ?? throw new IOException("Dateigröße wurde nicht bestätigt.");
-            await using (var output = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, FileOptions.Asynchronous))
+            using (var output = new FileStream(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, FileOptions.Asynchronous))
             { await response.Content.CopyToAsync(output, ct); if (output.Length != expected) throw new IOException("Übertragung unvollständig."); await output.FlushAsync(ct); }
             // Cancellation is checked again before the move, so a transfer cancelled after the
             // body arrived still leaves an existing target file untouched. The move then replaces

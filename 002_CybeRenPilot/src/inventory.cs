@@ -32,7 +32,7 @@ public static class WindowsUsbInventory
         var devices = new List<DeviceReport>();
         // 2 | 4 asks for present devices of every setup class under the USB enumerator.
         var set = SetupDiGetClassDevsW(nint.Zero, "USB", nint.Zero, Present | 4);
-        if (set == new nint(-1)) throw new Win32Exception(Marshal.GetLastWin32Error());
+        if (set == (nint)(-1)) throw new Win32Exception(Marshal.GetLastWin32Error());
         try
         {
             for (uint i = 0;; i++)

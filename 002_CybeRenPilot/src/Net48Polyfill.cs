@@ -1,0 +1,50 @@
+using System.Formats.Asn1;
+using System.IO.Pipes;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Authentication;
+namespace CybeRen.Pilot;
+// .NET 5+ members the files call that net48 and the Polyfill package lack; each keeps its call as written.
+internal static class Net48Polyfill{
+extension(Environment){public static long TickCount64=>System.Diagnostics.Stopwatch.GetTimestamp()*1000/System.Diagnostics.Stopwatch.Frequency;}
+extension(nint){public static nint Zero=>IntPtr.Zero;}
+extension(DateTimeOffset){public static DateTimeOffset UnixEpoch=>new(1970,1,1,0,0,0,TimeSpan.Zero);}
+extension(double){public static bool IsFinite(double d)=>!double.IsNaN(d)&&!double.IsInfinity(d);}
+extension(Path){public static bool IsPathFullyQualified(string p)=>p.Length>2&&(p.StartsWith(@"\\")||p.StartsWith("//")||char.IsLetter(p[0])&&p[1]==':'&&(p[2]=='\\'||p[2]=='/'))||p.StartsWith("/")&&Path.DirectorySeparatorChar=='/';}
+extension(ObjectDisposedException){public static void ThrowIf(bool condition,object instance){if(condition)throw new ObjectDisposedException(instance.GetType().FullName);}}
+extension(Task t){public bool IsCompletedSuccessfully=>t.Status==TaskStatus.RanToCompletion;}
+// net48's pipe constructor refuses option bits it does not know, so these two are no-ops there.
+extension(PipeOptions){public static PipeOptions CurrentUserOnly=>PipeOptions.None;public static PipeOptions FirstPipeInstance=>PipeOptions.None;}
+extension(HttpStatusCode){public static HttpStatusCode TooManyRequests=>(HttpStatusCode)429;public static HttpStatusCode MultiStatus=>(HttpStatusCode)207;}
+extension(Rfc2898DeriveBytes){public static byte[] Pbkdf2(byte[] password,byte[] salt,int iterations,HashAlgorithmName hash,int length){using var k=new Rfc2898DeriveBytes(password,salt,iterations,hash);return k.GetBytes(length);}}
+public static Task<TcpClient> AcceptTcpClientAsync(this TcpListener l,CancellationToken ct)=>l.AcceptTcpClientAsync().WaitAsync(ct);
+public static Task AuthenticateAsServerAsync(this SslStream s,SslServerAuthenticationOptions o,CancellationToken ct)=>s.AuthenticateAsServerAsync(o.ServerCertificate,o.ClientCertificateRequired,o.EnabledSslProtocols,o.CertificateRevocationCheckMode!=X509RevocationMode.NoCheck).WaitAsync(ct);
+public static Task AuthenticateAsClientAsync(this SslStream s,SslClientAuthenticationOptions o,CancellationToken ct)=>s.AuthenticateAsClientAsync(o.TargetHost,o.ClientCertificates,o.EnabledSslProtocols,o.CertificateRevocationCheckMode!=X509RevocationMode.NoCheck).WaitAsync(ct);
+// .NET Framework's ECDsa signs and verifies in the IEEE P1363 form already.
+public static byte[] SignData(this ECDsa k,byte[] data,HashAlgorithmName hash,DSASignatureFormat f)=>k.SignData(data,hash);
+public static bool VerifyData(this ECDsa k,byte[] data,byte[] signature,HashAlgorithmName hash,DSASignatureFormat f)=>k.VerifyData(data,signature,hash);
+const string RsaOid="1.2.840.113549.1.1.1",EcOid="1.2.840.10045.2.1";
+static byte[] Spki(string oid,Action<AsnWriter> parameters,byte[] key){var w=new AsnWriter(AsnEncodingRules.DER);using(w.PushSequence()){using(w.PushSequence()){w.WriteObjectIdentifier(oid);parameters(w);}w.WriteBitString(key);}return w.Encode();}
+static byte[] EcPoint(ECParameters p)=>[4,..p.Q.X!,..p.Q.Y!];
+public static byte[] ExportSubjectPublicKeyInfo(this RSA k){var p=k.ExportParameters(false);var w=new AsnWriter(AsnEncodingRules.DER);using(w.PushSequence()){w.WriteIntegerUnsigned(p.Modulus);w.WriteIntegerUnsigned(p.Exponent);}return Spki(RsaOid,x=>x.WriteNull(),w.Encode());}
+public static byte[] ExportSubjectPublicKeyInfo(this ECDsa k){var p=k.ExportParameters(false);return Spki(EcOid,x=>x.WriteObjectIdentifier(p.Curve.Oid.Value!),EcPoint(p));}
+public static byte[] ExportSubjectPublicKeyInfo(this PublicKey k)=>Spki(k.Oid.Value!,x=>{if(k.EncodedParameters.RawData.Length>0)x.WriteEncodedValue(k.EncodedParameters.RawData);},k.EncodedKeyValue.RawData);
+static (string Oid,AsnReader Parameters,byte[] Key) ReadSpki(ReadOnlySpan<byte> source,out int read){var r=new AsnReader(source.ToArray(),AsnEncodingRules.DER);var s=r.ReadSequence();var a=s.ReadSequence();var oid=a.ReadObjectIdentifier();var key=s.ReadBitString(out _);read=source.Length-r.PeekEncodedValue().Length*(r.HasData?1:0);return (oid,a,key);}
+public static void ImportSubjectPublicKeyInfo(this RSA k,ReadOnlySpan<byte> source,out int read){var (oid,_,key)=ReadSpki(source,out read);if(oid!=RsaOid)throw new CryptographicException("Kein RSA-Schlüssel.");var s=new AsnReader(key,AsnEncodingRules.DER).ReadSequence();k.ImportParameters(new RSAParameters{Modulus=s.ReadIntegerBytes().ToArray().SkipWhile(b=>b==0).ToArray(),Exponent=s.ReadIntegerBytes().ToArray()});}
+static ECParameters EcPublic(string curve,byte[] q){int n=(q.Length-1)/2;if(q.Length<3||q[0]!=4)throw new CryptographicException("Unbekannter EC-Punkt.");return new ECParameters{Curve=ECCurve.CreateFromValue(curve),Q=new ECPoint{X=q[1..(n+1)],Y=q[(n+1)..]}};}
+public static void ImportSubjectPublicKeyInfo(this ECDsa k,ReadOnlySpan<byte> source,out int read){var (oid,a,key)=ReadSpki(source,out read);if(oid!=EcOid)throw new CryptographicException("Kein EC-Schlüssel.");k.ImportParameters(EcPublic(a.ReadObjectIdentifier(),key));}
+public static byte[] ExportPkcs8PrivateKey(this ECDsa k){var p=k.ExportParameters(true);var e=new AsnWriter(AsnEncodingRules.DER);using(e.PushSequence()){e.WriteInteger(1);e.WriteOctetString(p.D);e.WriteBitString(EcPoint(p),0,new Asn1Tag(TagClass.ContextSpecific,1,true));}
+ var w=new AsnWriter(AsnEncodingRules.DER);using(w.PushSequence()){w.WriteInteger(0);using(w.PushSequence()){w.WriteObjectIdentifier(EcOid);w.WriteObjectIdentifier(p.Curve.Oid.Value!);}w.WriteOctetString(e.Encode());}return w.Encode();}
+public static void ImportPkcs8PrivateKey(this ECDsa k,ReadOnlySpan<byte> source,out int read){var r=new AsnReader(source.ToArray(),AsnEncodingRules.DER);var s=r.ReadSequence();s.ReadInteger();var a=s.ReadSequence();if(a.ReadObjectIdentifier()!=EcOid)throw new CryptographicException("Kein EC-Schlüssel.");var curve=a.ReadObjectIdentifier();var e=new AsnReader(s.ReadOctetString(),AsnEncodingRules.DER).ReadSequence();e.ReadInteger();var d=e.ReadOctetString();var q=e.ReadBitString(out _,new Asn1Tag(TagClass.ContextSpecific,1,true));var p=EcPublic(curve,q);p.D=d;k.ImportParameters(p);read=source.Length;}
+}
+internal sealed class SslServerAuthenticationOptions{public X509Certificate? ServerCertificate{get;set;}public bool ClientCertificateRequired{get;set;}public SslProtocols EnabledSslProtocols{get;set;}public X509RevocationMode CertificateRevocationCheckMode{get;set;}}
+internal sealed class SslClientAuthenticationOptions{public string TargetHost{get;set;}="";public X509CertificateCollection? ClientCertificates{get;set;}public SslProtocols EnabledSslProtocols{get;set;}public X509RevocationMode CertificateRevocationCheckMode{get;set;}}
+internal static class NamedPipeServerStreamAcl{public static NamedPipeServerStream Create(string name,PipeDirection direction,int instances,PipeTransmissionMode mode,PipeOptions options,int inBuffer,int outBuffer,PipeSecurity? security)=>new(name,direction,instances,mode,options,inBuffer,outBuffer,security);}
+internal sealed class PeriodicTimer(TimeSpan period):IDisposable{public async Task<bool> WaitForNextTickAsync(CancellationToken ct=default){await Task.Delay(period,ct);return true;}public void Dispose(){}}
+// AES-GCM as .NET 5+ offers it, handed on to BouncyCastle's GCM mode.
+internal sealed class AesGcm(byte[] key,int tagSize):IDisposable{
+public void Encrypt(byte[] nonce,byte[] plaintext,byte[] ciphertext,byte[] tag,byte[]? associatedData=null){var g=new Org.BouncyCastle.Crypto.Modes.GcmBlockCipher(new Org.BouncyCastle.Crypto.Engines.AesEngine());g.Init(true,new Org.BouncyCastle.Crypto.Parameters.AeadParameters(new Org.BouncyCastle.Crypto.Parameters.KeyParameter(key),tagSize*8,nonce,associatedData));var o=new byte[g.GetOutputSize(plaintext.Length)];g.DoFinal(o,g.ProcessBytes(plaintext,0,plaintext.Length,o,0));Array.Copy(o,ciphertext,plaintext.Length);Array.Copy(o,plaintext.Length,tag,0,tagSize);}
+public void Dispose(){}}
