@@ -8,7 +8,8 @@ using UsbAdminStatus;
 internal class Program {
     private static int Main(string[] args) {
         if (args.SequenceEqual(new[] { "--worker-tests351" })) {
-            string programFiles = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+            // Mono gives an empty Program Files folder; the root stands in for it there.
+            string programFiles = Path.GetFullPath(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + Path.DirectorySeparatorChar);
             var bin = Path.Combine(programFiles, "BrameRixConnectPair65");
             // The image string has the exact shape CheckImage accepts: a quoted path to
             // BrameRixConnect.exe inside a "v"-prefixed version folder under the install folder,
