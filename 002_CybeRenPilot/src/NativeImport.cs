@@ -103,7 +103,7 @@ public static class NativeImport
     /// left. An already detached record returns without reading, and a Failed phase stays Failed
     /// when saved.
     /// </summary>
-    internal static async Task DetachRecord(ImportRecord record, Func<CancellationToken, Task<string>> readPorts, Func<int, CancellationToken, Task> detach, Action<ImportRecord> save, CancellationToken ct)
+    internal static async Task DetachRecord(ImportRecord record, Func<CancellationToken, Task<string>> readPorts, Func<int, CancellationToken, Task> detach, Action<ImportRecord> save, CancellationToken ct = default)
     {
         // Validate a complete provider snapshot BEFORE calling usbip detach.
         if (record.Phase == "Detached") return;

@@ -40,7 +40,7 @@ namespace CybeRen.Pilot
             string text = await output, stderr = await errors;
             // The size limit applies only after both streams have been read in full.
             if (text.Length > 1024 * 1024 || stderr.Length > 1024 * 1024) throw new IOException("USB-Werkzeugantwort unerwartet groß.");
-            if (p.ExitCode != 0) throw new NativeToolFailed86(Path.GetFileName(exe), p.ExitCode);
+            if (p.ExitCode != 0) throw new NativeToolFailed86(p.ExitCode, Path.GetFileName(exe));
             var result = new NativeToolOutput86(text, stderr);
             if (result.RestartRequired) RestartWarningActive86 = true;
             return result;

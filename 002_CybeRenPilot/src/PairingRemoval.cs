@@ -56,7 +56,7 @@ public static class PairingRemovalTests
 				"late response cannot restore removed local pairing", ref count);
 
 			var now = DateTimeOffset.UtcNow;
-			var remote = new RemoteHost("remote-secret", "Private remote name", "private-certificate", now);
+			var remote = new RemoteHost("remote-secret", "Private remote name", "private-certificate", now, []);
 			var board = new Board(registration.HostId, 3, [remote], []);
 			var snapshot = new AgentSnapshot(registration, board, [], "Removed", now,
 				now.AddMonths(1), "protected", true,

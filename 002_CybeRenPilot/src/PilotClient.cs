@@ -93,7 +93,7 @@ public sealed class PilotClient:IDisposable
   // leave a stale removed state behind.
   Files.Remove("desired");Files.Remove("registration");Registration=null;Files.Remove("registration-removed");registrationRemoved=false;
  }
- public async Task Enroll(string code,string name,CancellationToken ct)
+ public async Task Enroll(string code,string name,CancellationToken ct=default)
  {
   if(Registration is not null)throw new IOException("Dieser Rechner ist bereits gekoppelt.");
   // For example, "ab12-cd 34" becomes "AB12CD34". The signature covers this normalized form.

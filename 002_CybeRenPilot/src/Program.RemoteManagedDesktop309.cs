@@ -28,6 +28,11 @@ internal static partial class RemoteManagedDesktop309
         lock (gate) active?.TryGetTarget(out client);
         return Decide(RemoteHelpDesktopGuard.Available(), client == null ? null : new Func<bool>(client.ConfirmManagedDesktop));
     }
+    private static bool Decide(bool normalDesktop, Func<bool>? confirm)
+    {
+        if (normalDesktop) return true;
+        try { return confirm?.Invoke() == true; } catch { return false; }
+    }
     internal static void Test()
     {
         var probes = 0;

@@ -124,7 +124,7 @@ public static class RemoteAdminSetup303
         // The helper must answer before the UI file and shortcuts change. If it fails, those stay
         // as they were.
         Health();
-        string appPath=ProductSetup.ApplicationFile;ProductSetup.PrivateDirectory(Path.GetDirectoryName(appPath)!);
+        string appPath=ProductSetup.ApplicationFile;ProductSetup.PrivateDirectory(Path.GetDirectoryName(appPath)!,true);
         if(File.Exists(appPath)){if(PendingPortal239.Hash(appPath)!=PendingPortal239.Hash(source))throw new IOException("Abweichende Oberfläche dieser Version vorhanden.");}else File.Copy(source,appPath,false);
         ProductSetup.CreateShortcuts(false);
         var common=ShortcutUpgrade241.Common(UpgradeProfile234.Current,appPath);var userShortcuts=ShortcutUpgrade241.Personal(sid,UpgradeProfile234.Current,appPath);
