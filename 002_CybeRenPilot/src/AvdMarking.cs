@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text;
-using CybeRen.UC;
 
 namespace CybeRen.Pilot;
 

@@ -1,4 +1,3 @@
-using CybeRen.UC;
 
 namespace CybeRen.Pilot;
 

@@ -11,7 +11,7 @@ internal static class AvdRouting290
         PortalTarget222 target,
         Func<CancellationToken, Task<bool>> supported,
         Func<CancellationToken, Task<AvdBinding284[]>> list,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         ct.ThrowIfCancellationRequested();
         // The local pairing is checked before supported or list are called.
