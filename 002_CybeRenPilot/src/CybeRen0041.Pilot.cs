@@ -127,11 +127,11 @@ public static class StorageRevisionTests
             var heading=Descendants(setup).OfType<Label>().Single(l=>l.Text=="Installieren. Koppeln. Loslegen.");
             heading.Font=Style.Font(25f*factor,true);Application.DoEvents();
             Check(heading.Height>=heading.GetPreferredSize(new Size(heading.Width,0)).Height,"Setup heading clipped at text zoom "+factor);
-            using(var bitmap=new Bitmap(setup.Width,setup.Height))
+            using(var image=new Bitmap(setup.Width,setup.Height))
             {
-                setup.DrawToBitmap(bitmap,new Rectangle(Point.Empty,bitmap.Size));
+                setup.DrawToBitmap(image,new Rectangle(Point.Empty,image.Size));
                 // A factor of 1.25 yields the file name "setup-text125.png".
-                bitmap.Save(Path.Combine(output,$"setup-text{factor*100:0}.png"));
+                image.Save(Path.Combine(output,$"setup-text{factor*100:0}.png"));
             }
             setup.Close();
             using var form=new ModernForm();form.Show();form.Size=new Size(1366,768);Application.DoEvents();

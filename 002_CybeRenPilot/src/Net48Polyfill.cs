@@ -20,6 +20,7 @@ extension(Task t){public bool IsCompletedSuccessfully=>t.Status==TaskStatus.RanT
 extension(PipeOptions){public static PipeOptions CurrentUserOnly=>PipeOptions.None;public static PipeOptions FirstPipeInstance=>PipeOptions.None;}
 extension(HttpStatusCode){public static HttpStatusCode TooManyRequests=>(HttpStatusCode)429;public static HttpStatusCode MultiStatus=>(HttpStatusCode)207;}
 extension(Rfc2898DeriveBytes){public static byte[] Pbkdf2(byte[] password,byte[] salt,int iterations,HashAlgorithmName hash,int length){using var k=new Rfc2898DeriveBytes(password,salt,iterations,hash);return k.GetBytes(length);}}
+public static bool TryRemove<K,V>(this System.Collections.Concurrent.ConcurrentDictionary<K,V> d,KeyValuePair<K,V> item)=>((ICollection<KeyValuePair<K,V>>)d).Remove(item);
 public static Task<TcpClient> AcceptTcpClientAsync(this TcpListener l,CancellationToken ct)=>l.AcceptTcpClientAsync().WaitAsync(ct);
 public static Task AuthenticateAsServerAsync(this SslStream s,SslServerAuthenticationOptions o,CancellationToken ct)=>s.AuthenticateAsServerAsync(o.ServerCertificate,o.ClientCertificateRequired,o.EnabledSslProtocols,o.CertificateRevocationCheckMode!=X509RevocationMode.NoCheck).WaitAsync(ct);
 public static Task AuthenticateAsClientAsync(this SslStream s,SslClientAuthenticationOptions o,CancellationToken ct)=>s.AuthenticateAsClientAsync(o.TargetHost,o.ClientCertificates,o.EnabledSslProtocols,o.CertificateRevocationCheckMode!=X509RevocationMode.NoCheck).WaitAsync(ct);

@@ -65,8 +65,8 @@ public sealed class RemoteStopKey276 : IDisposable
     {
         var choice = selected;
         return !disposed && choice != null && id == Id &&
-            (detail.ToInt64() & 0xffff) == choice.Modifiers &&
-            ((detail.ToInt64() >> 16) & 0xffff) == choice.Key;
+            ((long)detail & 0xffff) == choice.Modifiers &&
+            (((long)detail >> 16) & 0xffff) == choice.Key;
     }
     public void SaveReport(string root)
     {

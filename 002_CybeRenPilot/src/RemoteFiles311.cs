@@ -143,7 +143,7 @@ public sealed class RemoteFiles311 : IDisposable
             int bytes = (int)Math.Min(Chunk, remain); if (bytes < 1) throw new IOException("Datei bereits vollständig."); byte[] buffer = new byte[bytes]; files.ReadExactly(buffer); int read = bytes;
             for (var reply = new FileReply311("");; )
             {
-                string text = Convert.ToBase64String(buffer.AsSpan(0, bytes)); reply = new("chunk", token, null, text);
+                string text = Convert.ToBase64String(buffer, 0, bytes); reply = new("chunk", token, null, text);
                 // Both the chunk reply and the write request the peer will build from it must pass
                 // text validation. Otherwise the chunk is halved and re-encoded, down to a floor
                 // of 1024 bytes, after which the IOException propagates.

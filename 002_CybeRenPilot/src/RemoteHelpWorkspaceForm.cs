@@ -202,9 +202,10 @@ public sealed class RemoteHelpWorkspaceForm : Form
     }
     internal Task RefreshForTest() => LoadContext();
     /// <summary>
-    /// Enabled is true only when both actions are enabled.
+    /// Enabled (HasSelection) is true only when both actions are enabled; Status is also read as Error,
+    /// Selected as Target. Known: the portal target stands on the loaded board.
     /// </summary>
-    internal (int Count, string? Selected, bool Enabled, string Status) WorkspaceState => (computers.Items.Count, (computers.SelectedItem as RemoteHost)?.Id, view.Enabled && host.Enabled, status.Text);
+    internal (int Count, string? Selected, bool Enabled, string Status, bool HasSelection, string Error, string? Target, bool Known, int Version) WorkspaceState => (computers.Items.Count, (computers.SelectedItem as RemoteHost)?.Id, view.Enabled && host.Enabled, status.Text, view.Enabled && host.Enabled, status.Text, (computers.SelectedItem as RemoteHost)?.Id, context?.Board.Hosts.Any(x => x.Id == portalTarget?.HostId) == true, portalRevision);
     internal void SelectForTest(string id) => computers.SelectedItem = computers.Items.Cast<RemoteHost>().Single(x => x.Id == id);
     public static int SaveLayout(string directory)
     {

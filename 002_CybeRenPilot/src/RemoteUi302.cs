@@ -42,7 +42,7 @@ internal static class RemoteUi302
 					// A candidate must be in this session, own a main window, and either sit at
 					// the installed path or be a listed build; processes that can't be inspected
 					// are disposed and skipped.
-					if(process.SessionId==session&&process.MainWindowHandle!=0&&process.MainModule?.FileName is{} processPath&&
+					if(process.SessionId==session&&process.MainWindowHandle!=default&&process.MainModule?.FileName is{} processPath&&
 						(PendingPortal239.InstalledPath(processPath,profile,new Version(ProductSetup.Version))||
 						known.TryGetValue(Path.GetFileName(processPath),out var hash)&&PendingPortal239.Hash(processPath)==hash))
 					{

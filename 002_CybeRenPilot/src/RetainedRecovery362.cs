@@ -55,7 +55,7 @@ public static class RetainedRecovery362 {
             // goes back to 0 because hashing reads to the end.
             foreach(var file in files){Trusted(file,owner,false);var stream=new FileStream(file,FileMode.Open,FileAccess.Read,FileShare.Read);held.Add(file,stream);if(stream.Length==0||stream.Length>2_000_000)throw new IOException("Wiederherstellungsdatei unvollständig.");hashes.Add(file,Convert.ToHexString(SHA256.HashData(stream)));stream.Position=0;}
             // leaveOpen keeps the held stream alive for later verify calls.
-            using(var reader=new StreamReader(held[machine],leaveOpen:true))RequireOwner(owner,Wire.Parse<MachineSettings>(reader.ReadToEnd()).OwnerSid,held.ContainsKey(identity));
+            using(var reader=new StreamReader(held[machine],System.Text.Encoding.UTF8,true,1024,leaveOpen:true))RequireOwner(owner,Wire.Parse<MachineSettings>(reader.ReadToEnd()).OwnerSid,held.ContainsKey(identity));
             // verify rehashes every held file and checks two things: that registration.dpapi's
             // presence is unchanged, and that the service exists exactly when this run created it.
             var registered=held.ContainsKey(Path.Combine(agent,"registration.dpapi"));void verify(){foreach(var pair in held){pair.Value.Position=0;if(Convert.ToHexString(SHA256.HashData(pair.Value))!=hashes[pair.Key])throw new IOException("Kopplungsdaten wurden verändert.");}if(File.Exists(Path.Combine(agent,"registration.dpapi"))!=registered||ProductSetup.Exists(false)!=created)throw new IOException("Wiederherstellungsbestand hat sich geändert.");}
