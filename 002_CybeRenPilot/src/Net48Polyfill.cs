@@ -19,8 +19,10 @@ extension(Task t){public bool IsCompletedSuccessfully=>t.Status==TaskStatus.RanT
 // net48's pipe constructor refuses option bits it does not know, so these two are no-ops there.
 extension(PipeOptions){public static PipeOptions CurrentUserOnly=>PipeOptions.None;public static PipeOptions FirstPipeInstance=>PipeOptions.None;}
 extension(HttpStatusCode){public static HttpStatusCode TooManyRequests=>(HttpStatusCode)429;public static HttpStatusCode MultiStatus=>(HttpStatusCode)207;}
-extension(Rfc2898DeriveBytes){public static byte[] Pbkdf2(byte[] password,byte[] salt,int iterations,HashAlgorithmName hash,int length){using var k=new Rfc2898DeriveBytes(password,salt,iterations,hash);return k.GetBytes(length);}}
+extension(Rfc2898DeriveBytes){public static byte[] Pbkdf2(string password,byte[] salt,int iterations,HashAlgorithmName hash,int length)=>Rfc2898DeriveBytes.Pbkdf2(System.Text.Encoding.UTF8.GetBytes(password),salt,iterations,hash,length);public static byte[] Pbkdf2(byte[] password,byte[] salt,int iterations,HashAlgorithmName hash,int length){using var k=new Rfc2898DeriveBytes(password,salt,iterations,hash);return k.GetBytes(length);}}
 public static bool TryRemove<K,V>(this System.Collections.Concurrent.ConcurrentDictionary<K,V> d,KeyValuePair<K,V> item)=>((ICollection<KeyValuePair<K,V>>)d).Remove(item);
+// Runs the action on the control's thread, as .NET 9's Control.InvokeAsync does.
+public static Task InvokeAsync(this Control c,Action a){var done=new TaskCompletionSource<bool>();c.BeginInvoke(new Action(()=>{try{a();done.SetResult(true);}catch(Exception e){done.SetException(e);}}));return done.Task;}
 public static Task<TcpClient> AcceptTcpClientAsync(this TcpListener l,CancellationToken ct)=>l.AcceptTcpClientAsync().WaitAsync(ct);
 public static Task AuthenticateAsServerAsync(this SslStream s,SslServerAuthenticationOptions o,CancellationToken ct)=>s.AuthenticateAsServerAsync(o.ServerCertificate,o.ClientCertificateRequired,o.EnabledSslProtocols,o.CertificateRevocationCheckMode!=X509RevocationMode.NoCheck).WaitAsync(ct);
 public static Task AuthenticateAsClientAsync(this SslStream s,SslClientAuthenticationOptions o,CancellationToken ct)=>s.AuthenticateAsClientAsync(o.TargetHost,o.ClientCertificates,o.EnabledSslProtocols,o.CertificateRevocationCheckMode!=X509RevocationMode.NoCheck).WaitAsync(ct);

@@ -53,7 +53,7 @@ public static class RemoteHelpNetworkTests
     public static async Task<int> HostFixture(string path)
     {
         var root=Root(path);var data=Read(root);using var host=Load(data.HostPfx,data.Password);using var viewer=Load(data.ViewerPfx,data.Password);
-        using var listener=new TcpListener(IPAddress.Loopback,0);listener.Start();
+        var listener=new TcpListener(IPAddress.Loopback,0);listener.Start();
         using var timeout=new CancellationTokenSource(TimeSpan.FromSeconds(25));
         var input=new Sink();
         // The listener was bound to port 0, so the OS-chosen port is only known after Start; Run
@@ -150,7 +150,7 @@ public static class RemoteHelpNetworkTests
         using var viewer=Load(Convert.ToBase64String(viewerGenerated.Export(X509ContentType.Pfx,pass)),pass);
         using var issuer=ECDsa.Create(ECCurve.NamedCurves.nistP256);
         using var stop=new CancellationTokenSource(TimeSpan.FromSeconds(20));
-        using var listener=new TcpListener(IPAddress.Loopback,0);listener.Start();
+        var listener=new TcpListener(IPAddress.Loopback,0);listener.Start();
         var id=Guid.NewGuid().ToString("N");var tenantId=Guid.NewGuid().ToString("N");var hostId=Guid.NewGuid().ToString("N");var viewerId=Guid.NewGuid().ToString("N");
         var publicKey=Convert.ToBase64String(issuer.ExportSubjectPublicKeyInfo());
         var channel=Channel.CreateBounded<RemoteHelpInput>(32);var sink=new Sink();

@@ -18,7 +18,7 @@ public sealed class RemoteHelpWindowsViewerForm : Form
         // Each input is stamped with the desktop epoch current when it is written. TryWrite on the
         // bounded channel returns false when 128 items are queued, and the input is dropped. The
         // gate's stop reason is saved before End(), which saves its own generic reason.
-        inputGate = new RemoteHelpViewerInputGate(value => inputs.Writer.TryWrite(value with { DesktopEpoch = Interlocked.Read(in desktopEpoch303) }), () => { endEvidence.Save(RemoteHelpEndReason266.InputGateStop); End(); });
+        inputGate = new RemoteHelpViewerInputGate(value => inputs.Writer.TryWrite(value with { DesktopEpoch = Interlocked.Read(ref desktopEpoch303) }), () => { endEvidence.Save(RemoteHelpEndReason266.InputGateStop); End(); });
         this.directory = directory;
         Text = "USB Connect · Fernzugriff · " + ProductSetup.Version + " · Fernsteuern" + (connect is null ? " (Testfassung)" : "");
         ClientSize = new(1100, 760); MinimumSize = new(640, 480); Font = Style.Font(); BackColor = Style.Canvas;
@@ -140,11 +140,11 @@ public sealed class RemoteHelpWindowsViewerForm : Form
         clipboardBusy311 = true; var started = System.Diagnostics.Stopwatch.StartNew();
         // The epoch is captured once. Current() fails if it changes, so a desktop switch during
         // the copy aborts with an IOException.
-        long copiedBytes = 0; var epoch = Interlocked.Read(in desktopEpoch303);
+        long copiedBytes = 0; var epoch = Interlocked.Read(ref desktopEpoch303);
         inputGate.SetActive(false);
         using var clipboardStop = CancellationTokenSource.CreateLinkedTokenSource(stop.Token);
         clipboardCancel311 = clipboardStop;
-        bool Current() => !ended && !stop.IsCancellationRequested && RemoteHelpDesktopGuard.Available() && Interlocked.Read(in desktopEpoch303) == epoch;
+        bool Current() => !ended && !stop.IsCancellationRequested && RemoteHelpDesktopGuard.Available() && Interlocked.Read(ref desktopEpoch303) == epoch;
         Task<FileReply311> Request(FileRequest311 request) => clipboard303.Files(request, epoch, clipboardStop.Token);
         try {
         using var files = RemoteFiles311.Native();
@@ -218,7 +218,7 @@ public sealed class RemoteHelpWindowsViewerForm : Form
             image.Dispose();
             return;
         }
-        await InvokeAsync(() =>
+        await this.InvokeAsync(() =>
         {
             if (ended || IsDisposed)
             {
