@@ -69,7 +69,7 @@ public static class CombinedAcceptance237
             bool fresh = mode == "fresh";
             if (UpgradeProfile234.Current.IsFresh != fresh) throw new IOException("Setup hat nicht den erwarteten Weg gewählt.");
             var before = fresh ? null : (await LocalServiceClient.Call<AgentSnapshot>("status", new ReadRequest())).Registration;
-            bool restart = await ProductSetup.Install(System.Security.Principal.WindowsIdentity.GetCurrent().User!.Value, false, _ => { });
+            bool restart = await ProductSetup.Install(System.Security.Principal.WindowsIdentity.GetCurrent().User!.Value, false, _ => { }, default);
             // A fresh install must finish without a restart, and an update must require one. Any
             // other combination fails the phase.
             if (restart == fresh) throw new IOException("Unerwarteter Aktivierungsweg der Abnahme.");

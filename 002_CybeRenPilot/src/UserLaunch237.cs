@@ -16,7 +16,7 @@ public static class UserLaunch237
     {
         if (value == null || !value.StartsWith('"') || !value.EndsWith("\"" + suffix, StringComparison.Ordinal)) return null;
         string? exe;
-        try { exe = value[1..^(suffix.Length + 1)]; UpgradeProfile234.Select(new() { [profile.Name] = "\"" + exe + "\" --service" }, Path.GetDirectoryName(profile.Bin)!, Path.GetDirectoryName(profile.Data)!, new Version(ProductSetup.Version)); } catch (IOException) { return null; }
+        try { exe = value[1..^(suffix.Length + 1)]; UpgradeProfile234.Select(new Dictionary<string, string> { [profile.Name] = "\"" + exe + "\" --service" }, Path.GetDirectoryName(profile.Bin)!, Path.GetDirectoryName(profile.Data)!, new Version(ProductSetup.Version)); } catch (IOException) { return null; }
         return "\"" + target + "\"" + suffix;
     }
     public static void Apply(string owner, InstalledUpgrade234 profile)
@@ -31,7 +31,7 @@ public static class UserLaunch237
     {
         // Each failing check throws. count tallies passed checks, eight in all, four per suffix.
         int count = 0; void Check(bool ok){ if(!ok)throw new IOException("User launch preservation failed"); count++; }
-        var p = UpgradeProfile234.Select(new() { ["BrameRixConnectCustomer"] = "\"C:\\Program Files\\BrameRixConnectCustomer\\v0.4.69\\BrameRixConnect.exe\" --service" }, "C:\\Program Files", "C:\\ProgramData", new Version(0, 4, 71, 0));
+        var p = UpgradeProfile234.Select(new Dictionary<string, string> { ["BrameRixConnectCustomer"] = "\"C:\\Program Files\\BrameRixConnectCustomer\\v0.4.69\\BrameRixConnect.exe\" --service" }, "C:\\Program Files", "C:\\ProgramData", new Version(0, 4, 71, 0));
         var target = "C:\\Program Files\\BrameRixConnectCustomer\\v0.4.71\\BrameRixConnect.exe";
         foreach (var suffix in new[] { " --trusted-start", " --portal-open \"%1\"" })
         {
