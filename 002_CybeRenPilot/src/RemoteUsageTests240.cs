@@ -43,10 +43,12 @@ public static class RemoteUsageTests240
                 Func<CancellationToken, Task<RemoteHelpProductContext>> next = _ => Task.FromResult(RemoteUsageClient240.Check(context, DateTimeOffset.UtcNow));
                 using var form = new RemoteHelpWorkspaceForm(false, ct => next(ct));
                 await form.RefreshForTest();
-                Check(form.WorkspaceState is { Count: 1, Enabled: true }, "Arbeitsbereich mit gültigem Verbrauch startbereit");
+                var (peers, _, ready, status) = form.WorkspaceState;
+                Check(peers == 1 && ready, "Arbeitsbereich mit gültigem Verbrauch startbereit");
                 next = _ => Task.FromResult(RemoteUsageClient240.Check(context with { Info = context.Info with { Usage = usage with { TenantId = new('e', 32) } } }, DateTimeOffset.UtcNow));
                 await form.RefreshForTest();
-                Check(form.WorkspaceState is { Count: 1, Enabled: false } && form.WorkspaceState.Status.Contains("Sitzungsstart bleibt gesperrt"), "Kontowechsel sperrt den Sitzungsstart");
+                (peers, _, ready, status) = form.WorkspaceState;
+                Check(peers == 1 && !ready && status.Contains("Sitzungsstart bleibt gesperrt"), "Kontowechsel sperrt den Sitzungsstart");
                 next = _ => Task.FromResult(RemoteUsageClient240.Check(context, DateTimeOffset.UtcNow));
                 await form.RefreshForTest();
                 form.Show();
