@@ -32,6 +32,20 @@ public static class RemoteHelpTestInvitations
     }
 
     /// <summary>
+    /// Reverses Seal: a wrong password or a changed byte fails the tag check; the result is validated.
+    /// </summary>
+    public static RemoteHelpTestInvitation Open(string sealedText, string password)
+    {
+        var envelope = Wire.Parse<RemoteHelpEncryptedInvitation>(sealedText); if (envelope?.Version != 1) throw new IOException("Unbekannte Testeinladung.");
+        byte[] key = Rfc2898DeriveBytes.Pbkdf2(password, Convert.FromBase64String(envelope.Salt), 300_000, HashAlgorithmName.SHA256, 32);
+        byte[] ciphertext = Convert.FromBase64String(envelope.Ciphertext); byte[] plain = new byte[ciphertext.Length];
+        try { using AesGcm aes = new(key, 16); aes.Decrypt(Convert.FromBase64String(envelope.Nonce), ciphertext, Convert.FromBase64String(envelope.Tag), plain, Context);
+            var invitation = Wire.Parse<RemoteHelpTestInvitation>(System.Text.Encoding.UTF8.GetString(plain)); Validate(invitation); return invitation; }
+        catch (CryptographicException) { throw new IOException("Testeinladung oder Kennwort ungültig."); }
+        finally { CryptographicOperations.ZeroMemory(key); CryptographicOperations.ZeroMemory(plain); }
+    }
+
+    /// <summary>
     /// Both expiries must match and lie within the next two hours; port 1024 to 65535; own and
     /// other IDs must differ.
     /// </summary>

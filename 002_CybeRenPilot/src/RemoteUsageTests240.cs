@@ -43,11 +43,11 @@ public static class RemoteUsageTests240
                 Func<CancellationToken, Task<RemoteHelpProductContext>> next = _ => Task.FromResult(RemoteUsageClient240.Check(context, DateTimeOffset.UtcNow));
                 using var form = new RemoteHelpWorkspaceForm(false, ct => next(ct));
                 await form.RefreshForTest();
-                var (peers, _, ready, status) = form.WorkspaceState;
+                var (peers, _, ready, status, _, _, _, _, _) = form.WorkspaceState;
                 Check(peers == 1 && ready, "Arbeitsbereich mit gültigem Verbrauch startbereit");
                 next = _ => Task.FromResult(RemoteUsageClient240.Check(context with { Info = context.Info with { Usage = usage with { TenantId = new('e', 32) } } }, DateTimeOffset.UtcNow));
                 await form.RefreshForTest();
-                (peers, _, ready, status) = form.WorkspaceState;
+                (peers, _, ready, status, _, _, _, _, _) = form.WorkspaceState;
                 Check(peers == 1 && !ready && status.Contains("Sitzungsstart bleibt gesperrt"), "Kontowechsel sperrt den Sitzungsstart");
                 next = _ => Task.FromResult(RemoteUsageClient240.Check(context, DateTimeOffset.UtcNow));
                 await form.RefreshForTest();
