@@ -15,6 +15,8 @@ extension(DateTimeOffset){public static DateTimeOffset UnixEpoch=>new(1970,1,1,0
 extension(double){public static bool IsFinite(double d)=>!double.IsNaN(d)&&!double.IsInfinity(d);}
 extension(Path){public static bool IsPathFullyQualified(string p)=>p.Length>2&&(p.StartsWith(@"\\")||p.StartsWith("//")||char.IsLetter(p[0])&&p[1]==':'&&(p[2]=='\\'||p[2]=='/'))||p.StartsWith("/")&&Path.DirectorySeparatorChar=='/';}
 extension(ObjectDisposedException){public static void ThrowIf(bool condition,object instance){if(condition)throw new ObjectDisposedException(instance.GetType().FullName);}}
+// net48's HttpRequestException has no status; a thrower that knows it puts it into Data.
+extension(HttpRequestException e){public HttpStatusCode? StatusCode=>e.Data["StatusCode"] as HttpStatusCode?;}
 extension(Task t){public bool IsCompletedSuccessfully=>t.Status==TaskStatus.RanToCompletion;}
 // net48's pipe constructor refuses option bits it does not know, so these two are no-ops there.
 extension(PipeOptions){public static PipeOptions CurrentUserOnly=>PipeOptions.None;public static PipeOptions FirstPipeInstance=>PipeOptions.None;}

@@ -45,7 +45,7 @@ public static class RemoteHelpNetworkRecoveryTests
             try { await RemoteHelpNetworkRecovery.Call<int>(action, (_) => { calls++; throw new SocketException(NameResolutionFailure); }, CancellationToken.None); throw new Exception("Mutation failure swallowed"); }
             catch (IOException) { ok(calls == 1, action + ": never replayed"); }
         }
-        foreach (var probe in new Exception[] { new AuthenticationException("certificate"), new IOException("revoked"), new InvalidOperationException("bug"), new HttpRequestException("unauthorized", null, HttpStatusCode.Unauthorized) })
+        foreach (var probe in new Exception[] { new AuthenticationException("certificate"), new IOException("revoked"), new InvalidOperationException("bug"), new HttpRequestException("unauthorized") { Data = { ["StatusCode"] = HttpStatusCode.Unauthorized } } })
         {
             int calls = 0;
             // The filter requires the same instance, so a wrapped or replaced error escapes and
