@@ -22,7 +22,7 @@ public sealed record RemoteHelpScreenUpdate(int Version, string SessionId, long 
 /// </summary>
 public sealed class RemoteHelpDeltaEncoder
 {
-    public const int TileSize = 64, LegacyMaxText = 145000, MaxText = 300000;
+    public const int TileSize = 64, LegacyMaxText = 145000, MaxText = 300000, MaxCopies = 32;
     byte[]? previous;
     byte[]? captureBuffer;
     int width, height;
