@@ -62,7 +62,7 @@ public static class CaptureIsolationTests270 {
             for(int i=0;i<100&&owned.Disposed==0;i++)await Task.Delay(10);Pass(owned.Disposed==1);
             // Every byte written must parse back as a whole pulse, and the count must match, so no
             // packet was cut off by cancellation.
-            wire.Position=0;int pulseChecks=0;while(wire.Position<wire.Length){var pulse=await RemoteHelpScreenWire.Read(wire);Pass(pulse.Kind=="screen-pulse"&&pulse.SessionId==id&&pulse.ViewRevision==0);pulseChecks++;}Pass(pulseChecks==pulses);
+            wire.Position=0;int pulseChecks=0;while(wire.Position<wire.Length){var pulse=await RemoteHelpScreenWire.Read(wire,default);Pass(pulse.Kind=="screen-pulse"&&pulse.SessionId==id&&pulse.ViewRevision==0);pulseChecks++;}Pass(pulseChecks==pulses);
         }
         {
             // The failure must surface as the same instance, not wrapped.

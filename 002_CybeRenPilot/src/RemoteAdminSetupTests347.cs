@@ -215,6 +215,13 @@ public sealed class RemoteClipboard303 : IDisposable
         return Request(send ? "clipboard-set" : "clipboard-get", send ? RemoteClipboardText303.Validate(text) : null, ct);
     }
 
+    /// <summary>File copy request for the frame shown at epoch; the host answers with a FileReply311 as text.</summary>
+    public async Task<FileReply311> Files(FileRequest311 request, long epoch, CancellationToken ct)
+    {
+        if (!FilesEnabled) throw new IOException("Dateikopieren nicht vereinbart.");
+        return Wire.Parse<FileReply311>(await Request("clipboard-files", RemoteClipboardText303.Validate(Wire.Serialize(request)), ct, epoch));
+    }
+
     private async Task<string> Request(string kind, string text, CancellationToken ct, long epoch = 0)
     {
         string id = Guid.NewGuid().ToString("N");

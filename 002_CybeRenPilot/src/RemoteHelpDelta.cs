@@ -309,7 +309,7 @@ public static class RemoteHelpDeltaTests
                     RemoteHelpFrame fallbackFrame = Wire.Parse<RemoteHelpFrame>(framePayload);
                     if (fallbackGate.ShouldSend(fallbackFrame.Jpeg, fallbackFrame.Width, fallbackFrame.Height, t))
                     {
-                        fallbackBytes += Encoding.UTF8.GetByteCount(Wire.Serialize(new RemoteHelpPacket("frame", id, null, payload: framePayload)));
+                        fallbackBytes += Encoding.UTF8.GetByteCount(Wire.Serialize(new RemoteHelpPacket("frame", id, null, Frame: framePayload)));
                         fallbackFrames++;
                     }
                     // deltaFrames + 1 keeps sequences consecutive for the decoder, since it
@@ -318,7 +318,7 @@ public static class RemoteHelpDeltaTests
                     if (delta != null)
                     {
                         deltaFrames++;
-                        string packet = Wire.Serialize(new RemoteHelpPacket("screen-v5", id, payload: delta));
+                        string packet = Wire.Serialize(new RemoteHelpPacket("screen-v5", id, Frame: delta));
                         int packetBytes = Encoding.UTF8.GetByteCount(packet);
                         Check(packetBytes < 200_000);
                         deltaBytes += packetBytes;
@@ -351,7 +351,7 @@ public static class RemoteHelpDeltaTests
             large.SetPixel(x, y, Color.FromArgb(random.Next(256), random.Next(256), random.Next(256)));
         RemoteHelpDeltaEncoder large444 = new(false);
         string largeFull = large444.Encode(id, 1, large, 0)!;
-        Check(Encoding.UTF8.GetByteCount(Wire.Serialize(new RemoteHelpPacket("screen-v5", id, payload: largeFull))) < 200_000);
+        Check(Encoding.UTF8.GetByteCount(Wire.Serialize(new RemoteHelpPacket("screen-v5", id, Frame: largeFull))) < 200_000);
         using (RemoteHelpDeltaDecoder largeDecoder = new()) using (Bitmap largeApplied = largeDecoder.Apply(largeFull, id)) Check(largeApplied.Size == large.Size);
         using Bitmap largeRed = new(1280, 720);
         using (Graphics graphics = Graphics.FromImage(largeRed)) graphics.Clear(Color.Red);

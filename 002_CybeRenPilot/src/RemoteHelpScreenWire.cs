@@ -125,13 +125,13 @@ public static class RemoteHelpScreenWire {
         // the message invalid.
         if (input.Position != input.Length) throw new IOException("Zusätzliche Zwischenablagedaten.");
         return new RemoteHelpPacket(kind == 6 ? "clipboard-result" : "clipboard-error",
-          sessionId, requestId: new Guid(requestBytes).ToString("N"), text: text);
+          sessionId, RequestId: new Guid(requestBytes).ToString("N"), Text: text);
       }
       if (kind == 8) {
         var desktopEpoch = reader.ReadInt64();
         if (desktopEpoch < 1 || input.Position != input.Length)
           throw new IOException("Bildschirmkennung ungültig.");
-        return new RemoteHelpPacket("desktop-epoch", sessionId, desktopEpoch: desktopEpoch);
+        return new RemoteHelpPacket("desktop-epoch", sessionId, DesktopEpoch: desktopEpoch);
       }
       if (kind is 2 or 3 or 5) {
         if (input.Position != input.Length) throw new IOException("Zusätzliche Bilddaten.");
@@ -142,7 +142,7 @@ public static class RemoteHelpScreenWire {
         var revision = reader.ReadInt64();
         if (revision < 1 || input.Position != input.Length)
           throw new IOException("Ansichtsbestätigung ungültig.");
-        return new RemoteHelpPacket("screen-current", sessionId, viewRevision: revision);
+        return new RemoteHelpPacket("screen-current", sessionId, ViewRevision: revision);
       }
       if (kind != 1) throw new IOException("Bildtyp ungültig.");
       var sequence = reader.ReadInt64();
