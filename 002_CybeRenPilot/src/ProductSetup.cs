@@ -323,7 +323,7 @@ public static class ProductSetup
         if (!ServicePaths.Admin) throw new UnauthorizedAccessException();
         // Status reporting and remote administration are removed before the services are stopped.
         await AdminStatusSetup351.Remove(ct);
-        RemoteAdminSetup347.Remove(broker: true);
+        RemoteAdminSetup347.Remove(true);
         foreach (bool broker in new[] { false, true })
             if (Exists(broker))
             {

@@ -103,7 +103,7 @@ public static class RemoteAdminSetup303
         // that file has the fixed hash. Anything else aborts before files or the service are
         // touched.
         if(existingImage!=null&&!current&&(existingImage!=legacyImagage||PendingPortal239.Hash(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"NORNEVEL Remote Admin","v0.4.102","TorraRix.exe"))!="214157AAAE603F33FF1988447DACDE5D1AF29622F735A88A56069B7036A61DF4"))throw new IOException("Vorhandener Admin-Helfer stimmt nicht mit dem bestätigten eigenen Stand überein.");
-        ProductSetup.PrivateDirectory(RemoteAdminPaths303.Directory);ProductSetup.PrivateDirectory(Path.Combine(RemoteAdminPaths303.Directory,"proofs"));
+        ProductSetup.PrivateDirectory(RemoteAdminPaths303.Directory,true);ProductSetup.PrivateDirectory(Path.Combine(RemoteAdminPaths303.Directory,"proofs"),true);
         string source=Environment.ProcessPath!;
         // Existing files are never overwritten, only checked by hash. The next line hashes again
         // after a fresh copy.
@@ -124,7 +124,7 @@ public static class RemoteAdminSetup303
         // The helper must answer before the UI file and shortcuts change. If it fails, those stay
         // as they were.
         Health();
-        string appPath=ProductSetup.ApplicationFile;ProductSetup.PrivateDirectory(Path.GetDirectoryName(appPath)!);
+        string appPath=ProductSetup.ApplicationFile;ProductSetup.PrivateDirectory(Path.GetDirectoryName(appPath)!,true);
         if(File.Exists(appPath)){if(PendingPortal239.Hash(appPath)!=PendingPortal239.Hash(source))throw new IOException("Abweichende Oberfläche dieser Version vorhanden.");}else File.Copy(source,appPath,false);
         ProductSetup.CreateShortcuts(false);
         var common=ShortcutUpgrade241.Common(UpgradeProfile234.Current,appPath);var userShortcuts=ShortcutUpgrade241.Personal(sid,UpgradeProfile234.Current,appPath);

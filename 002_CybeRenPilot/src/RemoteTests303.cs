@@ -390,7 +390,7 @@ public static class RemoteTests303
         }
     }
 
-    sealed class FakeClipboard : IRemoteClipboardHost303, IRemoteFiles311
+    sealed class FakeClipboard : IRemoteClipboardHost303, IRemoteFiles311, IDisposable
     {
         readonly RemoteFiles311 files;
         public bool Deny;
