@@ -1,7 +1,15 @@
+using System.Diagnostics;
 using System.Reflection;
 namespace Tests;
-// Runs a program's own Main with a switch, as a user's start would, and keeps what it printed.
+// Starts a program as a user does: in-process through its own Main, or as "mono program.exe switches".
 static class Run{
 static readonly object Gate=new();
 public static (int Code,string Out) Main(Assembly program,params string[] args){lock(Gate){var was=Console.Out;var o=new StringWriter();Console.SetOut(o);try{return ((int)program.EntryPoint!.Invoke(null,[args])!,o.ToString());}finally{Console.SetOut(was);}}}
+public static (int Code,string Out) Exe(Assembly program,int seconds,params string[] args){
+ var start=new ProcessStartInfo("mono"){UseShellExecute=false,RedirectStandardOutput=true,RedirectStandardError=true,WorkingDirectory=Temp()};
+ start.ArgumentList.Add(program.Location);foreach(var a in args)start.ArgumentList.Add(a);
+ using var p=Process.Start(start)!;var err=p.StandardError.ReadToEndAsync();var o=p.StandardOutput.ReadToEnd();
+ if(!p.WaitForExit(seconds*1000)){p.Kill();throw new TimeoutException(string.Join(" ",args));}
+ return (p.ExitCode,o+err.Result);}
+public static string Temp(){var d=Path.Combine(Path.GetTempPath(),"cyberen-tests",Guid.NewGuid().ToString("N"));Directory.CreateDirectory(d);return d;}
 }
