@@ -4,7 +4,7 @@ namespace CybeRen.Pilot;
 /// <summary>Main client window "USB und Fernzugriff": computers, their USB devices and remote access, served by the local service.</summary>
 public sealed class ModernForm : Form
 {
-    readonly bool preview;readonly NotifyIcon? tray;readonly ClientUpdateUi279? updates;readonly TrustedRemoteMonitor224? trusted;
+    readonly bool preview;readonly int dpi;readonly NotifyIcon? tray;readonly ClientUpdateUi279? updates;readonly TrustedRemoteMonitor224? trusted;
     readonly System.Windows.Forms.Timer timer=new(){Interval=3000};readonly CancellationTokenSource stop=new();
     readonly FlowLayoutPanel sidebar=new(){Dock=DockStyle.Left,FlowDirection=FlowDirection.TopDown,WrapContents=false,BackColor=Style.Navy};
     readonly Panel viewport=new(){Dock=DockStyle.Fill,AutoScroll=true,BackColor=Style.Canvas},header=new(){BackColor=Style.Canvas};
@@ -24,6 +24,8 @@ public sealed class ModernForm : Form
     /// <summary>preview shows sample computers and never calls the service; previewTray adds the tray icon to a preview.</summary>
     public ModernForm(bool preview,bool previewTray=false)
     {
+        // System DPI from the screen: Mono has no Control.DeviceDpi.
+        using(var screen=Graphics.FromHwnd(IntPtr.Zero))dpi=(int)Math.Round(screen.DpiX);
         this.preview=preview;Text="USB Connect · USB und Fernzugriff · "+ProductSetup.Version+(preview?" · Vorschau":"");
         ClientSize=new Size(1180,760);MinimumSize=new Size(600,450);Font=Style.Font(10);BackColor=Style.Canvas;StartPosition=FormStartPosition.CenterScreen;AutoScaleMode=AutoScaleMode.None;
         headline.Font=Style.Font(24,true);intro.Font=Style.Font(11);intro.Text="Verwende die USB-Geräte deiner gekoppelten Rechner, als wären sie hier angeschlossen. Für Bildschirm, Maus und Tastatur öffnest du den Fernzugriff.";
@@ -54,11 +56,13 @@ public sealed class ModernForm : Form
         // Closing only hides the window while the tray icon keeps the interface reachable; USB connections run in the service anyway.
         FormClosing+=(_,e)=>{if(tray is not null&&!exiting&&e.CloseReason==CloseReason.UserClosing){e.Cancel=true;Hide();
             tray.ShowBalloonTip(3000,"USB Connect läuft weiter","Die USB-Verbindungen laufen im Hintergrunddienst weiter. Zum Beenden am Symbol neben der Uhr ‚Oberfläche beenden‘ wählen.",ToolTipIcon.Info);}};
-        FormClosed+=(_,_)=>{timer.Stop();timer.Dispose();stop.Cancel();tray?.Dispose();updates?.Dispose();trusted?.Dispose();if(workspace is {IsDisposed:false})workspace.Close();};
+        FormClosed+=(_,_)=>{if(workspace is {IsDisposed:false})workspace.Close();};
+        // A form that was only hidden to the tray is still cleaned up when it is disposed.
+        Disposed+=(_,_)=>{timer.Stop();timer.Dispose();stop.Cancel();tray?.Dispose();updates?.Dispose();trusted?.Dispose();};
         Shown+=async(_,_)=>{RenderState();if(!preview){await Refresh();if(!IsDisposed)timer.Start();}};
         RenderState();
     }
-    int S(int value)=>(int)Math.Round(value*DeviceDpi/96.0);
+    int S(int value)=>(int)Math.Round(value*dpi/96.0);
     string OwnId()=>snapshot?.Registration?.HostId??"local";
     void Status(string text){if(!status.IsDisposed){status.Text=text;Arrange();}}
     public void RestoreWindow(){Show();if(WindowState==FormWindowState.Minimized)WindowState=FormWindowState.Normal;Activate();BringToFront();}
@@ -110,7 +114,7 @@ public sealed class ModernForm : Form
         var s=snapshot;var hosts=Hosts();var own=OwnId();
         if(hosts.Count>0&&hosts.All(h=>h.Id!=selected))selected=hosts[0].Id;
         var key=Wire.Serialize(new{s?.Registration,Hosts=hosts.Select(h=>new{h.Id,h.Name,Online=Online(h),h.Devices}),s?.Board?.Connections,s?.Board?.Limit,s?.Status,s?.Desired,
-            s?.PendingExclusive,s?.CanControl,s?.RegistrationRemoved,s?.CertificateExpires,s?.RenewalStatus,selected,busy,Dpi=DeviceDpi});
+            s?.PendingExclusive,s?.CanControl,s?.RegistrationRemoved,s?.CertificateExpires,s?.RenewalStatus,selected,busy,Dpi=dpi});
         if(key==rendered)return;rendered=key;
         var paired=s?.Registration is not null&&s.Board is not null&&!s.RegistrationRemoved;
         invite.Enabled=paired&&(s!.CanControl||preview);admin.Enabled=paired;remote.Enabled=paired;
@@ -121,8 +125,8 @@ public sealed class ModernForm : Form
         foreach(var h in hosts)
         {
             var host=h;var ready=!preview&&RemoteComputerTile224.CanOpen(s,host,DateTimeOffset.UtcNow);
-            var tile=RemoteComputerTile224.Create(host,host.Id==own,host.Id==selected,ready||preview&&host.Id!=own,DeviceDpi,()=>{selected=host.Id;rendered="";RenderState();},()=>OpenRemote(host));
-            if(!preview&&paired)AvdDetectionClient292.Decorate(tile,s!,host,DeviceDpi);
+            var tile=RemoteComputerTile224.Create(host,host.Id==own,host.Id==selected,ready||preview&&host.Id!=own,dpi,()=>{selected=host.Id;rendered="";RenderState();},()=>OpenRemote(host));
+            if(!preview&&paired)AvdDetectionClient292.Decorate(tile,s!,host,dpi);
             tile.Margin=new Padding(0,0,S(12),S(12));tiles.Controls.Add(tile);
         }
         foreach(Control c in cards.Controls.Cast<Control>().ToArray())c.Dispose();cards.Controls.Clear();
@@ -175,7 +179,7 @@ public sealed class ModernForm : Form
     {
         var s=snapshot!;var mark=AvdMarking.Key(s,host);var mode=mark is { } m?AvdMarking.Local.Mode(m):ConnectionMode.Automatic;
         var configured=AvdClient284.Tile(s,host)||AvdRoute283.Tile(s,host);
-        return new ConnectionModeCard(mode,configured,DeviceDpi,async chosen=>
+        return new ConnectionModeCard(mode,configured,dpi,async chosen=>
         {
             if(preview){Status("Vorschau · Auswahl „"+ConnectionModeCard.ModeName(chosen)+"“ wird nicht gespeichert.");return;}
             if(mark is not { } key)throw new IOException("Der Rechner ist nicht eindeutig gekoppelt.");
