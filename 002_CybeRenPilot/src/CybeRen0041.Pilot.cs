@@ -118,7 +118,7 @@ public static class StorageRevisionTests
             Check(h.Height>=h.GetPreferredSize(new Size(h.Width,0)).Height,"Headline clipped at "+size);
             Check(h.Parent!.ClientRectangle.Contains(h.Bounds),"Header outside its panel at "+size);
             using var bitmap=new Bitmap(f.Width,f.Height);f.DrawToBitmap(bitmap,new Rectangle(Point.Empty,bitmap.Size));
-            bitmap.Save(Path.Combine(output,$"ui-{size.Width}x{size.Height}-dpi{f.DeviceDpi}.png"));
+            bitmap.Save(Path.Combine(output,$"ui-{size.Width}x{size.Height}-dpi{f.Dpi()}.png"));
             f.Close();
         }
         foreach(float factor in new[]{1.0f,1.25f,1.5f,2.0f})

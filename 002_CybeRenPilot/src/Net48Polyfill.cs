@@ -25,6 +25,9 @@ extension(Rfc2898DeriveBytes){public static byte[] Pbkdf2(string password,byte[]
 public static bool TryRemove<K,V>(this System.Collections.Concurrent.ConcurrentDictionary<K,V> d,KeyValuePair<K,V> item)=>((ICollection<KeyValuePair<K,V>>)d).Remove(item);
 // Runs the action on the control's thread, as .NET 9's Control.InvokeAsync does.
 public static Task InvokeAsync(this Control c,Action a,CancellationToken ct=default){var done=new TaskCompletionSource<bool>();if(ct.IsCancellationRequested)return Task.FromCanceled(ct);c.BeginInvoke(new Action(()=>{try{a();done.SetResult(true);}catch(Exception e){done.SetException(e);}}));return done.Task;}
+// Mono's Windows Forms has no Control.DeviceDpi; there the screen's DPI stands in.
+public static int Dpi(this Control c){try{return DeviceDpi(c);}catch(MissingMethodException){using var g=c.CreateGraphics();return (int)g.DpiX;}}
+[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] static int DeviceDpi(Control c)=>c.DeviceDpi;
 public static Task<TcpClient> AcceptTcpClientAsync(this TcpListener l,CancellationToken ct)=>l.AcceptTcpClientAsync().WaitAsync(ct);
 public static Task AuthenticateAsServerAsync(this SslStream s,SslServerAuthenticationOptions o,CancellationToken ct)=>s.AuthenticateAsServerAsync(o.ServerCertificate,o.ClientCertificateRequired,o.EnabledSslProtocols,o.CertificateRevocationCheckMode!=X509RevocationMode.NoCheck).WaitAsync(ct);
 public static Task AuthenticateAsClientAsync(this SslStream s,SslClientAuthenticationOptions o,CancellationToken ct)=>s.AuthenticateAsClientAsync(o.TargetHost,o.ClientCertificates,o.EnabledSslProtocols,o.CertificateRevocationCheckMode!=X509RevocationMode.NoCheck).WaitAsync(ct);

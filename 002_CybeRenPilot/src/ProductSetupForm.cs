@@ -71,7 +71,7 @@ public sealed class ProductSetupForm : Form
         // Arrange resizes the stack, which raises stack.SizeChanged and calls Arrange again, so
         // the flag stops that re-entry. dp scales 96-DPI values: at 144 DPI the scale is 1.5, so
         // dp(28) is 42.
-        void Arrange(){if(arranging)return;arranging=true;try{float scale=DeviceDpi/96f;int dp(int value)=>(int)Math.Round(value*scale);
+        void Arrange(){if(arranging)return;arranging=true;try{float scale=this.Dpi()/96f;int dp(int value)=>(int)Math.Round(value*scale);
             // Labels wrap at this width, never narrower than dp(250); the padding and a further
             // dp(20) come off the viewport width.
             stack.Padding=new Padding(dp(28),dp(22),dp(28),dp(22));int wide=Math.Max(dp(250),viewport.ClientSize.Width

@@ -334,7 +334,7 @@ public sealed class RemoteClipboardHost303(Control owner, Func<bool> allowed) : 
         // The checks are repeated on the UI thread because access may be withdrawn while the call
         // waits to be marshaled. Clipboard work runs there because the Windows Forms clipboard
         // needs an STA thread.
-        return owner.InvokeRequired ? owner.Invoke(() => { if (!allowed() || !authorized()) throw new IOException("Zwischenablage gesperrt."); return action(); }) : action();
+        return owner.InvokeRequired ? (T)owner.Invoke(() => { if (!allowed() || !authorized()) throw new IOException("Zwischenablage gesperrt."); return action(); }) : action();
     }
     /// <summary>
     /// With no Unicode text on the clipboard the result is an empty string.

@@ -39,7 +39,7 @@ public static class RemoteHelpTests {
         Check(!short_.Active,"Dead peer remained authorized"); Check(!short_.Heartbeat(viewer,short_.Id),"Late heartbeat revived access");
         using var stoppable=new RemoteHelpSession(new(tenant,host,viewer),()=>license,sink,()=>now,()=>ticks);
         stoppable.GrantLocally(true);stoppable.Stop();stoppable.Stop();
-        Check(!stoppable.TryCapture(()=>throw new IOException("Capture called after stop"),out _),"Stop failed");
+        Check(!stoppable.TryCapture<object>(()=>throw new IOException("Capture called after stop"),out _),"Stop failed");
         Check(!stoppable.Receive(viewer,stoppable.Id,new(1,"up",0,0,1)),"Input after stop");
         var mapped=RemoteHelpCoordinates.Normalize(new(0,0),new(1000,1000),new(1920,1080));
         // In a 1000×1000 view a 16:9 image is letterboxed, so (0,0) lies in the empty band and

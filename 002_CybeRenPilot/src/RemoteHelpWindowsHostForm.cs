@@ -25,7 +25,7 @@ public sealed class RemoteHelpWindowsHostForm : Form
         consent.Controls.AddRange([question,allow,deny]);layout.Controls.Add(consent);
         var stopLabel=new Label{AutoSize=true,MaximumSize=new(560,0),ForeColor=Style.Muted,Margin=new(0,0,0,14)};layout.Controls.Add(stopLabel);
         var end=new ModernButton{Text="Fernzugriff beenden",Primary=false,Width=260};layout.Controls.Add(end);
-        if(hooks?.TestAction is { } action){var test=new Button{Text="Sichtbare Testaktion ausführen",AutoSize=true,Margin=new(0,12,0,0)};
+        if(hooks?.Lock is { } action){var test=new Button{Text="Sichtbare Testaktion ausführen",AutoSize=true,Margin=new(0,12,0,0)};
             test.Click+=(_,_)=>{try{action();}catch(Exception e)when(e is IOException or System.ComponentModel.Win32Exception){Status(e.Message);}};layout.Controls.Add(test);}
         if(usageAccount is not null&&!layoutOnly){var usage=new RemoteUsageCard240{Dock=DockStyle.Bottom};usage.SetAccount(usageAccount);Controls.Add(usage);}
         allow.Click+=(_,_)=>Decide(true);deny.Click+=(_,_)=>Decide(false);

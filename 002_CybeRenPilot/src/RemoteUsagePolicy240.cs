@@ -8,4 +8,6 @@ public static class RemoteUsagePolicy240
 	public static bool Valid(RemoteUsageView240? usage,DateTimeOffset now)=>usage is not null&&!string.IsNullOrEmpty(usage.TenantId)
 		&&usage.PeriodStart<=now&&now<usage.PeriodEnd&&usage.UsedMinutes>=0&&usage.IncludedMinutes>=0
 		&&usage.ReportedAt<=now.AddSeconds(5)&&now-usage.ReportedAt<=TimeSpan.FromMinutes(5);
+	/// <summary>The usage as the card shows it.</summary>
+	public static string Describe(RemoteUsageView240 usage)=>$"{usage.UsedMinutes} von {usage.IncludedMinutes} Minuten Fernzugriff genutzt (bis {usage.PeriodEnd.LocalDateTime:dd.MM.yyyy})";
 }
