@@ -29,7 +29,7 @@ public sealed class PilotClient:IDisposable
  }
  async Task<Stream> OpenControl(CancellationToken ct)
  {
-  HybridConnectionClient client=RelayClient.Create(new("https://relay.example/hybrid-control".Replace("https:","sb:")),ServiceAcceptance.SendProvider());
+  HybridConnectionClient client=RelayClient.Create(new("https://relay.example/hybrid-control".Replace("https:","sb:")),ServiceAcceptance43.SendProvider());
   var opening=client.CreateConnectionAsync();
   try{return await opening.WaitAsync(ct);}
   catch
@@ -54,7 +54,7 @@ public sealed class PilotClient:IDisposable
   }
   using var body=new StringContent(Wire.Serialize(request),System.Text.Encoding.UTF8,"application/json");
   using var message=new HttpRequestMessage(HttpMethod.Post,"https://relay.example/hybrid-control"+suffix){Content=body};
-  if(ServiceAcceptance.Active)message.Headers.TryAddWithoutValidation("ServiceBusAuthorization",await ServiceAcceptance.HttpToken(ct));
+  if(ServiceAcceptance43.Active)message.Headers.TryAddWithoutValidation("ServiceBusAuthorization",await ServiceAcceptance43.HttpToken(ct));
   using var response=await http.SendAsync(message,ct);
   var status=response.StatusCode;
   var text=await response.Content.ReadAsStringAsync(ct);
@@ -108,7 +108,7 @@ public sealed class PilotClient:IDisposable
  public async Task<T> Call<T>(string action,object payload,CancellationToken ct=default)
  {
   // In service-test mode only poll, inventory and remote-* actions pass.
-  if(ServiceAcceptance.Active&&action is not ("poll"or"inventory")&&!action.StartsWith("remote-",StringComparison.Ordinal))throw new IOException("No USB actions in isolated service test");
+  if(ServiceAcceptance43.Active&&action is not ("poll"or"inventory")&&!action.StartsWith("remote-",StringComparison.Ordinal))throw new IOException("No USB actions in isolated service test");
   var reg=Registration??throw new IOException("Rechner zuerst koppeln.");
   if(RegistrationRemoved)throw new ApiError("removed","Dieser Rechner wurde aus dem Konto entfernt.");
   var response=await Post<T>("/api",Identity.Request(action,reg.HostId,Wire.Serialize(payload),false),ct);
@@ -131,7 +131,7 @@ public sealed class PilotClient:IDisposable
  public async Task<Stream> Data(string lease,CancellationToken ct)
  {
   var reg=Registration??throw new IOException("Rechner nicht gekoppelt.");
-  HybridConnectionClient client=RelayClient.Create(new("https://relay.example/hybrid-control".Replace("https:","sb:")),ServiceAcceptance.SendProvider());Stream raw=await client.CreateConnectionAsync().WaitAsync(ct);
+  HybridConnectionClient client=RelayClient.Create(new("https://relay.example/hybrid-control".Replace("https:","sb:")),ServiceAcceptance43.SendProvider());Stream raw=await client.CreateConnectionAsync().WaitAsync(ct);
   var line=Identity.Request("data",reg.HostId,Wire.Serialize(lease),false);
   // The caller owns the stream only after "ready". On any failure it is disposed here.
   try{await Frames.Write(raw,Wire.Serialize(line),ct);if(await Frames.Read(raw,ct)!="ready")throw new IOException("Datenkanal nicht bestätigt.");return raw;}
@@ -141,7 +141,7 @@ public sealed class PilotClient:IDisposable
  {
   var reg=Registration??throw new IOException("Rechner nicht gekoppelt.");
   if(RegistrationRemoved)throw new IOException("Rechnerkopplung wurde entfernt.");
-  var client=RelayClient.Create(new("https://relay.example/hybrid-control".Replace("https:","sb:")),ServiceAcceptance.SendProvider());
+  var client=RelayClient.Create(new("https://relay.example/hybrid-control".Replace("https:","sb:")),ServiceAcceptance43.SendProvider());
   var opening=client.CreateConnectionAsync();Stream raw;
   try{raw=await opening.WaitAsync(ct);}
   catch

@@ -17,6 +17,7 @@ public static class ServicePaths
     public static string Data=>ServiceAcceptance43.Active?ServiceAcceptance43.Data:
      (ProductServiceTest40.Active?ProductServiceTest40.Data:UpgradeProfile234.Current.Data);
     public static string Settings=>Path.Combine(Data,"machine.json");
+    public static string ControlName="",ImageName="";public static bool ProductTestSystem;
     public static string Pipe(bool broker)=>ServiceAcceptance43.Active?
         ("NorneVel.Usb.ProductTest43.Control"):(ProductServiceTest40.Active?
         ("NorneVel.Usb.ProductTest40.Control"):(broker?UpgradeProfile234.Current.Pipe+".Broker":
