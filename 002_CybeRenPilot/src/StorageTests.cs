@@ -25,7 +25,7 @@ public static class StorageTests
 			File.WriteAllText(Path.Combine(volume,"source.txt"),"lokal");
 			// Each case gets a fresh session over the same binding. The callback accepts every
 			// check, unlike the throwing callback that must yield 409.
-			StorageFiles S()=>new(new(binding),_=>{},false);
+			StorageFiles S()=>new([binding],_=>{},false);
 			Case("source remains readable during remote listing",()=>{using var s=S(); Status(s.Execute(new("list","stick","",0,128,"","")),200); Check(File.ReadAllText(Path.Combine(volume,"source.txt"))=="lokal","Source unavailable");});
 			Case("remote reads same original bytes",()=>{using var s=S(); Status(s.Handle(new("read-open","stick/source.txt","",0,0,"","")),200); var r=s.Handle(new("read","","",0,4096,"","")); Check(System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(r.Data!))=="lokal"&&r.End,"Wrong file");});
 			Case("remote new file appears at source",()=>{using var s=S(); Status(s.Handle(new("put-open","stick/new.txt","",0,0,"","*")),200); Status(s.Handle(new("put","","",0,0,Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("remote")),"")),200); Status(s.Handle(new("put-commit","stick/new.txt","",0,0,"","")),201); Check(File.ReadAllText(Path.Combine(volume,"new.txt"))=="remote","Remote write missing");});
@@ -49,7 +49,7 @@ public static class StorageTests
 			// The chunk size is far above any accepted read size and must give 400. An unknown
 			// verb gives 405.
 			Case("unknown operation and oversized chunk refused",()=>{using var s=S(); Status(s.Handle(new("format","stick","",0,0,"","")),405); Status(s.Handle(new("read","","",0,10000000,"","")),400);});
-			Case("replaced or unplugged volume fails closed",()=>{using var replaced=new StorageFiles(new(binding),_=>throw new IOException("volume changed"),false); Status(replaced.Handle(new("stat","stick/source.txt","",0,0,"","")),409);});
+			Case("replaced or unplugged volume fails closed",()=>{using var replaced=new StorageFiles([binding],_=>throw new IOException("volume changed"),false); Status(replaced.Handle(new("stat","stick/source.txt","",0,0,"","")),409);});
 			// This relies on new.txt from the earlier case. Moving it onto the existing source.txt
 			// must give 412, not overwrite it.
 			Case("directory rename does not overwrite another file",()=>{using var s=S(); Status(s.Handle(new("mkdir","stick/folder","",0,0,"","")),201); Status(s.Handle(new("move","stick/new.txt","stick/source.txt",0,0,"","")),412);});
@@ -75,7 +75,7 @@ public static class StorageTests
 		await target.ConnectAsync(System.Net.IPAddress.Loopback, ((System.Net.IPEndPoint)listener.LocalEndpoint).Port, cts.Token);
 		using var source = await listener.AcceptTcpClientAsync(cts.Token);
 		listener.Stop();
-		var serve = StorageRpc.Serve(source.GetStream(), new StorageFiles(new(binding), _ => { }, false), cts.Token);
+		var serve = StorageRpc.Serve(source.GetStream(), new StorageFiles([binding], _ => { }, false), cts.Token);
 		using var dav = new StorageWebDav(Guid.NewGuid().ToString("N"), new StorageRpc(target.GetStream()), cts.Token, false, "USB-Speicher");
 		// The proxy is disabled so requests go straight to the loopback bridge. The token segment
 		// ends in "/" so relative paths resolve beneath it.
@@ -115,7 +115,7 @@ public static class StorageTests
 		var listener=new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback,0);listener.Start();
 		using var target=new System.Net.Sockets.TcpClient();await target.ConnectAsync(System.Net.IPAddress.Loopback,((System.Net.IPEndPoint)listener.LocalEndpoint).Port,cts.Token);
 		using var source=await listener.AcceptTcpClientAsync(cts.Token);listener.Stop();
-		var serving=StorageRpc.Serve(source.GetStream(),new StorageFiles(new(new StorageVolume("stick",root,"Fixture",0)),_=>{},true),cts.Token);
+		var serving=StorageRpc.Serve(source.GetStream(),new StorageFiles([new StorageVolume("stick",root,"Fixture",0)],_=>{},true),cts.Token);
 		using var dav=new StorageWebDav(Guid.NewGuid().ToString("N"),new StorageRpc(target.GetStream()),cts.Token,false,"USB-Speicher");
 		try
 		{
