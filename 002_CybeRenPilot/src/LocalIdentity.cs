@@ -83,7 +83,7 @@ public sealed class LocalIdentity:IDisposable
         var parameters=new CngKeyCreationParameters{Provider=CngProvider.MicrosoftSoftwareKeyStorageProvider,ExportPolicy=CngExportPolicies.None,
             KeyCreationOptions=machine?CngKeyCreationOptions.MachineKey:CngKeyCreationOptions.None};
         parameters.Parameters.Add(new CngProperty("Length",BitConverter.GetBytes(3072),CngPropertyOptions.None));
-        var rsa=new RSACng(CngKey.Create(CngAlgorithm.Rsa,name,parameters));
+        RSACng rsa;using(var created=CngKey.Create(CngAlgorithm.Rsa,name,parameters))rsa=new RSACng(created);
         try
         {
             var now=DateTimeOffset.UtcNow;
@@ -94,10 +94,11 @@ public sealed class LocalIdentity:IDisposable
     }
     static (RSA Key,X509Certificate2 Certificate) Load(IdentityRecord record)
     {
-        var rsa=new RSACng(CngKey.Open(record.KeyName,CngProvider.MicrosoftSoftwareKeyStorageProvider,record.MachineKey?CngKeyOpenOptions.MachineKey:CngKeyOpenOptions.None));
+        using var opened=CngKey.Open(record.KeyName,CngProvider.MicrosoftSoftwareKeyStorageProvider,record.MachineKey?CngKeyOpenOptions.MachineKey:CngKeyOpenOptions.None);
+        if(opened.ExportPolicy!=CngExportPolicies.None)throw new IOException("Geräteschlüssel ist exportierbar.");
+        var rsa=new RSACng(opened);
         try
         {
-            if(rsa.Key.ExportPolicy!=CngExportPolicies.None)throw new IOException("Geräteschlüssel ist exportierbar.");
             using var cert=X509CertificateLoader.LoadCertificate(Convert.FromBase64String(record.Certificate));
             return (rsa,cert.CopyWithPrivateKey(rsa));
         }

@@ -120,10 +120,11 @@ public static class RemoteHelpLocalPipe
     }
     /// <summary>
     /// Waits until the client has read the reply before disconnecting; Windows drops unread pipe data on disconnect.
+    /// Socket-based pipes (Mono) keep written data and cannot drain.
     /// </summary>
     public static void Disconnect(NamedPipeServerStream pipe)
     {
-        try{pipe.WaitForPipeDrain();}catch(IOException){}
+        try{pipe.WaitForPipeDrain();}catch(Exception e)when(e is IOException or PlatformNotSupportedException){}
         pipe.Disconnect();
     }
     public static void RequireServer(NamedPipeClientStream pipe,uint pid)
