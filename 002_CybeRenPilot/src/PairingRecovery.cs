@@ -74,7 +74,7 @@ public static class PairingRecovery
 	// After a confirmed registration removal, import journals are archived only
 	// when none of their ports is still present on this host.
 	public static async Task<List<string>> PrepareReset(PrivateFiles files, bool removalConfirmed,
-		IEnumerable<string> transferIds, bool commandRunning, Func<CancellationToken, Task<string>> readPorts, CancellationToken ct)
+		IEnumerable<string> transferIds, bool commandRunning, Func<CancellationToken, Task<string>> readPorts, CancellationToken ct = default)
 	{
 		if (!removalConfirmed)
 			throw new IOException("Die Verwaltung hat keine entfernte Kopplung bestätigt.");
