@@ -6,8 +6,7 @@ static class Run{
 static readonly object Gate=new();
 public static (int Code,string Out) Main(Assembly program,params string[] args){lock(Gate){var was=Console.Out;var o=new StringWriter();Console.SetOut(o);try{return ((int)program.EntryPoint!.Invoke(null,[args])!,o.ToString());}finally{Console.SetOut(was);}}}
 public static (int Code,string Out) Exe(Assembly program,int seconds,params string[] args){
- var start=new ProcessStartInfo("mono"){UseShellExecute=false,RedirectStandardOutput=true,RedirectStandardError=true,WorkingDirectory=Temp()};
- start.ArgumentList.Add(program.Location);foreach(var a in args)start.ArgumentList.Add(a);
+ var start=new ProcessStartInfo("mono",string.Join(" ",new[]{Path.Combine(AppDomain.CurrentDomain.BaseDirectory,Path.GetFileName(program.Location))}.Concat(args).Select(a=>"\""+a+"\""))){UseShellExecute=false,RedirectStandardOutput=true,RedirectStandardError=true,WorkingDirectory=Temp()};
  using var p=Process.Start(start)!;var err=p.StandardError.ReadToEndAsync();var o=p.StandardOutput.ReadToEnd();
  if(!p.WaitForExit(seconds*1000)){p.Kill();throw new TimeoutException(string.Join(" ",args));}
  return (p.ExitCode,o+err.Result);}
