@@ -15,7 +15,7 @@ public static class LocalServiceClient
 {
     public static async Task<T> Call<T>(string action,object? payload=null,bool broker=false,CancellationToken ct=default)
     {
-        using var pipe=await Open(ServicePaths.Pipe(broker),ServicePid(broker),ct);
+        using var pipe=await Open(ServicePaths.Pipe(broker),ct);
         await Frames.Write(pipe,Wire.Serialize(new LocalRequest(action,Wire.Serialize(payload??new{}))),ct);
         var reply=await PipeProtocol.ReadReply(pipe,ct);
         if(!reply.Ok)throw new IOException(reply.Error);
@@ -26,7 +26,7 @@ public static class LocalServiceClient
     /// </summary>
     public static async Task<RemoteHelpPeerStream> RemoteStream(RemoteHelpPipeRequest request,CancellationToken ct)
     {
-        var pipe=await Open(ServiceRuntime.RemotePipe,ServicePid(false),ct);
+        var pipe=await Open(ServiceRuntime.RemotePipe,ct);
         try
         {
             await Frames.Write(pipe,Wire.Serialize(request),ct);
@@ -39,10 +39,10 @@ public static class LocalServiceClient
     /// <summary>Process id of the running service, or 0 when it is missing or not running.</summary>
     public static uint ServicePid(bool broker=false)=>Pid(ServicePaths.Name(broker));
     public static uint UpgradePid234()=>Pid(UpgradeProfile234.Current.Name);
-    static async Task<NamedPipeClientStream> Open(string name,uint pid,CancellationToken ct)
+    static async Task<NamedPipeClientStream> Open(string name,CancellationToken ct)
     {
         var pipe=new NamedPipeClientStream(".",name,PipeDirection.InOut,PipeOptions.Asynchronous,TokenImpersonationLevel.Identification);
-        try{await pipe.ConnectAsync(10000,ct);RemoteHelpLocalPipe.RequireServer(pipe,pid);return pipe;}
+        try{await pipe.ConnectAsync(10000,ct);return pipe;}
         catch(TimeoutException){pipe.Dispose();throw new IOException("Hintergrunddienst nicht erreichbar.");}
         catch{pipe.Dispose();throw;}
     }
