@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO.Pipes;
-using System.Reflection;
 using CybeRen.Pilot;
 using Xunit;
 namespace Tests;
@@ -115,7 +114,7 @@ static string Refused(Action action)=>Assert.Throws<ApiError>(action).Code;
 
 // --self-test stops in StorageTests (ntdll); of the suites after it, those needing no CertificateRequest run here.
 [Fact] public void SelfTestSuitesAfterStorage(){
- lock(typeof(Run).GetField("Gate",BindingFlags.NonPublic|BindingFlags.Static)!.GetValue(null)!){var was=Console.Out;var output=new StringWriter();Console.SetOut(output);
+ lock(Run.Gate){var was=Console.Out;var output=new StringWriter();Console.SetOut(output);
   try{Assert.Equal(0,EndpointMigrationTests.Run());Assert.Equal(0,PairingRemovalTests.Run());}finally{Console.SetOut(was);}
   Assert.Contains("PASS 6 endpoint migration",output.ToString());Assert.Contains("PASS 13 isolated local removal",output.ToString());}}
 }
