@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO.Pipes;
+using System.Reflection;
 using CybeRen.Pilot;
 using Xunit;
 namespace Tests;
