@@ -117,7 +117,7 @@ public static class PortalLink222
   // This round trip needs a running message loop, because Listen posts open with BeginInvoke. Send
   // runs on Task.Run so it never blocks that loop. The 50 ms delay lets the posted open run before
   // delivered is checked.
-  using var runner=new Form{ShowInTaskbar=false,WindowState=FormWindowState.Minimized};Exception? fault=null;var delivered=false;runner.Shown+=async(_,_)=>{using var stop=new CancellationTokenSource();var listener=Listen(runner,t=>delivered=t==good,stop.Token);try{await Task.Run(()=>Send(good));await Task.Delay(50);ok(delivered);}catch(Exception e){fault=e;}finally{stop.Cancel();await listener;runner.Close();}};Application.Run(runner);if(fault is not null)throw fault;
+  using var runner=new Form{ShowInTaskbar=false,WindowState=FormWindowState.Minimized};Exception? fault=null;var delivered=false;runner.Shown+=async(_,_)=>{using var stop=new CancellationTokenSource();var listener=Listen(runner,t=>delivered=t==good,stop.Token);try{await Task.Run(()=>Send(good));await Task.Delay(50);ok(delivered);}catch(Exception e){fault=e;}finally{stop.Cancel();try{await listener;}catch(Exception e){fault??=e;}runner.Close();}};Application.Run(runner);if(fault is not null)throw fault;
   Console.WriteLine($"PASS {count} portal parsing, fresh account/target checks, installed-app focus binding and real per-user IPC; no session requested.");return 0;
  }
 }
