@@ -124,7 +124,7 @@ public static class StorageRevisionTests
         foreach(float factor in new[]{1.0f,1.25f,1.5f,2.0f})
         {
             using var setup=new ProductSetupForm(false,null,null);setup.Show();setup.Size=new Size(800,560);Application.DoEvents();
-            var heading=Descendants(setup).OfType<Label>().Single(l=>l.Text=="Installieren. Koppeln. Loslegen.");
+            var heading=Descendants(setup).OfType<Label>().Single(l=>l.Text=="Installieren. Verbinden. Loslegen.");
             heading.Font=Style.Font(25f*factor,true);Application.DoEvents();
             Check(heading.Height>=heading.GetPreferredSize(new Size(heading.Width,0)).Height,"Setup heading clipped at text zoom "+factor);
             using(var image=new Bitmap(setup.Width,setup.Height))

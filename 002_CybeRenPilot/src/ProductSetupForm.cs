@@ -19,7 +19,7 @@ public sealed class ProductSetupForm : Form
         // returns before doing anything.
         fresh=previewFresh??UpgradeProfile234.Current.IsFresh;previewOnly=previewFresh.HasValue;
         // Without an explicit owner, setup is done for the user running this process.
-        this.ownerSid=ownerSid??WindowsIdentity.GetCurrent().User!.Value;
+        this.ownerSid=ownerSid??(previewOnly?"":WindowsIdentity.GetCurrent().User!.Value);
         Text="NORNEVEL USB Connect · Setup "+ProductSetup.Version;ClientSize=new Size(810,580);
         BackColor=Style.Canvas;StartPosition=FormStartPosition.CenterScreen;
         Font=Style.Font(10);AutoScaleDimensions=new SizeF(96,96);AutoScaleMode=AutoScaleMode.Dpi;
