@@ -114,7 +114,8 @@ public sealed class ModernForm : Form
         var s=snapshot;var hosts=Hosts();var own=OwnId();
         if(hosts.Count>0&&hosts.All(h=>h.Id!=selected))selected=hosts[0].Id;
         var key=Wire.Serialize(new{s?.Registration,Hosts=hosts.Select(h=>new{h.Id,h.Name,Online=Online(h),h.Devices}),s?.Board?.Connections,s?.Board?.Limit,s?.Status,s?.Desired,
-            s?.PendingExclusive,s?.CanControl,s?.RegistrationRemoved,s?.CertificateExpires,s?.RenewalStatus,selected,busy,Dpi=dpi});
+            s?.PendingExclusive,s?.CanControl,s?.RegistrationRemoved,s?.CertificateExpires,s?.RenewalStatus,selected,busy,Dpi=dpi,
+            Avd=preview||s is null?"":AvdDetectionClient292.Fingerprint(s)});
         if(key==rendered)return;rendered=key;
         var paired=s?.Registration is not null&&s.Board is not null&&!s.RegistrationRemoved;
         invite.Enabled=paired&&(s!.CanControl||preview);admin.Enabled=paired;remote.Enabled=paired;
