@@ -265,7 +265,7 @@ public sealed class ModernForm : Form
             var context=await LocalServiceClient.Call<RemoteHelpProductContext>("remote-context",new{},false,deadline.Token);
             binding=await AvdClient284.Resolve(context,target,deadline.Token);await AvdClient284.Reserve(binding,deadline.Token);
             var folder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"TorraRix","Avd");Directory.CreateDirectory(folder);
-            var window=new AvdWindow283(folder,AvdPolicy284.Profile(binding),true,null,AvdPolicy284.Address(binding),host.Name,true,binding.Keyboard);
+            var window=new AvdWindow283(folder,AvdPolicy284.Profile(binding),true,null,AvdPolicy284.Address(binding),host.Name,AvdPreferences284.Default.Remember,binding.Keyboard);
             AvdClient284.Monitor(window,binding);binding=null;window.Show();Status("Microsoft-Arbeitsplatz „"+host.Name+"“ geöffnet.");
         }
         catch(Exception e)when(RemoteHelpNetworkRecovery.IsExpected(e)||e is UnauthorizedAccessException or JsonException or TimeoutException)
