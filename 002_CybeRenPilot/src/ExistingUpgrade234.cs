@@ -121,7 +121,7 @@ public static class ExistingUpgrade234
                     throw new IOException("Der laufende Dienst wurde inzwischen " +
                         "gewechselt. Vorbereitung angehalten.");
                 last = await LocalServiceClient.Call<AgentSnapshot>(
-                    "status", new(), false, ready.Token);
+                    "status", new Query(), false, ready.Token);
                 var registration = last.Registration;
                 // Neither the disk nor the service shows a registration, so there is nothing to
                 // preserve and the host and tenant are empty.
