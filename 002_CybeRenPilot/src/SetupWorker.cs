@@ -36,11 +36,6 @@ public static class SetupWorker
     }
     public static async Task<int> Run(string[] args)
     {
-        if(args is ["--setup-worker-test"])
-        {
-            try{Test();Console.WriteLine("PASS setup worker: progress, success and error arrive from the verified worker process.");return 0;}
-            catch(Exception e){Console.Error.WriteLine(e);return 1;}
-        }
         bool test=args.Length==3&&args[0]=="--setup-worker-test";
         if(!test&&!(args.Length==6&&args[0]=="--install-worker"))throw new IOException("Ungültiger Einrichtungsauftrag.");
         using var timeout=new CancellationTokenSource(TimeSpan.FromMinutes(15));var ct=timeout.Token;

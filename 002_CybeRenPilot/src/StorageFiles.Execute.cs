@@ -41,7 +41,7 @@ public sealed partial class StorageFiles
         {
             if(guard is null)return request.Op switch
             {
-                "stat"=>new(Entry:new("",true,0,new DateTimeOffset(1970,1,1,0,0,0,TimeSpan.Zero),"\"volumes\"")),
+                "stat"=>new(Entry:new("",true,0,DateTimeOffset.UnixEpoch,"\"volumes\"")),
                 "list"=>Page(volumes.Values.Select(volume),request),
                 _=>throw new UnauthorizedAccessException()
             };
