@@ -13,7 +13,6 @@ namespace CybeRen.Pilot;
 public static class PixelCaptureContext251
 {
     [DllImport("user32.dll")] static extern IntPtr SetThreadDpiAwarenessContext(IntPtr context);
-    [DllImport("user32.dll")] static extern int GetSystemMetrics(int index);
     // DPI_AWARENESS_CONTEXT_PER_MONITOR_AWARE_V2
     static readonly IntPtr PerMonitorV2 = new(-4);
     static T Aware<T>(Func<T> action)
@@ -31,7 +30,7 @@ public static class PixelCaptureContext251
     /// </summary>
     public static Rectangle VirtualFor(Rectangle capture)
     {
-        var desktop = Aware(() => OperatingSystem.IsWindows() ? new Rectangle(GetSystemMetrics(76), GetSystemMetrics(77), GetSystemMetrics(78), GetSystemMetrics(79)) : System.Windows.Forms.SystemInformation.VirtualScreen);
+        var desktop = Aware(() => System.Windows.Forms.SystemInformation.VirtualScreen);
         if (desktop.Width < 1 || desktop.Height < 1 || !desktop.Contains(capture)) throw new IOException("Bildschirmbereich liegt nicht auf dem Windows-Desktop.");
         return desktop;
     }
