@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
+using System.Security.Principal;
 
 namespace CybeRen.Pilot;
 
@@ -106,15 +107,17 @@ public static class PixelCopy251
     }
     /// <summary>
     /// Captures the primary screen five times through the product capture path on an interactive,
-    /// non-elevated Windows session and reports sizes only; no image is saved or sent.
+    /// non-elevated session of the released test machine and reports sizes only; no image is saved
+    /// or sent. Like the probe of 248, 2 is the wrong machine or session, 3 the folder, 4 elevation.
     /// </summary>
     public static int LiveProbe()
     {
-        if (!OperatingSystem.IsWindows() || Process.GetCurrentProcess().SessionId < 1) return 2;
+        if (!OperatingSystem.IsWindows() || !Environment.MachineName.Equals("USBCTEST102", StringComparison.OrdinalIgnoreCase) || Process.GetCurrentProcess().SessionId < 1) return 2;
         var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "USBConnect-Pixel251"); var report = Path.Combine(folder, "pixel-live251.json");
         if (!Directory.Exists(folder) || (File.GetAttributes(folder) & FileAttributes.ReparsePoint) != 0 || File.Exists(report)) return 3;
         try
         {
+            using (var identity = WindowsIdentity.GetCurrent()) if (new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator)) return 4;
             var bounds = System.Windows.Forms.Screen.PrimaryScreen?.Bounds ?? throw new IOException("No primary screen");
             var virtualDesktop = PixelCaptureContext251.VirtualFor(bounds); var size = Size.Empty; var timings = new List<double>();
             for (var attempt = 0; attempt < 5; attempt++) { var watch = Stopwatch.StartNew(); using var image = RemoteHelpWindowsInput.Capture(bounds); size = image.Size; timings.Add(watch.Elapsed.TotalMilliseconds); }
