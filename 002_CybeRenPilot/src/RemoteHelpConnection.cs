@@ -60,7 +60,6 @@ public static class RemoteHelpConnection
     sealed class Permits(RemoteHelpPermitClaims own, RemoteHelpPermitClaims peer)
     {
         readonly object gate = new();
-        public RemoteHelpPermitClaims Own { get; } = own;
         DateTimeOffset ownUntil = own.ExpiresAt, peerUntil = peer.ExpiresAt;
         public DateTimeOffset Until() { lock (gate) return ownUntil < peerUntil ? ownUntil : peerUntil; }
         public void Renewed(DateTimeOffset value) { lock (gate) ownUntil = value; }
