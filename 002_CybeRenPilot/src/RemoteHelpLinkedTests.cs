@@ -12,7 +12,6 @@ public static class RemoteHelpLinkedTests
 {
     public static void Prepare(string root, string source)
     {
-        if (!File.Exists(source)) throw new IOException("Testzahlung fehlt.");
         using var host = RemoteHelpNetworkTests.Certificate("LinkedHost");
         using var viewer = RemoteHelpNetworkTests.Certificate("LinkedViewer");
         var password = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
