@@ -16,7 +16,7 @@ public static class UpgradeTests234
         int count = 0; void Check(bool ok) { if (!ok) throw new IOException("Update policy failed"); count++; }
         foreach (string name in UpgradeProfile234.Names)
         {
-            string path = "\"C:\\Program Files\\" + name + "\\v0.4.53\\TorraRix.exe\" --service";
+            string path = "\"C:\\Program Files\\" + name + "\\v0.4.53\\BrameRixConnect.exe\" --service";
             var selected = UpgradeProfile234.Select(new Dictionary<string, string> { [name] = path }, "C:\\Program Files", "C:\\ProgramData", new Version(0, 4, 79, 0));
             Check(selected.Name == name && selected.Data == "C:\\ProgramData\\" + name); Check(selected.ImagePath == path); Check(!selected.Pipe.Contains("RemoteDesktop"));
             // 0.4.80 is newer than the 0.4.79 target, so it is not an upgrade candidate.
