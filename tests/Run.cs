@@ -3,8 +3,10 @@ using System.Reflection;
 namespace Tests;
 // Starts a program as a user does: in-process through its own Main, or as "mono program.exe switches".
 static class Run{
-public static readonly object Gate=new();
-public static (int Code,string Out) Main(Assembly program,params string[] args){lock(Gate){var was=Console.Out;var o=new StringWriter();Console.SetOut(o);try{return ((int)program.EntryPoint!.Invoke(null,[args])!,o.ToString());}finally{Console.SetOut(was);}}}
+static readonly object Gate=new();
+public static (int Code,string Out) Main(Assembly program,params string[] args)=>Captured(()=>(int)program.EntryPoint!.Invoke(null,[args])!);
+// Runs code of a program in this process and keeps what it printed; one at a time, as Console.Out is shared.
+public static (int Code,string Out) Captured(Func<int> run){lock(Gate){var was=Console.Out;var o=new StringWriter();Console.SetOut(o);try{return (run(),o.ToString());}finally{Console.SetOut(was);}}}
 public static (int Code,string Out) Exe(Assembly program,int seconds,params string[] args){
  var start=new ProcessStartInfo("mono",string.Join(" ",new[]{Path.Combine(AppDomain.CurrentDomain.BaseDirectory,Path.GetFileName(program.Location))}.Concat(args).Select(a=>"\""+a+"\""))){UseShellExecute=false,RedirectStandardOutput=true,RedirectStandardError=true,WorkingDirectory=Temp()};
  using var p=Process.Start(start)!;var err=p.StandardError.ReadToEndAsync();var o=p.StandardOutput.ReadToEnd();

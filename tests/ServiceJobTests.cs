@@ -115,7 +115,6 @@ static string Refused(Action action)=>Assert.Throws<ApiError>(action).Code;
 
 // --self-test stops in StorageTests (ntdll); of the suites after it, those needing no CertificateRequest run here.
 [Fact] public void SelfTestSuitesAfterStorage(){
- lock(Run.Gate){var was=Console.Out;var output=new StringWriter();Console.SetOut(output);
-  try{Assert.Equal(0,EndpointMigrationTests.Run());Assert.Equal(0,PairingRemovalTests.Run());}finally{Console.SetOut(was);}
-  Assert.Contains("PASS 6 endpoint migration",output.ToString());Assert.Contains("PASS 13 isolated local removal",output.ToString());}}
+ var migration=Run.Captured(EndpointMigrationTests.Run);var removal=Run.Captured(PairingRemovalTests.Run);
+ Assert.Equal(0,migration.Code);Assert.Contains("PASS 6 endpoint migration",migration.Out);Assert.Equal(0,removal.Code);Assert.Contains("PASS 13 isolated local removal",removal.Out);}
 }
