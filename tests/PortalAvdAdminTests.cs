@@ -11,7 +11,7 @@ static readonly string A=new('a',32),B=new('b',32),C=new('c',32);
 [InlineData("--avd-assignment-tests332","avd-assignment332.json")][InlineData("--avd-marking-tests329","avd-marking.json")]
 [InlineData("--avd-tests283","integration-tests283.json")][InlineData("--avd-tests284","avd-client284.json")]
 [InlineData("--avd-routing-tests290","avd-routing290.json")][InlineData("--avd-detection-tests292","avd-detection292.json")]
-[InlineData("--avd-customer-tests297","avd-customer297.json")]
+[InlineData("--avd-customer-tests297","avd-customer297.json")][InlineData("--connection-mode-tests334","connection-mode.json")]
 public void AvdSuitePasses(string job,string report){var dir=Path.Combine(Run.Temp(),"out");var (code,output)=Run.Exe(Pilot,120,job,dir);Assert.True(code==0,output);Assert.Contains("\"Passed\":true",File.ReadAllText(Path.Combine(dir,report)));}
 [Fact] public void DeferredUpdateSuitePasses(){var (code,output)=Run.Exe(Pilot,120,"--deferred-tests237");Assert.True(code==0,output);Assert.StartsWith("PASS 25 ",output);}
 // Nothing of the AVD agent is in the (emulated) registry, and every read succeeded.

@@ -10,11 +10,11 @@ internal class Program {
         if (args.SequenceEqual(new[] { "--worker-tests351" })) {
             // Mono gives an empty Program Files folder; the root stands in for it there.
             string programFiles = Path.GetFullPath(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + Path.DirectorySeparatorChar);
-            var bin = Path.Combine(programFiles, "BrameRixConnectPair65");
+            var bin = Path.Combine(programFiles, "TorraRixPair65");
             // The image string has the exact shape CheckImage accepts: a quoted path to
-            // BrameRixConnect.exe inside a "v"-prefixed version folder under the install folder,
+            // TorraRix.exe inside a "v"-prefixed version folder under the install folder,
             // followed by --service.
-            string image = "\"" + Path.Combine(bin, "v0.4.118", "BrameRixConnect.exe") + "\" --service";
+            string image = "\"" + Path.Combine(bin, "v0.4.118", "TorraRix.exe") + "\" --service";
             StatusService351.CheckImage(image, bin);
             int checks = 1;
             // Each decoy changes one part: a trailing argument, the switch, the file name, the
@@ -22,8 +22,8 @@ internal class Program {
             // good image, two allowed and three foreign endpoints, a pass prints 11.
             foreach (string decoy in new[] {
                 image + " extra", image.Replace("--service", "--broker-service"),
-                image.Replace("BrameRixConnect.exe", "other.exe"),
-                image.Replace("BrameRixConnectPair65", "Other"),
+                image.Replace("TorraRix.exe", "other.exe"),
+                image.Replace("TorraRixPair65", "Other"),
                 image.Replace("v0.4.118", "other")
             }) {
                 bool rejected = false;
@@ -103,7 +103,7 @@ internal sealed class StatusService351 : ServiceBase {
     private static (string DataRoot, string AgentRoot) Profile() {
         string? name = null;
         string? image = null;
-        foreach (string candidate in new[] { "BrameRixConnect", "BrameRixConnectPair65", "BrameRixConnectCustomer" }) {
+        foreach (string candidate in new[] { "TorraRix", "TorraRixPair65", "TorraRixCustomer" }) {
             using var service = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + candidate);
             if (service == null) continue;
             // More than one of the three candidate services counts as a failure, so exactly one
@@ -130,7 +130,7 @@ internal sealed class StatusService351 : ServiceBase {
         if (image == null || !image.StartsWith('"') || !image.EndsWith("\" --service", StringComparison.Ordinal))
             throw new IOException("Unconfirmed source.");
         // Drops the leading quote and the trailing `" --service`. For `"C:\Program
-        // Files\BrameRixConnectPair65\v0.4.118\BrameRixConnect.exe" --service` this leaves the bare
+        // Files\TorraRixPair65\v0.4.118\TorraRix.exe" --service` this leaves the bare
         // exe path, whose grandparent must equal bin.
         string executable = image[1..^"\" --service".Length];
         string version = Path.GetDirectoryName(executable) ?? "";
@@ -139,7 +139,7 @@ internal sealed class StatusService351 : ServiceBase {
         // a Version.
         if (!string.Equals(Path.GetDirectoryName(version), bin, StringComparison.OrdinalIgnoreCase) ||
             !string.Equals(Path.GetFullPath(executable), executable, StringComparison.OrdinalIgnoreCase) ||
-            Path.GetFileName(executable) != "BrameRixConnect.exe" ||
+            Path.GetFileName(executable) != "TorraRix.exe" ||
             !Path.GetFileName(version).StartsWith('v') || !System.Version.TryParse(Path.GetFileName(version)[1..], out _))
             throw new IOException("Unconfirmed source.");
     }

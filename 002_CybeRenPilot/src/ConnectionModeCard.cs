@@ -276,12 +276,12 @@ internal sealed class ConnectionModeCard : SoftPanel
         {
             TenantId = Guid.NewGuid().ToString("N")
         }), "Customer profiles remain separate");
-        var host = new RemoteHost("5b231f5cbf95e306313f1fdc095c10e8", "Sample-01-0", "",
+        var host = new RemoteHost(AvdRoute283.Target, "Sample-01-0", "",
             DateTimeOffset.UtcNow, (List<DeviceReport>)([]), "");
         var registration = new Registration(
             "8a9737d32a5246a88dcf7452d208e9e4",
-            "be8b82e9ba45d30e8dd4790ab05b4585",
-            "https://relay-current.servicebus.example/usb-product-control-test");
+            AvdRoute283.Tenant,
+            "https://control-endpoint.example/test");
         var board = new Board("8a9737d32a5246a88dcf7452d208e9e4", 3, [host], []);
         var origin = new RemoteHelpProductContext(registration, board,
             new RemoteHelpProductInfo("test", "internal", DateTimeOffset.UtcNow.AddHours(1)));
@@ -290,8 +290,8 @@ internal sealed class ConnectionModeCard : SoftPanel
         var directKey = AvdMarking.Key(new AgentSnapshot(snapshot, boardSnapshot, [], "",
             DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddHours(1), "", true, null, false,
             null), host)!.Value;
-        var portal = new PortalTarget222("be8b82e9ba45d30e8dd4790ab05b4585",
-            "5b231f5cbf95e306313f1fdc095c10e8", false);
+        var portal = new PortalTarget222(AvdRoute283.Tenant,
+            AvdRoute283.Target, false);
         marks.ResetToStandard(directKey);
         Check(AvdAssignmentValidation.UsesStandard(origin, portal, marks),
             "Existing direct override suppresses Microsoft route");

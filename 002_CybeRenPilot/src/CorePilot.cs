@@ -49,7 +49,7 @@ public static class PendingPortal239
     {
         if (!ServicePaths.Admin) throw new IOException("Update-Nachweis benötigt die Windows-Bestätigung.");
         var windows = new List<PendingWindow239>();
-        foreach (var process in Process.GetProcessesByName("BrameRixConnect"))
+        foreach (var process in Process.GetProcessesByName("TorraRix"))
             using (process)
             {
                 // The current process and the service process are never recorded as windows.
@@ -114,7 +114,7 @@ public static class PendingPortal239
         {
             const string pf = @"C:\Program Files", data = @"C:\ProgramData";
             // The tests expect an older version folder to pass InstalledPath and v9.9.9 to fail.
-            var target = $@"{pf}\{name}\v{ProductSetup.Version}\BrameRixConnect.exe"; var nested = $@"{pf}\{name}\v0.4.67\BrameRixConnect.exe";
+            var target = $@"{pf}\{name}\v{ProductSetup.Version}\TorraRix.exe"; var nested = $@"{pf}\{name}\v0.4.67\TorraRix.exe";
             var profile = UpgradeProfile234.Select(new Dictionary<string,string>{[name]="\""+target+"\" --service"}, pf, data, new Version(ProductSetup.Version));
             var digest = new string('A', 64);
             var one = new PendingWindow239(123, 456, nested, new string('B', 64));

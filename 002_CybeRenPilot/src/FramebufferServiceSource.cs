@@ -86,9 +86,9 @@ public static class ProfileVersionTests268
         }
 
         Dictionary<string, string> Installed(string name, string version) =>
-            new() { { name, $"\"{programs}\\{name}\\v{version}\\BrameRixConnect.exe\" --service" } };
+            new() { { name, $"\"{programs}\\{name}\\v{version}\\TorraRix.exe\" --service" } };
 
-        Check(Rejects(() => UnifiedSetup237.Decide(Installed("BrameRixConnectCustomer", "0.4.80"), programs, data, new Version(0, 4, 79, 0), true, false)));
+        Check(Rejects(() => UnifiedSetup237.Decide(Installed("TorraRixCustomer", "0.4.80"), programs, data, new Version(0, 4, 79, 0), true, false)));
         foreach (var name in UpgradeProfile234.Names)
         {
             foreach (var version in new[] { "0.3.26", "0.4.71", "0.4.79", "0.4.80", ProductSetup.Version })
@@ -106,7 +106,7 @@ public static class ProfileVersionTests268
         }
         Check(UpgradeProfile234.DecideCurrent(new Dictionary<string, string>(), programs, data, false, false).IsFresh);
         Check(Rejects(() => UpgradeProfile234.DecideCurrent(new Dictionary<string, string>(), programs, data, true, false)));
-        Check(Rejects(() => UpgradeProfile234.DecideCurrent(Installed("BrameRixConnectCustomer", "0.4.80"), programs, data, true, true)));
+        Check(Rejects(() => UpgradeProfile234.DecideCurrent(Installed("TorraRixCustomer", "0.4.80"), programs, data, true, true)));
         File.WriteAllText(Path.Combine(root, "profile-version268.json"), JsonSerializer.Serialize(new
         {
             Passed = true,

@@ -87,8 +87,8 @@ public static class ShortcutUpgrade241
         foreach (var id in UpgradeProfile234.Names)
         {
             const string pf = @"C:\Program Files", pd = @"C:\ProgramData";
-            var old = Path.Combine(pf, id, "v0.4.67", "BrameRixConnect.exe");
-            var target = Path.Combine(pf, id, 'v' + ProductSetup.Version, "BrameRixConnect.exe");
+            var old = Path.Combine(pf, id, "v0.4.67", "TorraRix.exe");
+            var target = Path.Combine(pf, id, 'v' + ProductSetup.Version, "TorraRix.exe");
             var profile = UpgradeProfile234.Select(new Dictionary<string, string> { [id] = '"' + old + "\" --service" }, pf, pd, new(ProductSetup.Version));
             foreach (var name in Names)
                 Check(Eligible(name, old, "", profile, target));
@@ -100,9 +100,9 @@ public static class ShortcutUpgrade241
         }
         var links = Path.Combine(directory, "real-links");
         Directory.CreateDirectory(links);
-        var real = UpgradeProfile234.Select(new Dictionary<string, string> { ["BrameRixConnectCustomer"] = "\"C:\\Program Files\\BrameRixConnectCustomer\\v0.4.71\\BrameRixConnect.exe\" --service" },
+        var real = UpgradeProfile234.Select(new Dictionary<string, string> { ["TorraRixCustomer"] = "\"C:\\Program Files\\TorraRixCustomer\\v0.4.71\\TorraRix.exe\" --service" },
             @"C:\Program Files", @"C:\ProgramData", new(ProductSetup.Version));
-        var expected = Path.Combine(real.Bin!, 'v' + ProductSetup.Version, "BrameRixConnect.exe");
+        var expected = Path.Combine(real.Bin!, 'v' + ProductSetup.Version, "TorraRix.exe");
         dynamic creator = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")!)!;
         foreach (var name in Names)
         {

@@ -16,7 +16,7 @@ public static class UpgradeTests234
         int count = 0; void Check(bool ok) { if (!ok) throw new IOException("Update policy failed"); count++; }
         foreach (string name in UpgradeProfile234.Names)
         {
-            string path = "\"C:\\Program Files\\" + name + "\\v0.4.53\\BrameRixConnect.exe\" --service";
+            string path = "\"C:\\Program Files\\" + name + "\\v0.4.53\\TorraRix.exe\" --service";
             var selected = UpgradeProfile234.Select(new Dictionary<string, string> { [name] = path }, "C:\\Program Files", "C:\\ProgramData", new Version(0, 4, 79, 0));
             Check(selected.Name == name && selected.Data == "C:\\ProgramData\\" + name); Check(selected.ImagePath == path); Check(!selected.Pipe.Contains("RemoteDesktop"));
             // 0.4.80 is newer than the 0.4.79 target, so it is not an upgrade candidate.
@@ -25,7 +25,7 @@ public static class UpgradeTests234
             Check(Rejected(new Dictionary<string, string> { [name] = path.Replace("C:\\Program Files", "C:\\Temp") }));
         }
         Check(Rejected(new Dictionary<string, string>())); Check(Rejected(new Dictionary<string, string> { ["Other"] = "anything" }));
-        Check(Rejected(new Dictionary<string, string> { ["BrameRixConnect"] = "x", ["BrameRixConnectCustomer"] = "y" }));
+        Check(Rejected(new Dictionary<string, string> { ["TorraRix"] = "x", ["TorraRixCustomer"] = "y" }));
         foreach (string fail in new[] { "none", "busy", "became-busy", "changed", "stop", "activate", "start", "identity", "commit", "restore" })
         {
             var f = new Fake(fail); bool threw = false; try { UpgradeTransaction234.Run(f).GetAwaiter().GetResult(); } catch (IOException) { threw = true; }

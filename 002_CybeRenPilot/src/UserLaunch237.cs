@@ -31,8 +31,8 @@ public static class UserLaunch237
     {
         // Each failing check throws. count tallies passed checks, eight in all, four per suffix.
         int count = 0; void Check(bool ok){ if(!ok)throw new IOException("User launch preservation failed"); count++; }
-        var p = UpgradeProfile234.Select(new Dictionary<string, string> { ["BrameRixConnectCustomer"] = "\"C:\\Program Files\\BrameRixConnectCustomer\\v0.4.69\\BrameRixConnect.exe\" --service" }, "C:\\Program Files", "C:\\ProgramData", new Version(0, 4, 71, 0));
-        var target = "C:\\Program Files\\BrameRixConnectCustomer\\v0.4.71\\BrameRixConnect.exe";
+        var p = UpgradeProfile234.Select(new Dictionary<string, string> { ["TorraRixCustomer"] = "\"C:\\Program Files\\TorraRixCustomer\\v0.4.69\\TorraRix.exe\" --service" }, "C:\\Program Files", "C:\\ProgramData", new Version(0, 4, 71, 0));
+        var target = "C:\\Program Files\\TorraRixCustomer\\v0.4.71\\TorraRix.exe";
         foreach (var suffix in new[] { " --trusted-start", " --portal-open \"%1\"" })
         {
             Check(Retarget("\"" + p.Exe + "\"" + suffix, suffix, p, target) == "\"" + target + "\"" + suffix);
