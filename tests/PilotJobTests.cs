@@ -8,6 +8,7 @@ static string Job(params string[] args){var (code,output)=Run.Exe(Pilot,180,args
 [InlineData("--exclusive-tests86")][InlineData("--failed-import-tests89")][InlineData("--notebook-tests91")]
 [InlineData("--relay-client-test84")][InlineData("--remote-product-test")][InlineData("--admin-status-setup-tests351")]
 public void SelfCheck(string job)=>Job(job);
+[Fact] public void RunsAloneInEmptyFolder(){var (code,output)=Run.Exe(Run.Alone(Pilot),180,"--exclusive-tests86");Assert.True(code==0,output);Assert.Contains("PASS",output);}
 [Theory]
 [InlineData("--compact-choice-tests344")][InlineData("--computer-tile-tests224")][InlineData("--motion-pacing-tests269")]
 [InlineData("--pixel-tests251")][InlineData("--capture-dispatch-tests245")][InlineData("--remote-workspace-test129")]
