@@ -23,6 +23,8 @@ public void WindowStaysOpen(string job){
  var start=new ProcessStartInfo("mono",$"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory,Path.GetFileName(Pilot.Location))}\" {job}"){UseShellExecute=false,RedirectStandardError=true,WorkingDirectory=Run.Temp()};
  using var p=Process.Start(start)!;
  try{if(p.WaitForExit(10000))Assert.Fail("ended: "+p.StandardError.ReadToEnd());}finally{if(!p.HasExited)p.Kill();}}
+// On a scaled display the shared screen is whole only in the SystemAware DPI mode, which net48 takes from the manifest in the program file.
+[Fact] public void ProgramFileAsksForSystemDpi()=>Assert.Contains("<dpiAware xmlns=\"http://schemas.microsoft.com/SMI/2005/WindowsSettings\">true</dpiAware>",File.ReadAllText(Pilot.Location));
 // The client window's preview stands behind the platform check; off Windows x64 nothing is drawn.
 [Fact] public void PreviewUiStopsAtPlatformCheck(){var png=Path.Combine(Run.Temp(),"ui.png");var (code,output)=Run.Exe(Pilot,60,"--preview-ui",png);
  Assert.Equal(1,code);Assert.Contains("Windows64 und die vorhandene USB-Zentrale sind erforderlich.",output);Assert.False(File.Exists(png));}
