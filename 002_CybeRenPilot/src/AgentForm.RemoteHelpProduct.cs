@@ -53,7 +53,7 @@ public static class RemoteHelpProductFixture
   /// </summary>
   public static Bitmap NextImage() { var image=RemoteHelpForm.DemoScreen(); using var g=Graphics.FromImage(image); using var motion=new SolidBrush(Interlocked.Increment(ref imageSequence)%2==0?Color.Red:Color.Blue); g.FillRectangle(motion,5,60,50,50); return image; } 
   public static async Task HostPipe(SslStream tls,Func<RemoteHelpPeerStream,Task> host,CancellationToken ct)
-  { var name="BrameRixConnect-RemoteProductFixture-"+Guid.NewGuid().ToString("N"); using var end=CancellationTokenSource.CreateLinkedTokenSource(ct); using var pipe=new NamedPipeServerStream(name,PipeDirection.InOut,1,PipeTransmissionMode.Byte,PipeOptions.Asynchronous|PipeOptions.CurrentUserOnly);
+  { var name="BrameRixConnect-RemoteProductFixture-"+Guid.NewGuid().ToString("N"); using var end=CancellationTokenSource.CreateLinkedTokenSource(ct); using var pipe=new NamedPipeServerStream(name,PipeDirection.InOut,1,PipeTransmissionMode.Byte,PipeOptions.Asynchronous|PipeOptions.CurrentUserOnly,0,0,PipeSecurity.CurrentUser);
     // The client expects one reply carrying the binding before any bridged data; the using block
     // owns the pipe client, so the channel is built with owns false.
     var gui=Task.Run(async()=>{ using var client=new NamedPipeClientStream(".",name,PipeDirection.InOut,PipeOptions.Asynchronous); await client.ConnectAsync(end.Token); LocalReply reply=await PipeProtocol.ReadReply(client,end.Token); if(!reply.Ok)throw new IOException("Fixture pipe rejected"); using var channel=new RemoteHelpPeerStream(client,Wire.Parse<RemoteHelpPipeBinding>(reply.Payload),false); await host(channel);},end.Token);

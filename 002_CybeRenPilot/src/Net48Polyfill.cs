@@ -6,6 +6,8 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Authentication;
+using System.Security.AccessControl;
+using System.Security.Principal;
 namespace CybeRen.Pilot;
 // .NET 5+ members the files call that net48 and the Polyfill package lack; each keeps its call as written.
 internal static class Net48Polyfill{
@@ -22,8 +24,10 @@ extension(ObjectDisposedException){public static void ThrowIf(bool condition,obj
 extension(HttpRequestException e){public HttpStatusCode? StatusCode=>e.Data["StatusCode"] as HttpStatusCode?;}
 extension(Task t){public bool IsCompletedSuccessfully=>t.Status==TaskStatus.RanToCompletion;}
 // net48's pipe constructor refuses option bits it does not know, so these two are no-ops there. With one instance, as both
-// FirstPipeInstance callers ask, net48 sets FILE_FLAG_FIRST_PIPE_INSTANCE itself; CurrentUserOnly's own-user ACL is not applied.
+// FirstPipeInstance callers ask, net48 sets FILE_FLAG_FIRST_PIPE_INSTANCE itself; CurrentUserOnly's callers give the ACL below.
 extension(PipeOptions){public static PipeOptions CurrentUserOnly=>PipeOptions.None;public static PipeOptions FirstPipeInstance=>PipeOptions.None;}
+// CurrentUserOnly as net48 has it: a pipe ACL that admits the current user alone. Mono's pipes take none (PlatformNotSupportedException).
+extension(PipeSecurity){public static PipeSecurity? CurrentUser{get{if(!OperatingSystem.IsWindows())return null;using var user=WindowsIdentity.GetCurrent();var acl=new PipeSecurity();acl.AddAccessRule(new PipeAccessRule(user.User!,PipeAccessRights.FullControl,AccessControlType.Allow));return acl;}}}
 extension(HttpStatusCode){public static HttpStatusCode TooManyRequests=>(HttpStatusCode)429;public static HttpStatusCode MultiStatus=>(HttpStatusCode)207;}
 extension(Rfc2898DeriveBytes){public static byte[] Pbkdf2(string password,byte[] salt,int iterations,HashAlgorithmName hash,int length)=>Rfc2898DeriveBytes.Pbkdf2(System.Text.Encoding.UTF8.GetBytes(password),salt,iterations,hash,length);public static byte[] Pbkdf2(byte[] password,byte[] salt,int iterations,HashAlgorithmName hash,int length){using var k=new Rfc2898DeriveBytes(password,salt,iterations,hash);return k.GetBytes(length);}}
 public static bool TryRemove<K,V>(this System.Collections.Concurrent.ConcurrentDictionary<K,V> d,KeyValuePair<K,V> item)=>((ICollection<KeyValuePair<K,V>>)d).Remove(item);

@@ -19,7 +19,7 @@ internal static class RemoteUiPipe307
 				// join is longer, so a hang shows up as a deadlock rather than a message failure.
 				using var deadline=new CancellationTokenSource(TimeSpan.FromSeconds(4));
 				using var server=new NamedPipeServerStream(name,PipeDirection.InOut,1,PipeTransmissionMode.Byte,
-					PipeOptions.Asynchronous|PipeOptions.CurrentUserOnly);
+					PipeOptions.Asynchronous|PipeOptions.CurrentUserOnly,0,0,PipeSecurity.CurrentUser);
 				var worker=Task.Run(async()=>{using var client=new NamedPipeClientStream(".",name,PipeDirection.InOut,
 					PipeOptions.Asynchronous);await client.ConnectAsync(deadline.Token);await Task.Delay(150,deadline.Token);
 					if(await RemoteAdminWire303.Read(client,deadline.Token)!="ui-request")

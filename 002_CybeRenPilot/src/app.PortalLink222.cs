@@ -78,7 +78,7 @@ public static class PortalLink222
  }
  public static Task Listen(ModernForm form,CancellationToken stop)=>Listen(form,form.OpenPortalTarget,stop);
  internal static async Task Listen(Control form,Action<PortalTarget222> open,CancellationToken stop){
-  while(!stop.IsCancellationRequested){try{using var pipe=new NamedPipeServerStream(PipeName,PipeDirection.InOut,1,PipeTransmissionMode.Byte,PipeOptions.Asynchronous|PipeOptions.CurrentUserOnly);await pipe.WaitForConnectionAsync(stop);
+  while(!stop.IsCancellationRequested){try{using var pipe=new NamedPipeServerStream(PipeName,PipeDirection.InOut,1,PipeTransmissionMode.Byte,PipeOptions.Asynchronous|PipeOptions.CurrentUserOnly,0,0,PipeSecurity.CurrentUser);await pipe.WaitForConnectionAsync(stop);
    // A link is always 18 + 32 + 1 + 32 = 83 bytes. A shorter stream throws EndOfStreamException,
    // which is an IOException, so the loop retries. The 3 s limit stops a silent client from
    // holding the only instance.
