@@ -17,8 +17,9 @@ public void ScreenIsDrawn(string job,params string[] files){
  var dir=Path.Combine(Run.Temp(),"out");var target=files.Length==0?dir+".png":dir;
  var (code,output)=Run.Exe(Pilot,180,job,target);Assert.True(code==0,output);
  foreach(var png in files.Length==0?[target]:files.Select(f=>Path.Combine(dir,f))){using var image=Image.FromFile(png);Assert.True(image.Width>300&&image.Height>200,png);}}
-// The preview window and the AVD probe open and keep running until the user closes them.
-[Theory][InlineData("--package-preview50")][InlineData("--avd-detection-probe292")]
+// The preview window, the AVD probe and the AVD app review (with the embedded WebView2 licence and notice) open and
+// keep running until the user closes them.
+[Theory][InlineData("--package-preview50")][InlineData("--avd-detection-probe292")][InlineData("--avd-ui-update296")]
 public void WindowStaysOpen(string job){
  var start=new ProcessStartInfo("mono",$"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory,Path.GetFileName(Pilot.Location))}\" {job}"){UseShellExecute=false,RedirectStandardError=true,WorkingDirectory=Run.Temp()};
  using var p=Process.Start(start)!;
