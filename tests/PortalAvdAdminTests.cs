@@ -14,6 +14,10 @@ static readonly string A=new('a',32),B=new('b',32),C=new('c',32);
 [InlineData("--avd-customer-tests297","avd-customer297.json")][InlineData("--connection-mode-tests334","connection-mode.json")]
 public void AvdSuitePasses(string job,string report){var dir=Path.Combine(Run.Temp(),"out");var (code,output)=Run.Exe(Pilot,120,job,dir);Assert.True(code==0,output);Assert.Contains("\"Passed\":true",File.ReadAllText(Path.Combine(dir,report)));}
 [Fact] public void DeferredUpdateSuitePasses(){var (code,output)=Run.Exe(Pilot,120,"--deferred-tests237");Assert.True(code==0,output);Assert.StartsWith("PASS 25 ",output);}
+// The one program file carries the WebView2 loader and writes it to the user's folder before the first WebView2 call;
+// here no WebView2 runtime answers, so the check then fails and says so.
+[Fact] public void NativeCheckWritesItsLoaderFirst(){var file=Path.Combine(Run.Temp(),"check.json");var dll=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"BrameRixConnect","WebView2Loader",ProductSetup.Version,"WebView2Loader.dll");
+ if(File.Exists(dll))File.Delete(dll);Assert.Equal(1,AvdNativeCheck296.Run(file));Assert.Contains("\"Passed\":false",File.ReadAllText(file));var loader=File.ReadAllBytes(dll);Assert.True(loader.Length>100000&&loader[0]=='M'&&loader[1]=='Z');}
 // Nothing of the AVD agent is in the (emulated) registry, and every read succeeded.
 [Fact] public void DetectionReadWritesLocalReading(){var file=Path.Combine(Run.Temp(),"new","avd.json");var (code,output)=Run.Exe(Pilot,60,"--avd-detection-read292",file);Assert.True(code==0,output);
  var e=Wire.Parse<AvdEnvironment292>(File.ReadAllText(file));Assert.Equal(new AvdEnvironment292(1,"none",false,null,false,true),e);}

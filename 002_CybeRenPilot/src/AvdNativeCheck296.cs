@@ -1,9 +1,26 @@
+using System.Runtime.InteropServices;
 using Microsoft.Web.WebView2.Core;
 
 namespace CybeRen.Pilot;
 
 internal static class AvdNativeCheck296
 {
+    /// <summary>
+    /// The program is one file, so it carries the WebView2 loader of each process architecture and, before
+    /// the first WebView2 call, writes the one it needs to the user's own folder and loads it from there.
+    /// </summary>
+    static readonly Lazy<string> loader = new(() =>
+    {
+        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrameRixConnect", "WebView2Loader", ProductSetup.Version);
+        var file = Path.Combine(folder, "WebView2Loader.dll");
+        using var source = typeof(AvdNativeCheck296).Assembly.GetManifestResourceStream("WebView2Loader." + RuntimeInformation.ProcessArchitecture) ?? throw new IOException("Installationsbestand unvollständig: WebView2Loader");
+        var data = new byte[source.Length]; source.ReadExactly(data);
+        if (!File.Exists(file) || !File.ReadAllBytes(file).AsSpan().SequenceEqual(data)) { Directory.CreateDirectory(folder); File.WriteAllBytes(file, data); }
+        CoreWebView2Environment.SetLoaderDllFolderPath(folder);
+        return folder;
+    });
+    public static void Loader() => _ = loader.Value;
+
     /// <summary>
     /// Writes a JSON result to output and returns 0 on pass, 1 on failure. On failure only the
     /// exception type name and HResult are recorded.
@@ -12,6 +29,7 @@ internal static class AvdNativeCheck296
     {
         try
         {
+            Loader();
             var version = CoreWebView2Environment
                 .GetAvailableBrowserVersionString();
             if (string.IsNullOrWhiteSpace(version))

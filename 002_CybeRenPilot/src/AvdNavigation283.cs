@@ -61,6 +61,7 @@ sealed class AvdWindow283:Form
 
     public async Task Initialize()
     {
+        AvdNativeCheck296.Loader();
         environment??=await CoreWebView2Environment.CreateAsync(null,Path.Combine(folder,"Runtime284-"+(keyboard=="de-DE"?"de-DE":CultureInfo.CurrentUICulture.Name)),new CoreWebView2EnvironmentOptions{Language=keyboard=="de-DE"?"de-DE":CultureInfo.CurrentUICulture.Name});
         web.CreationProperties=new CoreWebView2CreationProperties{UserDataFolder=Path.Combine(folder,"Runtime284-"+(keyboard=="de-DE"?"de-DE":CultureInfo.CurrentUICulture.Name)),ProfileName=profile,IsInPrivateModeEnabled=!remember};
         await web.EnsureCoreWebView2Async(environment);
