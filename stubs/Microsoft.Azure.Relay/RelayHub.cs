@@ -3,7 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 namespace Microsoft.Azure.Relay;
-// RELAY_STUB_PORT points every relay address at 127.0.0.1 on that port. The first listener that
+// RELAY_STUB_PORT points the addresses listeners and clients open at 127.0.0.1 on that port. The first listener that
 // opens in a process takes the port; clients name their hybrid connection (host and path of the
 // address) in the first line, their token (empty without one) in the second, and get "OK" or
 // "ERR reason" back, after which the socket belongs to both ends. HTTP requests to that port go to
