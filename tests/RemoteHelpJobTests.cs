@@ -6,7 +6,7 @@ using CybeRen.Pilot;
 using Xunit;
 namespace Tests;
 // Remote help rules the jobs of the cluster rest on, in-process: screen wire, delta frames, motion copies,
-// network recovery and the clipboard file request. The jobs that pass are started in PilotJobTests.
+// network recovery, the peer stream and the clipboard file request. The jobs that pass are started in PilotJobTests.
 public class RemoteHelpJobTests{
 static readonly string Session=Guid.NewGuid().ToString("N");
 static string Png(){using var b=new Bitmap(2,2);using var s=new MemoryStream();b.Save(s,ImageFormat.Png);return Convert.ToBase64String(s.ToArray());}
@@ -86,6 +86,15 @@ sealed class UpdateComparer:IEqualityComparer<RemoteHelpScreenUpdate>{
   Assert.Equal((expected,action),(calls,error.Action));}
  int tries=0;Assert.Equal(5,await RemoteHelpNetworkRecovery.Call("poll",_=>++tries<2?throw new SocketException(11001):Task.FromResult(5),CancellationToken.None));
  tries=0;await Assert.ThrowsAsync<IOException>(()=>RemoteHelpNetworkRecovery.Call<int>("poll",_=>{tries++;throw new IOException("revoked");},CancellationToken.None));Assert.Equal(1,tries);}
+// A session keeps one read pending on its peer stream (Link.Fill); a write on the same stream still goes out meanwhile.
+[Fact] public async Task PeerStreamWritesWhileReadPends(){
+ var listener=new TcpListener(System.Net.IPAddress.Loopback,0);listener.Start();using var client=new TcpClient();var accept=listener.AcceptTcpClientAsync();
+ await client.ConnectAsync(System.Net.IPAddress.Loopback,((System.Net.IPEndPoint)listener.LocalEndpoint).Port);using var server=await accept;listener.Stop();
+ var binding=new RemoteHelpPipeBinding("",true,new string('a',64),new string('b',64));
+ using var a=new RemoteHelpPeerStream(client.GetStream(),binding,false);using var b=new RemoteHelpPeerStream(server.GetStream(),binding,false);
+ var pending=Task.Run(()=>a.ReadAsync(new byte[1],0,1));await Task.Delay(200);var write=Task.Run(()=>a.WriteAsync([7],0,1));var alone=write.Wait(5000);
+ await b.WriteAsync([8],0,1);Assert.Equal(1,await pending);await write;Assert.True(alone);
+ var got=new byte[1];Assert.Equal(1,await b.ReadAsync(got,0,1));Assert.Equal(7,got[0]);}
 // A file request goes out as "clipboard-files" with the shown frame's epoch; only the matching reply answers it,
 // an error reply ends it as IOException, and without agreed file copy nothing is sent.
 [Fact] public async Task ClipboardFileRequestCarriesEpochAndReply(){

@@ -26,6 +26,7 @@ public sealed class RemoteHelpPeerStream : Stream
   public override int Read(byte[] b,int o,int n)=>inner.Read(b,o,n); public override void Write(byte[] b,int o,int n)=>inner.Write(b,o,n);
   public ValueTask<int> ReadAsync(Memory<byte> b,CancellationToken ct=default)=>inner.ReadAsync(b,ct);
   public ValueTask WriteAsync(ReadOnlyMemory<byte> b,CancellationToken ct=default)=>inner.WriteAsync(b,ct);
+  public override Task<int> ReadAsync(byte[] b,int o,int n,CancellationToken ct)=>inner.ReadAsync(b,o,n,ct); public override Task WriteAsync(byte[] b,int o,int n,CancellationToken ct)=>inner.WriteAsync(b,o,n,ct);
   public override long Seek(long offset,SeekOrigin origin)=>throw new NotSupportedException(); public override void SetLength(long value)=>throw new NotSupportedException();
   /// <summary>
   /// The inner stream is disposed only when this wrapper owns it.
