@@ -31,7 +31,7 @@ public sealed class RemoteHelpWindowsHostForm : Form
         allow.Click+=(_,_)=>Decide(true);deny.Click+=(_,_)=>Decide(false);
         end.Click+=(_,_)=>End(RemoteHelpEndReason266.UserStop);
         SystemEvents.SessionSwitch+=OnSessionSwitch;
-        FormClosed+=(_,_)=>{SystemEvents.SessionSwitch-=OnSessionSwitch;End(RemoteHelpEndReason266.WindowClosed);stop.Cancel();stopKey.Dispose();(clipboard as IDisposable)?.Dispose();};
+        FormClosed+=(_,_)=>{SystemEvents.SessionSwitch-=OnSessionSwitch;End(RemoteHelpEndReason266.WindowClosed);stop.Cancel();stopKey.Dispose();(clipboard as IDisposable)?.Dispose();admin?.Dispose();};
         Shown+=async(_,_)=>
         {
             if(layoutOnly)return;
@@ -40,11 +40,12 @@ public sealed class RemoteHelpWindowsHostForm : Form
             try
             {
                 using var control=connect?.Invoke()??new RemoteHelpDevelopmentControl(directory,"host");
-                var bounds=Screen.PrimaryScreen!.Bounds;IRemoteHelpInput input=hooks?.Input??new RemoteHelpWindowsInput(bounds);
-                Func<Bitmap> capture=hooks?.Capture??(()=>RemoteHelpWindowsInput.Capture(bounds));
+                // An unreadable or foreign helper setup means no helper; with one, picture and input go through it and each permit renews it.
+                if(hooks is null)try{admin??=RemoteAdminClient303.Available(control);}catch(Exception e)when(e is UnauthorizedAccessException or System.Text.Json.JsonException){}
+                var bounds=Screen.PrimaryScreen!.Bounds;IRemoteHelpInput input=admin??hooks?.Input??new RemoteHelpWindowsInput(bounds);
+                Func<Bitmap> capture=admin is not null?admin.Capture:hooks?.Capture??(()=>RemoteHelpWindowsInput.Capture(bounds));
                 clipboard??=new RemoteClipboardHost303(this,()=>!ended&&RemoteHelpDesktopGuard.Available());
-                if(hooks is null)admin??=RemoteAdminClient303.Available(control);
-                BackgroundSession=Task.Run(()=>RemoteHelpDevelopmentDrivers.Host(control,Ask,()=>
+                BackgroundSession=Task.Run(()=>RemoteHelpDevelopmentDrivers.Host(admin is null?control:new RemoteAdminControl303(control,admin),Ask,()=>
                 {
                     // No picture leaves a locked, switched or ended desktop.
                     if(ended||stop.IsCancellationRequested)throw new OperationCanceledException(stop.Token);

@@ -12,7 +12,7 @@ public static class RemoteAdminAudit303 {public static void Save(string role,Exc
 /// the epoch of the last helper reply, acknowledged the epoch the viewer confirmed.
 /// </summary>
 public sealed class RemoteAdminClient303:IRemoteAdminDesktop303,IRemoteHelpInput,IDisposable{
- private readonly object gate=new();private NamedPipeClientStream? pipe;private long epoch,currentEpoch,acknowledged;private bool disposed;
+ private readonly object gate=new();private NamedPipeClientStream? pipe;private long epoch,currentEpoch,acknowledged,sequence;private bool disposed;
  public long Epoch=>Interlocked.Read(ref epoch);
  /// <summary>
  /// Returns null when the helper service is not registered. Throws when its config names another
@@ -44,9 +44,10 @@ public sealed class RemoteAdminClient303:IRemoteAdminDesktop303,IRemoteHelpInput
  public void Acknowledge(long value){lock(gate)if(value==epoch&&value==currentEpoch)acknowledged=value;}
  /// <summary>
  /// Input is dropped silently unless the viewer acknowledged the current epoch and the input
- /// carries it.
+ /// carries it. Each input sent takes this client's next sequence, so the viewer's input and the
+ /// host's own copy shortcut never repeat one at the helper.
  /// </summary>
- public void Apply(RemoteHelpInput value){lock(gate){if(acknowledged!=currentEpoch||value.DesktopEpoch!=currentEpoch)return;Call(new RemoteAdminMessage303("input",null,value,currentEpoch));}}
+ public void Apply(RemoteHelpInput value){lock(gate){if(acknowledged!=currentEpoch||value.DesktopEpoch!=currentEpoch)return;Call(new RemoteAdminMessage303("input",null,value with{Sequence=++sequence},currentEpoch));}}
  /// <summary>
  /// Expected network errors end the connection for good. Other errors propagate.
  /// </summary>
