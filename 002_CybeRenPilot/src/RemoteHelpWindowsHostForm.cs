@@ -9,11 +9,13 @@ public sealed class RemoteHelpWindowsHostForm : Form
     readonly Label status=new(){AutoSize=true,MaximumSize=new(560,0),Margin=new(0,0,0,14)},question=new(){AutoSize=false,BackColor=Color.White};
     readonly SoftPanel consent=new(){Width=560,Height=150,Visible=false,Margin=new(0,0,0,14)};
     readonly ModernButton allow=new(){Text="Zulassen",Width=170},deny=new(){Text="Ablehnen",Primary=false,Width=170};
+    readonly Func<RemoteHelpSessionStateView,CancellationToken,Task<bool>>? trusted;
     TaskCompletionSource<bool>? decision;Action? remoteStop;volatile string testStatus="";volatile bool ended;
+    /// <summary>A request that trusted accepts is served without asking; any other is asked.</summary>
     public RemoteHelpWindowsHostForm(string directory,bool layoutOnly=false,Func<IRemoteHelpControl>? connect=null,RemoteHelpHostTestHooks? hooks=null,
-        string? peerName=null,IRemoteClipboardHost303? clipboard=null,IRemoteAdminDesktop303? admin=null,Registration? usageAccount=null)
+        string? peerName=null,IRemoteClipboardHost303? clipboard=null,IRemoteAdminDesktop303? admin=null,Registration? usageAccount=null,Func<RemoteHelpSessionStateView,CancellationToken,Task<bool>>? trusted=null)
     {
-        this.directory=directory;this.hooks=hooks;endEvidence=new(directory,"host");
+        this.directory=directory;this.hooks=hooks;this.trusted=trusted;endEvidence=new(directory,"host");
         Text="USB Connect · Fernzugriff · "+ProductSetup.Version+" · Freigeben"+(connect is null?" (Testfassung)":"");
         ClientSize=new(620,430);MinimumSize=new(520,380);Font=Style.Font();BackColor=Style.Canvas;StartPosition=FormStartPosition.CenterScreen;
         var layout=new FlowLayoutPanel{Dock=DockStyle.Fill,Padding=new(26),FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoScroll=true};Controls.Add(layout);
@@ -67,6 +69,7 @@ public sealed class RemoteHelpWindowsHostForm : Form
     internal string TestStatus=>testStatus;
     async Task<bool> Ask(RemoteHelpSessionStateView request,CancellationToken ct)
     {
+        if(trusted is not null&&await trusted(request,ct))return !ended;
         var answer=new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         using var cancel=ct.Register(()=>answer.TrySetCanceled(ct));
         BeginInvoke(()=>{if(ended||IsDisposed){answer.TrySetResult(false);return;}decision=answer;

@@ -22,7 +22,10 @@ public sealed partial class TrustedRemoteMonitor224
 			var peer=context.Board.Hosts.Single(x=>x.Id==policy.ViewerId);
 			string root=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"TorraRix","RemoteHelp",Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(root);
-			var form=new RemoteHelpWindowsHostForm(root,false,()=>new RemoteHelpProductControl(context,peer.Id,root),null,peer.Name,null,null,context.Registration);
+			// The policy's viewer is served without asking while the policy still matches; any other request is asked.
+			var form=new RemoteHelpWindowsHostForm(root,false,()=>new RemoteHelpProductControl(context,peer.Id,root),null,peer.Name,null,null,context.Registration,
+				async(request,ct)=>TrustedRemote224.Read() is { } current&&request.TenantId==current.TenantId&&request.HostId==current.HostId&&
+					TrustedRemote224.Matches(current,await LocalServiceClient.Call<RemoteHelpProductContext>("remote-context",new{},false,ct),request.ViewerId,TrustedRemote224.User,DateTimeOffset.UtcNow));
 			form.FormClosed+=(_,_)=>{if(active==form){active=null;activePolicy=null;}form.Dispose();};
 			active=form;activePolicy=policy;
 			form.Show();
