@@ -84,6 +84,13 @@ public void AdminServiceFailsSilently(params string[] args){var (code,output)=Ru
  Assert.Null(cache.Find(A,B,C,now.AddMinutes(10)));Assert.Equal(empty,cache.Fingerprint(now.AddMinutes(10)));
  Assert.True(cache.Commit(ticket,A,B,[B,C],[entry with{CheckedAt=now.AddSeconds(5)}],now));Assert.Throws<IOException>(()=>cache.Commit(ticket,A,B,[B,C],[entry with{Report=entry.Report with{Kind="none"}}],now));
  cache.Select(C,B);Assert.Null(cache.Find(A,B,C,now));Assert.NotEqual(filled,cache.Fingerprint(now));}
+// What the client window's "Adminfenster" entry shows follows its snapshot: unpaired or removed pairing asks to pair first,
+// a paired computer without the helper service asks to set it up; a new pairing is checked at once, not after 30 s.
+[Fact] public async Task AdminEntryFollowsSnapshot(){
+ var now=DateTimeOffset.UtcNow;var paired=new AgentSnapshot(new Registration(B,A,"https://control-endpoint.example/test"),new Board(B,3,[],[]),[],"",now,now,"");
+ await RemoteAdminSetup347.Refresh(null);Assert.Equal("Adminfenster: zuerst koppeln",RemoteAdminSetup347.Status);
+ await RemoteAdminSetup347.Refresh(paired);Assert.Equal("Adminfenster: einrichten",RemoteAdminSetup347.Status);
+ await RemoteAdminSetup347.Refresh(paired with{RegistrationRemoved=true});Assert.Equal("Adminfenster: zuerst koppeln",RemoteAdminSetup347.Status);}
 
 // Starts the program as a user does and reports whether a top-level window with this title appeared within 30 s.
 static (bool Shown,string Output) Window(string title,params string[] args){

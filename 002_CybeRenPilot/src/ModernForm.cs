@@ -89,7 +89,7 @@ public sealed class ModernForm : Form
         {
             using var deadline=CancellationTokenSource.CreateLinkedTokenSource(stop.Token);deadline.CancelAfter(TimeSpan.FromSeconds(8));
             var next=await LocalServiceClient.Call<AgentSnapshot>("status",new{},false,deadline.Token);if(IsDisposed)return;
-            snapshot=next;_=AvdClient284.Refresh(next);_=AvdDetectionClient292.Refresh(next);
+            snapshot=next;_=AvdClient284.Refresh(next);_=AvdDetectionClient292.Refresh(next);_=RemoteAdminSetup347.Refresh(next);admin.Text=RemoteAdminSetup347.Status;
             if(next.Registration is not null&&next.CanControl&&DateTimeOffset.UtcNow>=managedDue){managedDue=DateTimeOffset.UtcNow.AddSeconds(30);
                 try{await ManagedRemoteClient229.Sync(deadline.Token);}catch(Exception e)when(RemoteHelpNetworkRecovery.IsExpected(e)||e is UnauthorizedAccessException or JsonException){}}
         }
