@@ -95,6 +95,17 @@ sealed class UpdateComparer:IEqualityComparer<RemoteHelpScreenUpdate>{
  var pending=Task.Run(()=>a.ReadAsync(new byte[1],0,1));await Task.Delay(200);var write=Task.Run(()=>a.WriteAsync([7],0,1));var alone=write.Wait(5000);
  await b.WriteAsync([8],0,1);Assert.Equal(1,await pending);await write;Assert.True(alone);
  var got=new byte[1];Assert.Equal(1,await b.ReadAsync(got,0,1));Assert.Equal(7,got[0]);}
+// The host window serves a request its trust rule accepts (TrustedRemoteMonitor224: the policy's viewer while Matches holds)
+// without asking; any other request waits for Zulassen/Ablehnen.
+[Fact] public void HostWindowAsksUnlessTrusted(){
+ string viewer=new('c',32);var request=new RemoteHelpSessionStateView(Session,new('a',32),new('b',32),viewer,"requested");
+ using var form=new RemoteHelpWindowsHostForm(Run.Temp(),true,trusted:(r,_)=>Task.FromResult(r.ViewerId==viewer));form.Show();
+ // Asked from a worker thread, as the session driver asks.
+ Task<bool> Ask(RemoteHelpSessionStateView r)=>Task.Run(()=>(Task<bool>)typeof(RemoteHelpWindowsHostForm).GetMethod("Ask",System.Reflection.BindingFlags.NonPublic|System.Reflection.BindingFlags.Instance)!.Invoke(form,[r,CancellationToken.None])!);
+ void Pump(Func<bool> done){for(var i=0;i<100&&!done();i++){System.Windows.Forms.Application.DoEvents();Thread.Sleep(20);}}
+ var trusted=Ask(request);Pump(()=>trusted.IsCompleted);Assert.True(trusted.IsCompleted&&trusted.Result);Assert.Equal("Vorschau · keine Bildschirmfreigabe.",form.TestStatus);
+ var asked=Ask(request with{ViewerId=new('d',32)});Pump(()=>form.TestStatus.StartsWith("Anfrage wartet"));
+ Assert.Equal("Anfrage wartet auf deine Zustimmung.",form.TestStatus);Assert.False(asked.IsCompleted);form.Close();Pump(()=>asked.IsCompleted);Assert.True(asked.IsCompleted);Assert.False(asked.Result);}
 // A file request goes out as "clipboard-files" with the shown frame's epoch; only the matching reply answers it,
 // an error reply ends it as IOException, and without agreed file copy nothing is sent.
 [Fact] public async Task ClipboardFileRequestCarriesEpochAndReply(){
