@@ -13,8 +13,7 @@ internal static class AvdNativeCheck296
     {
         var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BrameRixConnect", "WebView2Loader", ProductSetup.Version);
         var file = Path.Combine(folder, "WebView2Loader.dll");
-        using var source = typeof(AvdNativeCheck296).Assembly.GetManifestResourceStream("WebView2Loader." + RuntimeInformation.ProcessArchitecture) ?? throw new IOException("Installationsbestand unvollständig: WebView2Loader");
-        var data = new byte[source.Length]; source.ReadExactly(data);
+        var data = ProductSetup.Resource("WebView2Loader." + RuntimeInformation.ProcessArchitecture);
         if (!File.Exists(file) || !File.ReadAllBytes(file).AsSpan().SequenceEqual(data)) { Directory.CreateDirectory(folder); File.WriteAllBytes(file, data); }
         CoreWebView2Environment.SetLoaderDllFolderPath(folder);
         return folder;
