@@ -2,11 +2,12 @@ using System.Text.Json;using System.Windows.Forms;namespace CybeRen.Pilot;intern
 static readonly AvdEnvironmentCache297 cache=new();static AvdEnvironment292? local;static DateTimeOffset localAt,checkedAt;static string identity="";static readonly SemaphoreSlim refreshing=new(1);
 static AvdEnvironment292 Local(){if(local==null||DateTimeOffset.UtcNow-localAt>=TimeSpan.FromSeconds(60)){local=AvdDetector292.Read();localAt=DateTimeOffset.UtcNow;}return local;}
 public static async Task Refresh(AgentSnapshot? snapshot){var reg=snapshot?.Registration;if(reg==null||snapshot!.Board?.SelfId!=reg!.HostId||snapshot.RegistrationRemoved){cache.Clear();identity="";checkedAt=default;return;}
- // Select runs on every call and supersedes earlier tickets, so a refresh still in flight cannot
- // commit over a newer one.
- var id=reg.TenantId+":"+reg.HostId;var ticket=cache.Select(reg.TenantId,reg.HostId);if(identity!=id){identity=id;checkedAt=default;}
+ // Select runs on an account change and when a refresh starts, superseding earlier tickets, so a
+ // refresh still in flight cannot commit over a newer one.
+ var id=reg.TenantId+":"+reg.HostId;if(identity!=id){identity=id;checkedAt=default;cache.Select(reg.TenantId,reg.HostId);}
  // Wait(0) skips rather than queues while another refresh is running.
  if(DateTimeOffset.UtcNow-checkedAt<TimeSpan.FromSeconds(60)||!refreshing.Wait(0))return;
+ var ticket=cache.Select(reg.TenantId,reg.HostId);
  try{using var deadline=new CancellationTokenSource(TimeSpan.FromSeconds(6));
   var info=await LocalServiceClient.Call<JsonElement>("remote-info",new q(),false,deadline.Token);
   // Unsupported still commits an empty list, replacing older entries.
