@@ -229,9 +229,9 @@ public sealed class BrokerTransport : IAsyncDisposable
         }
         finally
         {
-            // Removes the entry only if bridging never started and the entry is still this pair.
-            // Once bridging starts, BridgePair removes it.
-            if (leaseId is not null && pair is not null && !pair.Bridging) lock (gate) if (this.pairs.TryGetValue(leaseId, out var current) && ReferenceEquals(current, pair)) this.pairs.Remove(leaseId);
+            // Removes the entry only if bridging never started or its ready handshake failed, and
+            // the entry is still this pair. Once the bridge runs, BridgePair removes it.
+            if (leaseId is not null && pair is not null && (!pair.Bridging || pair.Ready.Task.IsFaulted)) lock (gate) if (this.pairs.TryGetValue(leaseId, out var current) && ReferenceEquals(current, pair)) this.pairs.Remove(leaseId);
             stream.Dispose(); clients.Release();
         }
     }
