@@ -65,10 +65,11 @@ namespace CybeRen.Pilot;public sealed class BrokerEngine{readonly Action<BrokerS
  Lease OwnedLease(HostState host,string id){Lease lease=state.Leases.SingleOrDefault(x=>x.Id==id)??throw new ApiError("connection","Verbindung nicht verfügbar.");if(lease.SourceId!=host.Id&&lease.TargetId!=host.Id)throw new ApiError("connection","Verbindung nicht verfügbar.");return lease;}
  void Replace(Lease lease){int i=state.Leases.FindIndex(x=>x.Id==lease.Id);if(i>=0)state.Leases[i]=lease;}
  /// <summary>
- /// The key ignores the shared flag, so a later call that differs only in shared adds nothing.
+ /// The key ignores the shared flag, so a later call that differs only in shared replaces the queued
+ /// command with a new one carrying the latest value.
  /// stopReconnect can only be raised on a queued command, never cleared.
  /// </summary>
- void Queue(string host,string type,string lease,string device,bool shared=false,bool stopReconnect=false){var existing=state.Commands.FirstOrDefault(x=>x.HostId==host&&x.Command.Type==type&&x.Command.LeaseId==lease&&x.Command.DeviceId==device);if(existing==null)state.Commands.Add(new WorkItem(host,new Command(Guid.NewGuid().ToString("N"),type,lease,device,shared,stopReconnect)));else if(stopReconnect&&!existing.Command.StopReconnect){int i=state.Commands.IndexOf(existing);state.Commands[i]=existing with{Command=existing.Command with{StopReconnect=true}};}}
+ void Queue(string host,string type,string lease,string device,bool shared=false,bool stopReconnect=false){var existing=state.Commands.FirstOrDefault(x=>x.HostId==host&&x.Command.Type==type&&x.Command.LeaseId==lease&&x.Command.DeviceId==device);if(existing==null)state.Commands.Add(new WorkItem(host,new Command(Guid.NewGuid().ToString("N"),type,lease,device,shared,stopReconnect)));else if(existing.Command.Shared!=shared){int i=state.Commands.IndexOf(existing);state.Commands[i]=existing with{Command=new Command(Guid.NewGuid().ToString("N"),type,lease,device,shared,existing.Command.StopReconnect||stopReconnect)};}else if(stopReconnect&&!existing.Command.StopReconnect){int i=state.Commands.IndexOf(existing);state.Commands[i]=existing with{Command=existing.Command with{StopReconnect=true}};}}
  /// <summary>
  /// Other hosts show only shared devices, and a previous certificate appears only during its grace
  /// period.

@@ -82,6 +82,7 @@ public static class PilotTests
    Case("foreign source cannot connect",()=>{using var f=new Fixture();Reject("device",()=>f.Call(f.Foreign,f.F.HostId,"connect",new ConnectRequest(f.S.HostId,Wire.Hash("A"),"usb")));});
    Case("private devices are hidden and cannot be imported",()=>{using var f=new Fixture();f.Call(f.Source,f.S.HostId,"inventory",new InventoryUpload([f.Device("A")with{Shared=false}]));Check(((PollResult)f.Call(f.Target,f.T.HostId,"poll",new q())).Board.Hosts.Single(x=>x.Id==f.S.HostId).Devices.Count==0,"Private leak");Reject("device",()=>f.Connect("A"));});
    Case("remote host cannot change owner sharing",()=>{using var f=new Fixture();Reject("device",()=>f.Call(f.Target,f.T.HostId,"share",new ShareRequest(Wire.Hash("A"),true)));});
+   Case("later sharing choice replaces the queued one",()=>{using var f=new Fixture();f.Call(f.Source,f.S.HostId,"share",new ShareRequest(Wire.Hash("A"),false));f.Call(f.Source,f.S.HostId,"share",new ShareRequest(Wire.Hash("A"),true));Check(((PollResult)f.Call(f.Source,f.S.HostId,"poll",new q())).Commands.Single(x=>x.Type=="share").Shared,"Later sharing choice dropped");});
    Case("busy hardware cannot be stolen",()=>{using var f=new Fixture();f.Call(f.Source,f.S.HostId,"inventory",new InventoryUpload([f.Device("A")with{Busy=true}]));Reject("busy",()=>f.Connect("A"));});
    // Forty-five seconds pass without a new upload; a poll alone does not refresh inventory, so the
    // device counts as stale.
