@@ -127,11 +127,11 @@ public static class StorageRevisionTests
             var heading=Descendants(setup).OfType<Label>().Single(l=>l.Text=="Installieren. Verbinden. Loslegen.");
             heading.Font=Style.Font(25f*factor,true);Application.DoEvents();
             Check(heading.Height>=heading.GetPreferredSize(new Size(heading.Width,0)).Height,"Setup heading clipped at text zoom "+factor);
-            using(var image=new Bitmap(setup.Width,setup.Height))
+            using(var bitmap=new Bitmap(setup.Width,setup.Height))
             {
-                setup.DrawToBitmap(image,new Rectangle(Point.Empty,image.Size));
+                setup.DrawToBitmap(bitmap,new Rectangle(Point.Empty,bitmap.Size));
                 // A factor of 1.25 yields the file name "setup-text125.png".
-                image.Save(Path.Combine(output,$"setup-text{factor*100:0}.png"));
+                bitmap.Save(Path.Combine(output,$"setup-text{factor*100:0}.png"));
             }
             setup.Close();
             using var form=new ModernForm();form.Show();form.Size=new Size(1366,768);Application.DoEvents();
@@ -141,8 +141,8 @@ public static class StorageRevisionTests
             form.Width+=1;
             Application.DoEvents();
             Check(logo.Height>=logo.GetPreferredSize(new Size(logo.Width,0)).Height,"Sidebar logo clipped at text zoom "+factor);
-            using var bitmap=new Bitmap(form.Width,form.Height);form.DrawToBitmap(bitmap,new Rectangle(Point.Empty,bitmap.Size));
-            bitmap.Save(Path.Combine(output,$"sidebar-text{factor*100:0}.png"));
+            using var sidebar=new Bitmap(form.Width,form.Height);form.DrawToBitmap(sidebar,new Rectangle(Point.Empty,sidebar.Size));
+            sidebar.Save(Path.Combine(output,$"sidebar-text{factor*100:0}.png"));
             form.Close();
         }
         Console.WriteLine("PASS 3 small-screen renders plus setup/sidebar text scaling at 100/125/150/200 percent.");
