@@ -158,6 +158,8 @@ static class RemoteAdminSetup347
                 var process = Process.Start(new ProcessStartInfo(exe, action)
                 { UseShellExecute = true, Verb = "runas", CreateNoWindow = true })!;
                 await process.WaitForExitAsync();
+                if (process.ExitCode != 0) throw new IOException("Einrichtung nicht abgeschlossen ("
+                    + process.ExitCode + ").");
                 busy = false;
                 form.Close();
             }
