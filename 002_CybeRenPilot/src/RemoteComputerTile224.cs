@@ -10,7 +10,7 @@ public static class RemoteComputerTile224
         // target, or a tenant or host id not in 32-hex-digit "N" GUID form.
         if (state?.Registration is not { } reg || state.Board is not { } current ||
             !state.CanControl || state.RegistrationRemoved || current.SelfId != reg.HostId ||
-            host?.Id == reg.HostId || !Guid.TryParseExact(reg.TenantId, "N", out _) ||
+            host is null || host.Id == reg.HostId || !Guid.TryParseExact(reg.TenantId, "N", out _) ||
             !Guid.TryParseExact(host!.Id, "N", out _)) return false;
         // The host is looked up again in the current board, not taken from the caller's copy. Two
         // items are enough to tell one match from duplicates, and zero or two matches both refuse.
