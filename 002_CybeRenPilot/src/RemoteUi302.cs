@@ -57,7 +57,7 @@ internal static class RemoteUi302
 			// directly.
 			if(previousCandidates.Count==0)
 			{
-				Process.Start(new ProcessStartInfo(Environment.ProcessPath!,"--remote-normal304"){UseShellExecute=true});
+				Process.Start(new ProcessStartInfo(Environment.ProcessPath!,"--remote-normal302"){UseShellExecute=true});
 				form.Close();
 				return;
 			}
