@@ -86,6 +86,17 @@ static string Refused(Action action)=>Assert.Throws<ApiError>(action).Code;
  Assert.Equal("stick",files.Handle(new("list",Count:128)).Entries!.Single().Name);
  using var replaced=new StorageFiles([volume],_=>throw new IOException("volume changed"),false);Assert.Equal(409,Status(replaced,"stat","stick/source.txt"));}
 
+// WebDAV drive: a PROPPATCH whose body is no XML is refused with 400, and the drive goes on serving.
+[Fact] public async Task DriveOutlivesMalformedRequest(){
+ var listener=new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback,0);listener.Start();
+ using var client=new System.Net.Sockets.TcpClient();await client.ConnectAsync("127.0.0.1",((System.Net.IPEndPoint)listener.LocalEndpoint).Port);using var source=await listener.AcceptTcpClientAsync();listener.Stop();
+ using var stop=new CancellationTokenSource();_=StorageRpc.Serve(source.GetStream(),new StorageFiles([new StorageVolume("stick",Run.Temp(),"Teststick",1)],_=>{},false),stop.Token);
+ using var dav=new StorageWebDav("lease",new StorageRpc(client.GetStream()),stop.Token);using var http=new System.Net.Http.HttpClient();
+ var root=$"http://127.0.0.1:{dav.Endpoint.Port}/{dav.Endpoint.Token}/stick";
+ var patch=await http.SendAsync(new(new("PROPPATCH"),root){Content=new System.Net.Http.StringContent("<propertyupdate")});
+ Assert.Equal(System.Net.HttpStatusCode.BadRequest,patch.StatusCode);
+ Assert.Equal(System.Net.HttpStatusCode.OK,(await http.SendAsync(new(System.Net.Http.HttpMethod.Options,root))).StatusCode);stop.Cancel();}
+
 // Upgrade profile: exactly one known service whose image is "<programs>\<name>\v<version>\TorraRix.exe" --service with
 // a version from 0.3 up to the update (in this machine's path form); retained data only as one TorraRixCustomer, only
 // for its installer with a whole identity.

@@ -275,7 +275,8 @@ public sealed class StorageWebDav:IDisposable
                             // An empty chunk before the total is reached is not a DavFailure. It
                             // therefore poisons the request and disposes the server.
                             if(buffer.Length==0)throw new IOException("Unvollständige Datei.");
-                            await response.OutputStream.WriteAsync(buffer,ct);total-=buffer.Length;
+                            try{await response.OutputStream.WriteAsync(buffer,ct);total-=buffer.Length;}
+                            catch(Exception e) when(e is HttpListenerException or IOException){break;}
                         }
                         break;
                     case "PUT":
@@ -361,7 +362,9 @@ public sealed class StorageWebDav:IDisposable
                             // DTDs and external resolution are disabled, and the parsed document
                             // is capped at 8192 characters.
                             using var reader=XmlReader.Create(new MemoryStream(bodyStream.ToArray()),new XmlReaderSettings{DtdProcessing=DtdProcessing.Prohibit,XmlResolver=null,MaxCharactersInDocument=8192});
-                            var request=XDocument.Load(reader);
+                            XDocument request;
+                            try{request=XDocument.Load(reader);}
+                            catch(XmlException){throw new DavFailure(400);}
                             var properties=request.Descendants(D+"set").Elements(D+"prop").Elements().ToArray();
                             if(properties.Length is<1 or>8)throw new DavFailure(400);
                             StorageMetadata metadata=new(default,default,default,default);
