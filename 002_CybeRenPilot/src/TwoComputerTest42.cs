@@ -216,6 +216,7 @@ public static class TwoComputerTest42
             try { session.WaitAsync(TimeSpan.FromSeconds(12)).GetAwaiter().GetResult(); }
             catch (IOException) { }
             catch (OperationCanceledException) { }
+            catch (TimeoutException) { }
         }
         // The last viewer snapshot and ended=true go into the final report together with the
         // after-run USB snapshot.
