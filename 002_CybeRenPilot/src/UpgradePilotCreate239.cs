@@ -30,7 +30,7 @@ public sealed class RemoteAdminClient303:IRemoteAdminDesktop303,IRemoteHelpInput
  /// Callers must hold gate. Every reply must carry an epoch of at least 1, which becomes
  /// currentEpoch.
  /// </summary>
- private RemoteAdminReply303 Call(RemoteAdminMessage303 message){if(disposed||pipe is null)throw new IOException("Admin-Fernzugriff ist nicht verbunden.");using var timeout=new CancellationTokenSource(TimeSpan.FromSeconds(4));RemoteAdminWire303.Write(pipe,Wire.Serialize(message),timeout.Token).GetAwaiter().GetResult();var reply=Wire.Parse<RemoteAdminReply303>(RemoteAdminWire303.Read(pipe,timeout.Token).GetAwaiter().GetResult());if(!reply.Ok||reply.Epoch<1)throw new IOException("Admin-Fernzugriff nicht bestätigt.");Interlocked.Exchange(ref currentEpoch,reply.Epoch);return reply;}
+ private RemoteAdminReply303 Call(RemoteAdminMessage303 message){if(disposed||pipe is null)throw new IOException("Admin-Fernzugriff ist nicht verbunden.");using var timeout=new CancellationTokenSource(TimeSpan.FromSeconds(4));RemoteAdminReply303 reply;try{RemoteAdminWire303.Write(pipe,Wire.Serialize(message),timeout.Token).GetAwaiter().GetResult();reply=Wire.Parse<RemoteAdminReply303>(RemoteAdminWire303.Read(pipe,timeout.Token).GetAwaiter().GetResult());}catch{pipe?.Dispose();pipe=null;throw;}if(!reply.Ok||reply.Epoch<1)throw new IOException("Admin-Fernzugriff nicht bestätigt.");Interlocked.Exchange(ref currentEpoch,reply.Epoch);return reply;}
  internal bool ConfirmManagedDesktop(){lock(gate)return !disposed&&pipe!=null&&Call(new RemoteAdminMessage303("release",null,null,0)).Epoch>0;}
  /// <summary>
  /// The copy detaches the result from the stream-backed bitmap disposed here. epoch changes only
@@ -51,7 +51,7 @@ public sealed class RemoteAdminClient303:IRemoteAdminDesktop303,IRemoteHelpInput
  /// <summary>
  /// Expected network errors end the connection for good. Other errors propagate.
  /// </summary>
- public void ReleaseAll(){lock(gate){if(pipe is null||disposed)return;try{Call(new RemoteAdminMessage303("release",null,null,0));}catch(Exception error)when(RemoteHelpNetworkRecovery.IsExpected(error)){pipe.Dispose();pipe=null;disposed=true;}}}
+ public void ReleaseAll(){lock(gate){if(pipe is null||disposed)return;try{Call(new RemoteAdminMessage303("release",null,null,0));}catch(Exception error)when(RemoteHelpNetworkRecovery.IsExpected(error)){pipe?.Dispose();pipe=null;disposed=true;}}}
  public void Dispose(){RemoteManagedDesktop309.Unregister(this);lock(gate){if(disposed)return;ReleaseAll();disposed=true;pipe?.Dispose();pipe=null;}}
 }
 public sealed class RemoteAdminControl303:IRemoteHelpControl,IDisposable{
