@@ -25,7 +25,7 @@ internal static class AvdClient284{
   if(DateTimeOffset.UtcNow-checkedAt<TimeSpan.FromSeconds(30))return;
   // This is set before the call, so a failing service is retried at most every 30 s.
   checkedAt=DateTimeOffset.UtcNow;
-  try{using var timeout=new CancellationTokenSource(TimeSpan.FromSeconds(3));var info=await LocalServiceClient.Call<JsonElement>("remote-info",new q(),false,timeout.Token);
+  try{using var timeout=new CancellationTokenSource(TimeSpan.FromSeconds(3));var info=await LocalServiceClient.Call<JsonElement>("remote-info",new Query(),false,timeout.Token);
    if(!info.TryGetProperty("AvdSupported284",out var supported)||supported.ValueKind!=JsonValueKind.True){bindings=Array.Empty<AvdBinding284>();return;}
    var list=await LocalServiceClient.Call<AvdBinding284[]>("remote-request",new AvdRequest284("avd-list284","",0,""),false,timeout.Token);
    // One invalid or foreign binding rejects the whole list through the catch below.
@@ -33,7 +33,7 @@ internal static class AvdClient284{
    // If the account changed during the awaits, this list belongs to the old account and is
    // dropped.
    if(account==r.TenantId)bindings=list;}catch(Exception e) when(e is not OutOfMemoryException){bindings=Array.Empty<AvdBinding284>();}}
- public static async Task<AvdBinding284?> Discover(RemoteHelpProductContext c,PortalTarget222 t,CancellationToken ct) => await AvdRouting290.Discover(c,t,async token=>{var info=await LocalServiceClient.Call<JsonElement>("remote-info",new q(),false,token);return info.TryGetProperty("AvdSupported284",out var supported)&&supported.ValueKind==JsonValueKind.True;},token=>LocalServiceClient.Call<AvdBinding284[]>("remote-request",new AvdRequest284("avd-list284","",0,""),false,token),ct);
+ public static async Task<AvdBinding284?> Discover(RemoteHelpProductContext c,PortalTarget222 t,CancellationToken ct) => await AvdRouting290.Discover(c,t,async token=>{var info=await LocalServiceClient.Call<JsonElement>("remote-info",new Query(),false,token);return info.TryGetProperty("AvdSupported284",out var supported)&&supported.ValueKind==JsonValueKind.True;},token=>LocalServiceClient.Call<AvdBinding284[]>("remote-request",new AvdRequest284("avd-list284","",0,""),false,token),ct);
  /// <summary>
  /// A route match is answered without the local service; otherwise a missing binding throws.
  /// </summary>

@@ -9,11 +9,11 @@ public static async Task Refresh(AgentSnapshot? snapshot){var reg=snapshot?.Regi
  if(DateTimeOffset.UtcNow-checkedAt<TimeSpan.FromSeconds(60)||!refreshing.Wait(0))return;
  var ticket=cache.Select(reg.TenantId,reg.HostId);
  try{using var deadline=new CancellationTokenSource(TimeSpan.FromSeconds(6));
-  var info=await LocalServiceClient.Call<JsonElement>("remote-info",new q(),false,deadline.Token);
+  var info=await LocalServiceClient.Call<JsonElement>("remote-info",new Query(),false,deadline.Token);
   // Unsupported still commits an empty list, replacing older entries.
   if(!info.TryGetProperty("AvdEnvironmentSupported292",out var supported)||supported.ValueKind!=JsonValueKind.True){cache.Commit(ticket,reg.TenantId,reg.HostId,snapshot.Board.Hosts.Select(h=>h.Id),Array.Empty<AvdEnvironmentEntry292>(),DateTimeOffset.UtcNow);return;}
   await LocalServiceClient.Call<object>("remote-request",new AvdEnvironmentReport292("avd-environment-report292",Local()),false,deadline.Token);
-  info=await LocalServiceClient.Call<JsonElement>("remote-info",new q(),false,deadline.Token);
+  info=await LocalServiceClient.Call<JsonElement>("remote-info",new Query(),false,deadline.Token);
   if(!info.TryGetProperty("AvdEnvironmentSupported292",out supported)||supported.ValueKind!=JsonValueKind.True)throw new IOException("AVD-Erkennung zurzeit nicht verfügbar.");
   // A missing Environments292 throws, which lands in the empty commit below.
   var environments=Wire.Parse<AvdEnvironmentEntry292[]>(info.GetProperty("Environments292").GetRawText());

@@ -38,7 +38,7 @@ public static class PilotTests
    // back on a failed durable write.
    Engine=new BrokerEngine(new(),_=>{if(SaveFails)throw new IOException("disk fixture failure");},Time);
    var c=Engine.Bootstrap("Pilot");S=Engine.Enroll(Source.Enroll(c.Code));
-   var invite=(InviteResponse)Engine.Handle(Source.Request("invite",S.HostId,new q(),Time));
+   var invite=(InviteResponse)Engine.Handle(Source.Request("invite",S.HostId,new Query(),Time));
    T=Engine.Enroll(Target.Enroll(invite.Code));
    var f=Engine.Bootstrap("Other");F=Engine.Enroll(Foreign.Enroll(f.Code));
    Upload();
@@ -73,30 +73,30 @@ public static class PilotTests
    // Eleven minutes is past the ten-minute lifetime the operator window states for codes.
    Case("expired pairing code refused",()=>{using var f=new Fixture();var code=f.Engine.Bootstrap("Expired");f.Time.Now=f.Time.Now.AddMinutes(11);using var a=new DeviceKey();Reject("enroll",()=>f.Engine.Enroll(a.Enroll(code.Code)));});
    Case("enrollment needs private-key proof",()=>{using var f=new Fixture();var code=f.Engine.Bootstrap("Proof");using var a=new DeviceKey();Reject("enroll",()=>f.Engine.Enroll(a.Enroll(code.Code)with{Proof=Convert.ToBase64String(new byte[256])}));});
-   Case("signed request rejects forged host identity",()=>{using var f=new Fixture();Reject("auth",()=>f.Call(f.Foreign,f.S.HostId,"poll",new q()));});
-   Case("request payload tampering refused",()=>{using var f=new Fixture();var req=f.Source.Request("poll",f.S.HostId,new q(),f.Time);Reject("auth",()=>f.Engine.Handle(req with{Payload="changed"}));});
-   Case("request replay refused",()=>{using var f=new Fixture();var req=f.Source.Request("poll",f.S.HostId,new q(),f.Time);f.Engine.Handle(req);Reject("replay",()=>f.Engine.Handle(req));});
-   Case("old signed request refused",()=>{using var f=new Fixture();var req=f.Source.Request("poll",f.S.HostId,new q(),f.Time);f.Time.Now=f.Time.Now.AddMinutes(3);Reject("auth",()=>f.Engine.Handle(req));});
+   Case("signed request rejects forged host identity",()=>{using var f=new Fixture();Reject("auth",()=>f.Call(f.Foreign,f.S.HostId,"poll",new Query()));});
+   Case("request payload tampering refused",()=>{using var f=new Fixture();var req=f.Source.Request("poll",f.S.HostId,new Query(),f.Time);Reject("auth",()=>f.Engine.Handle(req with{Payload="changed"}));});
+   Case("request replay refused",()=>{using var f=new Fixture();var req=f.Source.Request("poll",f.S.HostId,new Query(),f.Time);f.Engine.Handle(req);Reject("replay",()=>f.Engine.Handle(req));});
+   Case("old signed request refused",()=>{using var f=new Fixture();var req=f.Source.Request("poll",f.S.HostId,new Query(),f.Time);f.Time.Now=f.Time.Now.AddMinutes(3);Reject("auth",()=>f.Engine.Handle(req));});
    // Two hosts means S and T only; F must not appear.
-   Case("customer board excludes foreign host",()=>{using var f=new Fixture();var board=(PollResult)f.Call(f.Target,f.T.HostId,"poll",new q());Check(board.Board.Hosts.Count==2&&board.Board.Hosts.All(x=>x.Id!=f.F.HostId),"Tenant leak");});
+   Case("customer board excludes foreign host",()=>{using var f=new Fixture();var board=(PollResult)f.Call(f.Target,f.T.HostId,"poll",new Query());Check(board.Board.Hosts.Count==2&&board.Board.Hosts.All(x=>x.Id!=f.F.HostId),"Tenant leak");});
    Case("foreign source cannot connect",()=>{using var f=new Fixture();Reject("device",()=>f.Call(f.Foreign,f.F.HostId,"connect",new ConnectRequest(f.S.HostId,Wire.Hash("A"),"usb")));});
-   Case("private devices are hidden and cannot be imported",()=>{using var f=new Fixture();f.Call(f.Source,f.S.HostId,"inventory",new InventoryUpload([f.Device("A")with{Shared=false}]));Check(((PollResult)f.Call(f.Target,f.T.HostId,"poll",new q())).Board.Hosts.Single(x=>x.Id==f.S.HostId).Devices.Count==0,"Private leak");Reject("device",()=>f.Connect("A"));});
+   Case("private devices are hidden and cannot be imported",()=>{using var f=new Fixture();f.Call(f.Source,f.S.HostId,"inventory",new InventoryUpload([f.Device("A")with{Shared=false}]));Check(((PollResult)f.Call(f.Target,f.T.HostId,"poll",new Query())).Board.Hosts.Single(x=>x.Id==f.S.HostId).Devices.Count==0,"Private leak");Reject("device",()=>f.Connect("A"));});
    Case("remote host cannot change owner sharing",()=>{using var f=new Fixture();Reject("device",()=>f.Call(f.Target,f.T.HostId,"share",new ShareRequest(Wire.Hash("A"),true)));});
-   Case("later sharing choice replaces the queued one",()=>{using var f=new Fixture();f.Call(f.Source,f.S.HostId,"share",new ShareRequest(Wire.Hash("A"),false));f.Call(f.Source,f.S.HostId,"share",new ShareRequest(Wire.Hash("A"),true));Check(((PollResult)f.Call(f.Source,f.S.HostId,"poll",new q())).Commands.Single(x=>x.Type=="share").Shared,"Later sharing choice dropped");});
+   Case("later sharing choice replaces the queued one",()=>{using var f=new Fixture();f.Call(f.Source,f.S.HostId,"share",new ShareRequest(Wire.Hash("A"),false));f.Call(f.Source,f.S.HostId,"share",new ShareRequest(Wire.Hash("A"),true));Check(((PollResult)f.Call(f.Source,f.S.HostId,"poll",new Query())).Commands.Single(x=>x.Type=="share").Shared,"Later sharing choice dropped");});
    Case("busy hardware cannot be stolen",()=>{using var f=new Fixture();f.Call(f.Source,f.S.HostId,"inventory",new InventoryUpload([f.Device("A")with{Busy=true}]));Reject("busy",()=>f.Connect("A"));});
    // Forty-five seconds pass without a new upload; a poll alone does not refresh inventory, so the
    // device counts as stale.
-   Case("stale inventory blocks new import",()=>{using var f=new Fixture();f.Time.Now=f.Time.Now.AddSeconds(45);f.Call(f.Source,f.S.HostId,"poll",new q());Reject("device",()=>f.Connect("A"));});
+   Case("stale inventory blocks new import",()=>{using var f=new Fixture();f.Time.Now=f.Time.Now.AddSeconds(45);f.Call(f.Source,f.S.HostId,"poll",new Query());Reject("device",()=>f.Connect("A"));});
    Case("one device consumes one slot and connect retry is idempotent",()=>{using var f=new Fixture();var a=f.Connect("A");var b=f.Connect("A");Check(a.Id==b.Id&&f.Engine.Export().Leases.Count==1,"Duplicate device");});
    // Four parallel connects against a quota of three: exactly one must lose with "quota". A failed
    // Check inside the loop surfaces as an AggregateException.
    Case("Team quota applies under racing requests",()=>{using var f=new Fixture();int accepted=0;Parallel.ForEach(new[]{"A","B","C","D"},name=>{try{f.Connect(name);Interlocked.Increment(ref accepted);}catch(ApiError e){Check(e.Code=="quota","Wrong race result");}});Check(accepted==3&&f.Engine.Export().Leases.Count==3,"Quota race");});
    // Disconnect only queues a detach; the slot is freed only by a successful acknowledgement.
-   Case("consumer cannot release quota before confirmed detach",()=>{using var f=new Fixture();var lease=f.Connect("A");f.Call(f.Target,f.T.HostId,"disconnect",lease.Id);Check(f.Engine.Export().Leases.Count==1,"Released early");var cmd=((PollResult)f.Call(f.Target,f.T.HostId,"poll",new q())).Commands.Single(x=>x.Type=="detach");f.Call(f.Target,f.T.HostId,"ack",new AckRequest(cmd.Id,true,""));Check(f.Engine.Export().Leases.Count==0,"Detach not released");});
-   Case("failed detach preserves occupied slot",()=>{using var f=new Fixture();var lease=f.Connect("A");f.Call(f.Target,f.T.HostId,"disconnect",lease.Id);var cmd=((PollResult)f.Call(f.Target,f.T.HostId,"poll",new q())).Commands.Single(x=>x.Type=="detach");f.Call(f.Target,f.T.HostId,"ack",new AckRequest(cmd.Id,false,"fixture"));Check(f.Engine.Export().Leases.Single().State=="Prüfung erforderlich","Lost uncertain lease");});
+   Case("consumer cannot release quota before confirmed detach",()=>{using var f=new Fixture();var lease=f.Connect("A");f.Call(f.Target,f.T.HostId,"disconnect",lease.Id);Check(f.Engine.Export().Leases.Count==1,"Released early");var cmd=((PollResult)f.Call(f.Target,f.T.HostId,"poll",new Query())).Commands.Single(x=>x.Type=="detach");f.Call(f.Target,f.T.HostId,"ack",new AckRequest(cmd.Id,true,""));Check(f.Engine.Export().Leases.Count==0,"Detach not released");});
+   Case("failed detach preserves occupied slot",()=>{using var f=new Fixture();var lease=f.Connect("A");f.Call(f.Target,f.T.HostId,"disconnect",lease.Id);var cmd=((PollResult)f.Call(f.Target,f.T.HostId,"poll",new Query())).Commands.Single(x=>x.Type=="detach");f.Call(f.Target,f.T.HostId,"ack",new AckRequest(cmd.Id,false,"fixture"));Check(f.Engine.Export().Leases.Single().State=="Prüfung erforderlich","Lost uncertain lease");});
    // A foreign acknowledgement is ignored without error, so the command must still be queued
    // afterwards.
-   Case("foreign customer cannot acknowledge another device command",()=>{using var f=new Fixture();f.Connect("A");var cmd=((PollResult)f.Call(f.Target,f.T.HostId,"poll",new q())).Commands.First();f.Call(f.Foreign,f.F.HostId,"ack",new AckRequest(cmd.Id,true,""));Check(f.Engine.Export().Commands.Any(x=>x.Command.Id==cmd.Id),"Foreign ack");});
+   Case("foreign customer cannot acknowledge another device command",()=>{using var f=new Fixture();f.Connect("A");var cmd=((PollResult)f.Call(f.Target,f.T.HostId,"poll",new Query())).Commands.First();f.Call(f.Foreign,f.F.HostId,"ack",new AckRequest(cmd.Id,true,""));Check(f.Engine.Export().Commands.Any(x=>x.Command.Id==cmd.Id),"Foreign ack");});
    // After the failed write, the same code still enrolls, which shows it was not consumed.
    Case("failed durable write rolls back enrollment",()=>{using var f=new Fixture();var code=f.Engine.Bootstrap("Disk");using var key=new DeviceKey();f.SaveFails=true;var failed=false;try{f.Engine.Enroll(key.Enroll(code.Code));}catch(IOException){failed=true;}Check(failed,"Persist did not fail");f.SaveFails=false;f.Engine.Enroll(key.Enroll(code.Code));});
    Case("broker restart marks previous imports uncertain",()=>{using var f=new Fixture();f.Connect("A");var restarted=new BrokerEngine(f.Engine.Export(),_=>{},f.Time);Check(restarted.Export().Leases.Single().State=="Ungeklärt","Blind resume");});

@@ -1,4 +1,3 @@
-global using q = CybeRen.Pilot.Query;
 namespace CybeRen.Pilot;
-// The empty body of a request that carries no data; "q" is its short name in the callers.
+// The empty body of a request that carries no data.
 public sealed record Query();
