@@ -234,7 +234,7 @@ public static class RemoteTests303
         string publicKey = Convert.ToBase64String(issuer.ExportSubjectPublicKeyInfo());
         Task ShowFrame(Bitmap image)
         {
-            // Issue 311 does not inspect pixels; holding a historical GDI image
+            // The file-transfer check does not inspect pixels; holding a historical GDI image
             // across the 20MiB fixture frames exhausts user-session resources.
             image.Dispose();
             firstFrame.TrySetResult();
