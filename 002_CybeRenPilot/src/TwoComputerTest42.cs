@@ -202,12 +202,12 @@ public static class TwoComputerTest42
         Record();
         // Rewrites the report every second and refreshes the viewer snapshot, so a report exists
         // even if the process is killed.
-        using var stop = new System.Windows.Forms.Timer { Interval = 1000 };
-        stop.Tick += (_, _) => { if (form is RemoteHelpWindowsViewerForm visible) finalView = visible.TestSnapshot; Record(); };
-        stop.Start();
+        using var recorder = new System.Windows.Forms.Timer { Interval = 1000 };
+        recorder.Tick += (_, _) => { if (form is RemoteHelpWindowsViewerForm visible) finalView = visible.TestSnapshot; Record(); };
+        recorder.Start();
         // Blocks until the desktop form is closed.
         Application.Run(form);
-        stop.Stop();
+        recorder.Stop();
         side.Close();
         var session = form is RemoteHelpWindowsHostForm hostForm ? hostForm.BackgroundSession : ((RemoteHelpWindowsViewerForm)form).BackgroundSession;
         // Wait a bounded time for the background session to finish closing.
