@@ -11,7 +11,7 @@ public static class RemoteComputerTile224
         if (state?.Registration is not { } reg || state.Board is not { } current ||
             !state.CanControl || state.RegistrationRemoved || current.SelfId != reg.HostId ||
             host is null || host.Id == reg.HostId || !Guid.TryParseExact(reg.TenantId, "N", out _) ||
-            !Guid.TryParseExact(host!.Id, "N", out _)) return false;
+            !Guid.TryParseExact(host.Id, "N", out _)) return false;
         // The host is looked up again in the current board, not taken from the caller's copy. Two
         // items are enough to tell one match from duplicates, and zero or two matches both refuse.
         var currentHosts = current.Hosts.Where(x => x.Id == host.Id).Take(2).ToArray();
