@@ -65,7 +65,7 @@ public static class MotionCacheTests271
             var expected = LegacyMotionFind271.Find(f.Before, f.After, f.Width, f.Height, f.Hint);
             var actual = RemoteHelpMotion.Find(f.Before, f.After, f.Width, f.Height, f.Hint);
             Check(expected.SequenceEqual(actual));
-            Check(actual.Length <= 32);
+            Check(actual.Length <= RemoteHelpDeltaEncoder.MaxCopies);
             cases++;
         }
         var hints = new[] { new Point(7, 3), new Point(-7, 3), new Point(16, 0), new Point(0, -16),
