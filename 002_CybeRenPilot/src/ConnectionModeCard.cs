@@ -277,7 +277,7 @@ internal sealed class ConnectionModeCard : SoftPanel
             TenantId = Guid.NewGuid().ToString("N")
         }), "Customer profiles remain separate");
         var host = new RemoteHost(AvdRoute283.Target, "Sample-01-0", "",
-            DateTimeOffset.UtcNow, (List<DeviceReport>)([]), "");
+            DateTimeOffset.UtcNow, [], "");
         var registration = new Registration(
             "8a9737d32a5246a88dcf7452d208e9e4",
             AvdRoute283.Tenant,

@@ -107,9 +107,8 @@ public static class NativeImport
     {
         // Validate a complete provider snapshot BEFORE calling usbip detach.
         if (record.Phase == "Detached") return;
-        var validatedRecord = record;
         var before = ParsePorts(await readPorts(ct));
-        var target = DetachPort(validatedRecord, before);
+        var target = DetachPort(record, before);
         if (target != null)
         {
             await detach(target.Value, ct);

@@ -130,8 +130,7 @@ public sealed class PilotAgent:IAsyncDisposable
                 return;
             }
             RemovePending86(request.DeviceId);
-            var after=await StorageInventory(ct);
-            local=after;board=await client.Call<Board>("inventory",new InventoryUpload(local,new[]{"storage-files-v1"}),ct);
+            local=await StorageInventory(ct);board=await client.Call<Board>("inventory",new InventoryUpload(local,new[]{"storage-files-v1"}),ct);
             inventoryDue=DateTimeOffset.UtcNow.AddSeconds(10);
             Report("Gerät exklusiv freigegeben · lokal bis zum Beenden der Freigabe nicht verfügbar");
         }
