@@ -127,8 +127,8 @@ public sealed class BrokerTransport : IAsyncDisposable
             }
             var raw = Encoding.UTF8.GetString(data.ToArray());
             // Paths ending in /enroll go to Enroll. Every other path must carry a signed request.
-            object serialized = context.Request.Url!.AbsolutePath.EndsWith("/enroll", StringComparison.Ordinal) ? engine.Enroll(Wire.Parse<EnrollRequest>(raw)) : engine.Handle(Wire.Parse<SignedRequest>(raw));
-            var answer = Encoding.UTF8.GetBytes(Wire.Serialize(serialized));
+            object result = context.Request.Url!.AbsolutePath.EndsWith("/enroll", StringComparison.Ordinal) ? engine.Enroll(Wire.Parse<EnrollRequest>(raw)) : engine.Handle(Wire.Parse<SignedRequest>(raw));
+            var answer = Encoding.UTF8.GetBytes(Wire.Serialize(result));
             context.Response.StatusCode = HttpStatusCode.OK;
             context.Response.Headers["Content-Type"] = "application/json; charset=utf-8";
             context.Response.Headers["Cache-Control"] = "no-store";

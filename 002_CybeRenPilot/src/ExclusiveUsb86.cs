@@ -92,7 +92,7 @@ internal static class ExclusiveUsbTests86
   var device=new DeviceReport(id,"Fixture","1234:5678","USB","4-1",true,false,false,true,id);
   var board=new Board("own",3,[new RemoteHost("own","Fixture","",DateTimeOffset.UtcNow,[device],"",default,null)],[]);
   var request=new ExclusiveShareRequest86(id,true);
-  var cases=0;void Fail(bool ok){if(!ok)throw new IOException("Exclusive sharing guard failed");cases++;}
+  var cases=0;void Check(bool ok){if(!ok)throw new IOException("Exclusive sharing guard failed");cases++;}
   // Only IOException counts as a rejection. Any other exception propagates and fails the run.
   void Reject(Action action){try{action();}catch(IOException){cases++;return;}throw new IOException("Unsafe exclusive sharing accepted");}
   ExclusiveUsb86.Validate(request,board,[device],[]);cases++;
@@ -108,14 +108,14 @@ internal static class ExclusiveUsbTests86
   var masked=PilotAgent.MaskPending86([shared,unrelated],[id]);
   // A pending id must be masked as neither shared nor shareable. Other entries and the input
   // record must stay unchanged.
-  Fail(!masked[0].Shared&&!masked[0].CanShare&&masked[1]==unrelated&&shared.Shared);
-  Fail(UsbDeviceReady86.HealthyStatus(0,8,0));Fail(!UsbDeviceReady86.HealthyStatus(0,8,37));Fail(!UsbDeviceReady86.HealthyStatus(0,0,0));Fail(!UsbDeviceReady86.HealthyStatus(13,8,0));
+  Check(!masked[0].Shared&&!masked[0].CanShare&&masked[1]==unrelated&&shared.Shared);
+  Check(UsbDeviceReady86.HealthyStatus(0,8,0));Check(!UsbDeviceReady86.HealthyStatus(0,8,37));Check(!UsbDeviceReady86.HealthyStatus(0,0,0));Check(!UsbDeviceReady86.HealthyStatus(13,8,0));
   var leased=board with{Connections=[new Lease("keep","other-source","other-target","other-device","Verbunden",DateTimeOffset.UtcNow,"usb")]};
   ExclusiveUsb86.Validate(request,leased,[device],[]);cases++;
   string Fixture(params object[] devices)=>Wire.Serialize(new{Devices=devices});
   object Device(string instance="USB\\VID_1234&PID_5678\\FIXTURE",string bus="4-1")=>new{InstanceId=instance,BusId=bus,PersistedGuid=default(string),ClientIPAddress=default(string),IsForced=false};
   var selected=ExclusiveUsb86.Select(Fixture(Device(),Device("USB\\VID_ABCD&PID_EF01\\OTHER","5-1")),id);
-  Fail(selected.Id==id&&selected.BusId=="4-1"&&!selected.Busy&&!selected.Forced);
+  Check(selected.Id==id&&selected.BusId=="4-1"&&!selected.Busy&&!selected.Forced);
   Reject(()=>ExclusiveUsb86.Select(Fixture(Device(),Device()),id));Reject(()=>ExclusiveUsb86.Select(Fixture(),id));Reject(()=>ExclusiveUsb86.Select(Fixture(new{InstanceId="USB\\VID_1234&PID_5678\\FIXTURE",BusId="4-1"}),id));
   Reject(()=>ExclusiveUsb86.Select(Fixture(Device()),"other"));Reject(()=>ExclusiveUsb86.Select(Fixture(Device("USB\\VID_1234&PID_5678\\FIXTURE","")),id));
   Console.WriteLine($"PASS {cases} exclusive sharing selection, explicit opt-in, storage/active-work protection and native identity fixtures; no hardware actions.");return 0;
