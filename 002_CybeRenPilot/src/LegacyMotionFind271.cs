@@ -3,7 +3,7 @@ using System.Drawing;
 namespace CybeRen.Pilot;
 
 /// <summary>
-/// The motion matcher as it was before the sample cache of 271: every candidate offset samples the
+/// The motion matcher as it was before the sample cache: every candidate offset samples the
 /// dirty tiles again and allocates its own lists. MotionCacheTests271 compares the cached matcher
 /// against it result for result.
 /// </summary>

@@ -1,7 +1,7 @@
 namespace CybeRen.Pilot;
 
 /// <summary>
-/// The session of 82 before capture isolation: TryCapture holds the session lock while the capture
+/// The session before capture isolation: TryCapture holds the session lock while the capture
 /// runs, so a heartbeat or Stop waits behind a blocked capture. Kept only so CaptureIsolationTests270
 /// can reproduce that blocking.
 /// </summary>
