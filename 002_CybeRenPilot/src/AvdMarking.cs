@@ -133,8 +133,8 @@ internal sealed class AvdMarking(string folder)
     {
         var marking = new AvdMarking(Path.Combine(output, "markers"));
         var now = DateTimeOffset.UtcNow;
-        var tenantText = Guid.NewGuid().ToString("N");
-        var hostText = Guid.NewGuid().ToString("N");
+        var selfId = Guid.NewGuid().ToString("N");
+        var tenantId = Guid.NewGuid().ToString("N");
         var host = new RemoteHost(
             Guid.NewGuid().ToString("N"),
             "Test AVD",
@@ -143,13 +143,13 @@ internal sealed class AvdMarking(string folder)
             [],
             "");
         var board = new Board(
-            tenantText,
+            selfId,
             3,
             [host],
             []);
         var registration = new Registration(
-            tenantText,
-            hostText,
+            selfId,
+            tenantId,
             "https://control-endpoint.example/test");
         var state = new AgentSnapshot(
             registration,

@@ -96,12 +96,12 @@ public static class RemoteAdminSetup303
         string serviceKey=@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\"+ServicePaths.Name(false),originalService=Convert.ToString(Registry.GetValue(serviceKey,"ImagePath",""))??"";
         string? existingImage=Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\NorneVelUsbRemoteAdmin303","ImagePath",null) as string;
         string expectedImage="\""+RemoteAdminPaths303.Executable+"\" --admin-service303";
-        string legacyImagage="\""+Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"NORNEVEL Remote Admin","v0.4.102","TorraRix.exe")+"\" --admin-service303";
+        string legacyImage="\""+Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"NORNEVEL Remote Admin","v0.4.102","TorraRix.exe")+"\" --admin-service303";
         bool current=existingImage==expectedImage;
         // A different existing image path is accepted only if it is exactly the older path and
         // that file has the fixed hash. Anything else aborts before files or the service are
         // touched.
-        if(existingImage!=null&&!current&&(existingImage!=legacyImagage||PendingPortal239.Hash(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"NORNEVEL Remote Admin","v0.4.102","TorraRix.exe"))!="214157AAAE603F33FF1988447DACDE5D1AF29622F735A88A56069B7036A61DF4"))throw new IOException("Vorhandener Admin-Helfer stimmt nicht mit dem bestätigten eigenen Stand überein.");
+        if(existingImage!=null&&!current&&(existingImage!=legacyImage||PendingPortal239.Hash(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"NORNEVEL Remote Admin","v0.4.102","TorraRix.exe"))!="214157AAAE603F33FF1988447DACDE5D1AF29622F735A88A56069B7036A61DF4"))throw new IOException("Vorhandener Admin-Helfer stimmt nicht mit dem bestätigten eigenen Stand überein.");
         ProductSetup.PrivateDirectory(RemoteAdminPaths303.Directory,true);ProductSetup.PrivateDirectory(Path.Combine(RemoteAdminPaths303.Directory,"proofs"),true);
         string source=Environment.ProcessPath!;
         // Existing files are never overwritten, only checked by hash. The next line hashes again

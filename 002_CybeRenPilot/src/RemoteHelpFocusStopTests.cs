@@ -93,9 +93,9 @@ public static class RemoteHelpFocusStopTests {
           fresh.SetViewing(true); Volatile.Write(ref viewing, true);
           // The revision is read after returning, so only confirmation of the new generation ends
           // the wait.
-          var stop = Stopwatch.StartNew(); long revision = fresh.Snapshot().Revision;
+          var watch = Stopwatch.StartNew(); long revision = fresh.Snapshot().Revision;
           await WaitDone(() => Interlocked.Read(ref confirmed) == revision);
-          elapsed = stop.Elapsed.TotalMilliseconds;
+          elapsed = watch.Elapsed.TotalMilliseconds;
           Check(elapsed < 2000 && Volatile.Read(ref frames) == staticFrames, "Static return confirms within2seconds without another frame");
           // The channel holds 32 items, so all five writes succeed and none are dropped.
           foreach (var value in new RemoteHelpInput[] { new(1, "move", 30000, 30000, 0, 0), new(1, "down", 0, 0, 1, 0), new(1, "up", 0, 0, 1, 0), new(1, "key-down", 0, 0, 65, 0), new(1, "key-up", 0, 0, 65, 0) }) typed.Writer.TryWrite(value);

@@ -64,7 +64,7 @@ public static class RemoteHelpHistoryTests
 
         var session = Guid.NewGuid().ToString("N");
         var encoder = new RemoteHelpDeltaEncoder(false);
-        var historyEncoder = new RemoteHelpPreviousDeltaEncoder();
+        var previousEncoder = new RemoteHelpPreviousDeltaEncoder();
         using var decoder = new RemoteHelpDeltaDecoder();
         var encoded = new List<string>();
         long newImageBytes = 0, previousImageBytes = 0, newInitialBytes = 0, previousInitialBytes = 0;
@@ -100,7 +100,7 @@ public static class RemoteHelpHistoryTests
             var wire = encoder.Encode(session, index + 1, source, index * 125, motion);
             stopwatch.Stop();
             worstEncodeMs = Math.Max(worstEncodeMs, stopwatch.Elapsed.TotalMilliseconds);
-            var previousWire = historyEncoder.Encode(session, index + 1, source, index * 125, motion);
+            var previousWire = previousEncoder.Encode(session, index + 1, source, index * 125, motion);
             encoded.Add(wire);
 
             var update = Wire.Parse<RemoteHelpScreenUpdate>(wire);

@@ -44,9 +44,9 @@ public static class RemoteHelpMotion
         // Math.Abs from overflowing on int.MinValue.
         if (hint is not { } point || Math.Abs((long)point.X) >= width || Math.Abs((long)point.Y) >= height || point == Point.Empty) return Array.Empty<RemoteHelpCopy>();
         var dirty = new List<Rectangle>();
-        for (int y = 0; y < height; y += 64) for (int x = 0; x < width; x += 64)
+        for (int y = 0; y < height; y += RemoteHelpDeltaEncoder.TileSize) for (int x = 0; x < width; x += RemoteHelpDeltaEncoder.TileSize)
         {
-            var tile = new Rectangle(x, y, Math.Min(64, width - x), Math.Min(64, height - y));
+            var tile = new Rectangle(x, y, Math.Min(RemoteHelpDeltaEncoder.TileSize, width - x), Math.Min(RemoteHelpDeltaEncoder.TileSize, height - y));
             if (!ChangedBounds(before, after, width, tile).IsEmpty) dirty.Add(tile);
         }
         // Fewer than four dirty 64-pixel tiles is treated as too small a change to be a scroll or
@@ -191,7 +191,7 @@ public static class RemoteHelpMotionTests
     static async Task<int> RunAsync(string root)
     {
         Directory.CreateDirectory(root); int checks = 0;
-        string session = Guid.NewGuid().ToString("N"); var oldEncoder = new RemoteHelpDeltaEncoder(false); var fullEncoder = new RemoteHelpDeltaEncoder(false);
+        string session = Guid.NewGuid().ToString("N"); var motionEncoder = new RemoteHelpDeltaEncoder(false); var fullEncoder = new RemoteHelpDeltaEncoder(false);
         var frames = new List<string>(); long bytes = 0, oldBytes = 0; int copies = 0;
         double worstEncodeMs = 0; using var decoder = new RemoteHelpDeltaDecoder();
         for (int frame = 0; frame < 24; frame++)
@@ -199,7 +199,7 @@ public static class RemoteHelpMotionTests
             // The page moves 7 right and 3 down per frame, which matches the hint passed for every
             // frame after the first.
             using var image = Scene(40 + frame * 7, 50 + frame * 3);
-            var timer = Stopwatch.StartNew(); string packet = oldEncoder.Encode(session, frame + 1, image, frame * 125, frame == 0 ? null : new Point(7, 3)); timer.Stop();
+            var timer = Stopwatch.StartNew(); string packet = motionEncoder.Encode(session, frame + 1, image, frame * 125, frame == 0 ? null : new Point(7, 3)); timer.Stop();
             worstEncodeMs = Math.Max(worstEncodeMs, timer.Elapsed.TotalMilliseconds);
             string full = fullEncoder.Encode(session, frame + 1, image, frame * 125, null);
             var update = Wire.Parse<RemoteHelpScreenUpdate>(packet); copies += update.Copies?.Length ?? 0;
@@ -216,7 +216,7 @@ public static class RemoteHelpMotionTests
         Require(bytes < oldBytes / 2, ref checks);
         // The page jumps from (201, 119) to (270, 140), which the hint (-47, 51) does not
         // describe. Only a correct decode size is checked here.
-        using (var image = Scene(270, 140)) { string move = oldEncoder.Encode(session, 25, image, 3100, new Point(-47, 51)); using var decoded = decoder.Apply(move, session); Require(decoded.Size == image.Size, ref checks); }
+        using (var image = Scene(270, 140)) { string move = motionEncoder.Encode(session, 25, image, 3100, new Point(-47, 51)); using var decoded = decoder.Apply(move, session); Require(decoded.Size == image.Size, ref checks); }
         var moved = Wire.Parse<RemoteHelpScreenUpdate>(frames[1]);
         Require(moved.Copies is { Length: > 0 }, ref checks);
         var static0 = Wire.Parse<RemoteHelpScreenUpdate>(frames[0]);

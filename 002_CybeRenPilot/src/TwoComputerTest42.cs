@@ -54,8 +54,8 @@ public static class TwoComputerTest42
         if (!SpinWait.SpinUntil(() => File.Exists(Path.Combine(directory, "control-ready.json")) || authority.HasExited, 15_000) || authority.HasExited) throw new IOException("Own test authority did not become ready");
         // 24 random bytes give a 48-character hex secret that both role jobs carry to open their
         // invitations.
-        var status = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24));
-        RemoteHelpTestPackage.Export(directory, status);
+        var password = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24));
+        RemoteHelpTestPackage.Export(directory, password);
         var hostJob = Path.Combine(Root, "AVD-Host42");
         Directory.CreateDirectory(hostJob);
         // With overwrite off, this throws if the executable is already in the host folder, so a
@@ -66,7 +66,7 @@ public static class TwoComputerTest42
             string document = role == "host" ?
                 File.ReadAllText(Path.Combine(directory, "Einladungen", "host.remote-test")) :
                 File.ReadAllText(Path.Combine(directory, "Einladungen", "viewer.remote-test"));
-            var job = new RoleJob(true, role, role == "host" ? "TEST-HOST-01" : "TEST-NOTEBOOK-01", document, status);
+            var job = new RoleJob(true, role, role == "host" ? "TEST-HOST-01" : "TEST-NOTEBOOK-01", document, password);
             // Both jobs share one file name; the host job sits beside the copied executable and
             // the viewer job in the package root.
             File.WriteAllText(Path.Combine(role == "host" ? hostJob : Root, JobName), Wire.Serialize(job));

@@ -163,7 +163,7 @@ public static class UsageAcceptance240
             UserLaunch237.Apply(settings.OwnerSid, notebook);
             dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID(
                 "WScript.Shell"))!;
-            int priorestoreUpgrades = 0;
+            int personalShortcutsUpdated = 0;
             string[] personalFolders =
                 [Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
                  Environment.GetFolderPath(Environment.SpecialFolder.Programs)];
@@ -191,7 +191,7 @@ public static class UsageAcceptance240
                                 // ",0" selects the first icon resource in the program file.
                                 value.IconLocation = source + ",0";
                                 value.Save();
-                                priorestoreUpgrades++;
+                                personalShortcutsUpdated++;
                             }
                         }
                     }
@@ -204,7 +204,7 @@ public static class UsageAcceptance240
             File.WriteAllText(output, Wire.Serialize(new
                { Passed = true, Version = ProductSetup.Version, Profile = notebook.Name,
                  ServicePid = servicePid, ServicePathUnchanged = true,
-                 PersonalShortcutsUpdated = priorestoreUpgrades, Target = source,
+                 PersonalShortcutsUpdated = personalShortcutsUpdated, Target = source,
                  SHA256 = expectedHash, NoServiceStopOrStart = true }));
             return 0;
         }
