@@ -78,7 +78,7 @@ public sealed class RemoteHelpDeltaDecoder : IDisposable
     {
         // A flat cap bounds parsing; the tighter size-based cap follows once width and height are
         // known.
-        if (text.Length > 300_000) throw new IOException("Bildschirmupdate zu groß.");
+        if (text.Length > RemoteHelpDeltaEncoder.MaxText) throw new IOException("Bildschirmupdate zu groß.");
         RemoteHelpScreenUpdate update = Wire.Parse<RemoteHelpScreenUpdate>(text);
         // Sequence must rise strictly, so a replayed or reordered update is rejected.
         if (update == null || update.Version != 5 || update.SessionId != session ||
@@ -93,7 +93,7 @@ public sealed class RemoteHelpDeltaDecoder : IDisposable
         if (update.ResetHistory && !update.Keyframe || !update.ResetHistory &&
             (canvas == null || canvas.Width != update.Width || canvas.Height != update.Height))
             throw new IOException("Bildspeicher muss neu beginnen.");
-        if (copies.Length > 32 || copies.Any(x => x == null) || update.Tiles.Length == 0 && copies.Length == 0 ||
+        if (copies.Length > RemoteHelpDeltaEncoder.MaxCopies || copies.Any(x => x == null) || update.Tiles.Length == 0 && copies.Length == 0 ||
             update.Keyframe && copies.Length > 0) throw new IOException("Bildkopien ungültig.");
         var copied = new List<Rectangle>();
         foreach (var copy in copies)

@@ -5,11 +5,11 @@ public sealed class RemoteHelpPerformance:IDisposable
 {
 private readonly string root,role;
 private long copies,keyframes,hints;
-private int imageRate=32768;
+private int imageRate=RemoteHelpImageBudget.BytesPerSecond;
 private bool ended;
 public void SetImageRate(int rate)
 {
-    if(rate!=32768 && rate!=262144) throw new ArgumentOutOfRangeException(nameof(rate));
+    if(rate!=RemoteHelpImageBudget.BytesPerSecond && rate!=RemoteHelpImageBudget.InteractiveBytesPerSecond) throw new ArgumentOutOfRangeException(nameof(rate));
     lock(gate) imageRate=rate;
 }
 private readonly Queue<ImageEvent> imageEvents=new();

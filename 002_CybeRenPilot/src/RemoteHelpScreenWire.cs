@@ -40,14 +40,14 @@ public static class RemoteHelpScreenWire {
       if (packet.DesktopEpoch < 1) throw new IOException("Bildschirmkennung fehlt.");
       writer.Write(packet.DesktopEpoch);
     } else if (kind == 1) {
-      if (packet.Frame == null || packet.Frame.Length > 300000) throw new IOException("Bilddaten fehlen.");
+      if (packet.Frame == null || packet.Frame.Length > RemoteHelpDeltaEncoder.MaxText) throw new IOException("Bilddaten fehlen.");
       var update = Wire.Parse<RemoteHelpScreenUpdate>(packet.Frame);
       var copies = update.Copies ?? Array.Empty<RemoteHelpCopy>();
       var byteLimit = RemoteHelpDeltaEncoder.TileByteLimit(update.Width, update.Height);
       if (packet.Frame.Length > RemoteHelpDeltaEncoder.TextLimit(update.Width, update.Height))
         throw new IOException("Bilddaten zu groß.");
       if (update.Version != 5 || update.SessionId != packet.SessionId || update.Sequence < 1
-        || update.Width is < 1 or > 1920 || update.Height is < 1 or > 1080 || copies.Length > 32
+        || update.Width is < 1 or > 1920 || update.Height is < 1 or > 1080 || copies.Length > RemoteHelpDeltaEncoder.MaxCopies
         || update.Tiles == null || update.Tiles.Length > 240) throw new IOException("Bildkopf ungültig.");
       writer.Write(update.Sequence);
       writer.Write((ushort)update.Width); writer.Write((ushort)update.Height);
@@ -152,7 +152,7 @@ public static class RemoteHelpScreenWire {
       var copyCount = reader.ReadByte();
       var tileCount = reader.ReadUInt16();
       if (sequence < 1 || width is < 1 or > 1920 || height is < 1 or > 1080 ||
-        flags > 7 || copyCount > 32 || tileCount > 240 ||
+        flags > 7 || copyCount > RemoteHelpDeltaEncoder.MaxCopies || tileCount > 240 ||
         ((flags & 4) != 0 && copyCount != 0)) throw new IOException("Bildkopf ungültig.");
       var byteLimit = RemoteHelpDeltaEncoder.TileByteLimit(width, height);
       var copies = new RemoteHelpCopy[copyCount];
