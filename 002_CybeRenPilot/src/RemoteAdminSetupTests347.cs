@@ -121,7 +121,7 @@ internal static class RemoteCaptureTransition310
     internal static T Capture<T>(Func<T> capture, Func<bool> current, Action refresh, Action<T> discard, Func<long> clock = null, Action pause = null)
     {
         // The default clock counts milliseconds, so the 1500 deadline is 1.5 seconds.
-        clock ??= () => unchecked((long)Environment.TickCount64);
+        clock ??= () => Environment.TickCount64;
         pause ??= () => Thread.Sleep(25);
         long deadline = clock() + 1500;
         while (true)
