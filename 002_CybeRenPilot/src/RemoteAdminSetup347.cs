@@ -17,7 +17,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
-/// <summary>Remote-help Session 303: separate setup-owned privileged helper.</summary>
+/// <summary>Separate setup-owned privileged remote-help helper.</summary>
 static class RemoteAdminSetup347
 {
     internal const string PayloadHash = "079C56D319C0C8E997A0BD14A0B487ECAA1C2911DE6158FBAB8A6D2CC4107FA2";

@@ -1,6 +1,6 @@
 namespace CybeRen.Pilot;
 
-/// <summary>Self-refreshing native computer tile selected by the 2.2.4 help workspace.</summary>
+/// <summary>Self-refreshing native computer tile selected by the help workspace.</summary>
 public static class RemoteComputerTile224
 {
     public static bool CanOpen(AgentSnapshot? state, RemoteHost? host, DateTimeOffset now)

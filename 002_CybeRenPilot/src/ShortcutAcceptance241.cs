@@ -2,7 +2,7 @@ using System.Security.Principal;
 
 namespace CybeRen.Pilot;
 
-/// <summary>Update proof for 2.4.1: the pairing stays and the start shortcuts point at the new program file.</summary>
+/// <summary>Update proof: the pairing stays and the start shortcuts point at the new program file.</summary>
 public static class ShortcutAcceptance241
 {
     static string Root => @"C:\Users\USBInstallTest\Desktop\USBConnect-Update241";
