@@ -100,7 +100,7 @@ internal sealed class StatusService351 : ServiceBase {
         try { return JsonSerializer.Deserialize<T>(plain, json) ?? throw new IOException("Missing source."); }
         finally { CryptographicOperations.ZeroMemory(plain); }
     }
-    private static (string DataRoot, string AgentRoot) Profile() {
+    private static (string DataRoot, string BinRoot) Profile() {
         string? name = null;
         string? image = null;
         foreach (string candidate in new[] { "TorraRix", "TorraRixPair65", "TorraRixCustomer" }) {

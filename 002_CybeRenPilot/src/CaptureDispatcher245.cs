@@ -145,13 +145,13 @@ public static class CaptureDispatcher245
 
                 // A form that was never shown has no handle. Capture must reject it without
                 // creating one.
-                using (var disposed = new Form())
+                using (var unshown = new Form())
                 {
                     bool failed = false;
-                    try { CaptureDispatcher245.Capture(disposed, () => new Bitmap(2, 2), CancellationToken.None); }
+                    try { CaptureDispatcher245.Capture(unshown, () => new Bitmap(2, 2), CancellationToken.None); }
                     catch (IOException) { failed = true; }
                     confirm(failed);
-                    confirm(!disposed.IsHandleCreated);
+                    confirm(!unshown.IsHandleCreated);
                 }
 
                 // Repeated posts check that every call lands on the UI thread.

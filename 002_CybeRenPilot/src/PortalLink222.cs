@@ -105,8 +105,8 @@ public static class PortalLink222
   var wrongTarget=false;try{RemoteAdminSetup347.RequireLocal(admin,registration,new('f',32));}catch(IOException){wrongTarget=true;}ok(wrongTarget);
   foreach(var invalid in new[]{"?setup=true","/","#x","\n"}){var blocked=false;try{Parse(Format(admin)+invalid);}catch(IOException){blocked=true;}ok(blocked);}
   foreach(var invalid in new[]{"",Format(good)+"/",Format(good)+"?allow=true",Format(good)+"#x",Format(good).Replace("remote/","remote%2f"),Format(good).Replace(new string('a',32),new string('A',32)),"https://remote/"+new string('a',32)+"/"+new string('b',32),Format(good)+"\" --service",Format(good)+"\n",Format(good).Replace(new string('b',32),@"../"),"torrarix://user@remote/"+new string('a',32)+"/"+new string('b',32)}){var blocked=false;try{Parse(invalid);}catch(IOException){blocked=true;}ok(blocked);}
-  var received=DateTimeOffset.UtcNow;var fresh=new Registration(new('c',32),new('a',32),"https://relay-sample.example/usb-product-control-test");var targetId=new string('c',32);const int boardVersion=3;
-  var context=new RemoteHelpProductContext(fresh,new Board(targetId,boardVersion,new List<RemoteHost>{new(new('b',32),"Target","",received,new(),"",default,null)},new()),new("synthetic","team-r",received.AddHours(1),null,null));
+  var received=DateTimeOffset.UtcNow;var fresh=new Registration(new('c',32),new('a',32),"https://relay-sample.example/usb-product-control-test");var selfId=new string('c',32);const int limit=3;
+  var context=new RemoteHelpProductContext(fresh,new Board(selfId,limit,new List<RemoteHost>{new(new('b',32),"Target","",received,new(),"",default,null)},new()),new("synthetic","team-r",received.AddHours(1),null,null));
   using var first=new RemoteHelpWorkspaceForm(false,token=>Task.FromResult(context),good,false);first.RefreshForTest().GetAwaiter().GetResult();
   ok(first.WorkspaceState.Target==new string('b',32)&&first.WorkspaceState.Known);
   using var changed=new RemoteHelpWorkspaceForm(false,token=>Task.FromResult(context),good with{TenantId=new('d',32)},false);changed.RefreshForTest().GetAwaiter().GetResult();
