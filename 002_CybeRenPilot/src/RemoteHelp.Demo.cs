@@ -109,13 +109,13 @@ public static class RemoteHelpHistory
     public static RemoteHelpCopy[] Restore(Dictionary<long, byte[]> history, byte[] baseline, byte[] pixels, int width, int height, RemoteHelpCopy[] existing)
     {
         // Existing and new copies together never exceed 32.
-        var remainingRestores = 32 - existing.Length; if (remainingRestores <= 0) return [];
+        var remainingRestores = RemoteHelpDeltaEncoder.MaxCopies - existing.Length; if (remainingRestores <= 0) return [];
         var matches = new List<(long, Rectangle)>();
         // Newest frames come first, so a tile takes the most recent matching frame.
         var candidates = history.OrderByDescending(x => x.Key).ToArray();
         // Tiles are 64 pixels, clipped at the edges; a width of 1000 leaves a final tile 40 wide
         // at x 960. Tiles overlapping existing copies or unchanged from baseline are skipped.
-        for (var y = 0; y < height; y += 64) for (var x = 0; x < width; x += 64) { var tile = new Rectangle(x, y, Math.Min(64, width - x), Math.Min(64, height - y)); if (existing.Any(c => new Rectangle(c.X, c.Y, c.Width, c.Height).IntersectsWith(tile))) continue; if (RemoteHelpMotion.ChangedBounds(baseline, pixels, width, tile).IsEmpty) continue; foreach (var candidate in candidates) if (Match(candidate.Value, pixels, width, tile)) { matches.Add((candidate.Key, tile)); break; } }
+        for (var y = 0; y < height; y += RemoteHelpDeltaEncoder.TileSize) for (var x = 0; x < width; x += RemoteHelpDeltaEncoder.TileSize) { var tile = new Rectangle(x, y, Math.Min(RemoteHelpDeltaEncoder.TileSize, width - x), Math.Min(RemoteHelpDeltaEncoder.TileSize, height - y)); if (existing.Any(c => new Rectangle(c.X, c.Y, c.Width, c.Height).IntersectsWith(tile))) continue; if (RemoteHelpMotion.ChangedBounds(baseline, pixels, width, tile).IsEmpty) continue; foreach (var candidate in candidates) if (Match(candidate.Value, pixels, width, tile)) { matches.Add((candidate.Key, tile)); break; } }
         var restored = new List<RemoteHelpCopy>();
         foreach (var group in matches.GroupBy(x => x.Item1))
         {
