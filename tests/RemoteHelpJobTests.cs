@@ -88,8 +88,7 @@ sealed class UpdateComparer:IEqualityComparer<RemoteHelpScreenUpdate>{
  tries=0;await Assert.ThrowsAsync<IOException>(()=>RemoteHelpNetworkRecovery.Call<int>("poll",_=>{tries++;throw new IOException("revoked");},CancellationToken.None));Assert.Equal(1,tries);}
 // A session keeps one read pending on its peer stream (Link.Fill); a write on the same stream still goes out meanwhile.
 [Fact] public async Task PeerStreamWritesWhileReadPends(){
- var listener=new TcpListener(System.Net.IPAddress.Loopback,0);listener.Start();using var client=new TcpClient();var accept=listener.AcceptTcpClientAsync();
- await client.ConnectAsync(System.Net.IPAddress.Loopback,((System.Net.IPEndPoint)listener.LocalEndpoint).Port);using var server=await accept;listener.Stop();
+ var link=await Run.Loopback();using var client=link.Client;using var server=link.Server;
  var binding=new RemoteHelpPipeBinding("",true,new string('a',64),new string('b',64));
  using var a=new RemoteHelpPeerStream(client.GetStream(),binding,false);using var b=new RemoteHelpPeerStream(server.GetStream(),binding,false);
  var pending=Task.Run(()=>a.ReadAsync(new byte[1],0,1));await Task.Delay(200);var write=Task.Run(()=>a.WriteAsync([7],0,1));var alone=write.Wait(5000);

@@ -15,5 +15,9 @@ public static (int Code,string Out) Exe(string file,int seconds,params string[] 
  return (p.ExitCode,o+err.Result);}
 // The program file copied alone into an empty folder, as install, update and recovery place it.
 public static string Alone(Assembly program){var file=Path.Combine(Temp(),Path.GetFileName(program.Location));File.Copy(program.Location,file);return file;}
+// The two ends of one loopback TCP connection.
+public static async Task<(System.Net.Sockets.TcpClient Client,System.Net.Sockets.TcpClient Server)> Loopback(){
+ var listener=new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback,0);listener.Start();
+ try{var client=new System.Net.Sockets.TcpClient();var accept=listener.AcceptTcpClientAsync();await client.ConnectAsync(System.Net.IPAddress.Loopback,((System.Net.IPEndPoint)listener.LocalEndpoint).Port);return (client,await accept);}finally{listener.Stop();}}
 public static string Temp(){var d=Path.Combine(Path.GetTempPath(),"cyberen-tests",Guid.NewGuid().ToString("N"));Directory.CreateDirectory(d);return d;}
 }

@@ -88,8 +88,7 @@ static string Refused(Action action)=>Assert.Throws<ApiError>(action).Code;
 
 // WebDAV drive: a PROPPATCH whose body is no XML is refused with 400, and the drive goes on serving.
 [Fact] public async Task DriveOutlivesMalformedRequest(){
- var listener=new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback,0);listener.Start();
- using var client=new System.Net.Sockets.TcpClient();await client.ConnectAsync("127.0.0.1",((System.Net.IPEndPoint)listener.LocalEndpoint).Port);using var source=await listener.AcceptTcpClientAsync();listener.Stop();
+ var link=await Run.Loopback();using var client=link.Client;using var source=link.Server;
  using var stop=new CancellationTokenSource();_=StorageRpc.Serve(source.GetStream(),new StorageFiles([new StorageVolume("stick",Run.Temp(),"Teststick",1)],_=>{},false),stop.Token);
  using var dav=new StorageWebDav("lease",new StorageRpc(client.GetStream()),stop.Token);using var http=new System.Net.Http.HttpClient();
  var root=$"http://127.0.0.1:{dav.Endpoint.Port}/{dav.Endpoint.Token}/stick";
